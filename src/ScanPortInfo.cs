@@ -1,0 +1,52 @@
+using System;
+
+namespace LormeLix
+{
+    /// <summary>
+    /// One port check for binding; each setter goes through SetField on Notifier so views see
+    /// changes.
+    /// </summary>
+    public class ScanPortInfo : Notifier
+    {
+        ScanPortType _type;
+        public ScanPortType Type
+        {
+            set { SetField(ref _type, value); }
+            get { return _type; }
+        }
+
+        int _port;
+        public int Port
+        {
+            set { SetField(ref _port, value); }
+            get { return _port; }
+        }
+
+        string _description;
+        public string Description
+        {
+            set { SetField(ref _description, value); }
+            get { return _description; }
+        }
+
+        ScanPortResult _result;
+        public ScanPortResult Result
+        {
+            set { SetField(ref _result, value); }
+            get { return _result; }
+        }
+    }
+
+    /// <summary>
+    /// Scanning is the first member, so a new check reports Scanning until a result is set.
+    /// </summary>
+    public enum ScanPortResult
+    {
+        Scanning, OK, Fail
+    }
+
+    public enum ScanPortType
+    {
+        TCP, UDP, UDPBroadcast, MulticastUDP, HTTP
+    }
+}
