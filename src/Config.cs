@@ -6,7 +6,6 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using WebRtc.NET.Utils;
-using WindowsInput.Events;
 
 namespace LormeLix
 {

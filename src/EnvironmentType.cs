@@ -1,0 +1,8 @@
+namespace LormeLix
+{
+    public enum EnvironmentType
+    {
+        Production,
+        Staging
+    }
+}

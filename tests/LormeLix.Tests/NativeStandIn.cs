@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using LormeLix;
+
+namespace LormeLix.Tests
+{
+    /// <summary>
+    /// Maps the program's kernel32 imports to the test stand-in that .ci/run builds
+    /// (tests/native/libkernel32.so), so that Config's initialiser runs on Linux.
+    /// </summary>
+    internal static class NativeStandIn
+    {
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            string library = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "native", "libkernel32.so");
+            NativeLibrary.SetDllImportResolver(typeof(KeyCodeConfig).Assembly, (name, assembly, path) =>
+                name == "kernel32.dll" && File.Exists(library) ? NativeLibrary.Load(library) : IntPtr.Zero);
+        }
+    }
+}
