@@ -313,7 +313,7 @@ namespace LormeLix
             Util.CalculateScreenResolution();
             Host host = (Host)((Button)sender).DataContext;
             WebRtc.NET.Utils.Log.srvlog.Info("Host IP: " + host.IPv4);
-            _manager.StartConnect(host.IPv4, host.Port, false);
+            _manager.StartSocketClient(host.IPv4, host.Port, false);
         }
 
         private void ButtonRefresh_Click(object sender, RoutedEventArgs e)
@@ -458,7 +458,7 @@ namespace LormeLix
             {
                 _manager.StopBonjour();
                 Util.CalculateScreenResolution();
-                _manager.StartConnect(ipAddress.ToString(), Config.hostPort, true);
+                _manager.StartSocketClient(ipAddress.ToString(), Config.hostPort, true);
             }
             else
             {

@@ -1,7 +1,6 @@
 using LitJson;
 using OpenCvSharp;
 using Microsoft.Win32;
-using NAudio.Wasapi;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,10 +11,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using WebRtc.NET.ManagedConductor;
 using WebRtc.NET.Utils;
 using WebSocketSharp;
-using WindowsInput;
 using NAudio.Wave;
 using Point = System.Drawing.Point;
 using Zeroconf;
@@ -24,7 +21,6 @@ using Windows.Devices.Enumeration;
 using Windows.Storage;
 using Windows.Security.Cryptography;
 using Makaretu.Dns;
-using LormeLix.Helper.PeerNetworkHelper;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using buildModel = LormeLix.Properties.Resources;
@@ -33,7 +29,8 @@ using System.Windows.Interop;
 using System.Windows.Controls;
 using System.Resources;
 using Windows.Graphics.Capture;
-using static LormeLix.Helper.PeerNetworkHelper.PeerNetwork;
+using LormeLix.Service.ScreenCapture;
+using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
 
 namespace LormeLix
 {
@@ -263,7 +260,7 @@ namespace LormeLix
                 });
                 Log.srvlog.Debug($"Mirror Up Prepare Time: {(DateTime.Now - lastTime).TotalMilliseconds}ms");
             };
-            _webRTCService.OnStartCamera += CameraStarted;
+            _webRTCService.OnStartCamera += OnStartCamera;
             _webRTCService.OnCreateOfferFinish += delegate (WebRTCService context, JsonData msgJson)
             {
                 // In camera mode the video capturer is switched off once the offer is created.

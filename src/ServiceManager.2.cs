@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Collections.ObjectModel;
+using System.Threading;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using System.Timers;
@@ -7,12 +9,10 @@ using System.Windows;
 using System.Windows.Threading;
 using LormeLix.View;
 using LormeLix.Properties;
-using LitJSON;
+using LitJson;
 using Makaretu.Dns;
 using Zeroconf;
 using WebRtc.NET.Utils;
-using SimpleHTTP;
-using LormeLix.Win32;
 using System.Windows.Interop;
 using log4net.Core;
 using WebRtc.NET;
@@ -23,6 +23,24 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private bool _isReconnectTimerRunning;
+        private bool _isShowPasswordDialog;
+        private bool _reconnectDownloadFailed;
+        private bool _isConnecting;
+        private ServiceMode _reconnectMode;
+        private ByomItem _byomItemBackup = new ByomItem();
+        private MulticastService _mdns;
+        private DispatcherTimer _mdnsTimer;
+        private CancellationTokenSource _tokenSource;
+
+        public ObservableCollection<Host> HostList { get; set; } = new ObservableCollection<Host>();
+
+        public bool IsConnecting
+        {
+            get => _isConnecting;
+            set => SetField(ref _isConnecting, value);
+        }
+
         private void StartMdns()
         {
             Log.srvlog.Info("Start mDNS in Win10");
@@ -207,9 +225,9 @@ namespace LormeLix
             };
         }
 
-        private void StartSocketClient(string ip, ushort port)
+        public void StartSocketClient(string ip, ushort port, bool byCode = false)
         {
-            Log.srvlog.Debug("[SocketClient] Start");
+            Log.srvlog.Debug($"[SocketClient] Start, byCode: {byCode}");
             _client = new SocketClientService(ip, port);
 
             _client.OnConnect += async (context, args) =>

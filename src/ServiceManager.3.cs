@@ -6,6 +6,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Collections.ObjectModel;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -18,6 +19,21 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private SocketClientService _client;
+        private Direct3D11Service _d3d11Service;
+        private string _buildModel = string.Empty;
+        private bool _controlRequest;
+        private bool _isDndConnectionRejected;
+        private bool _isHighResolution;
+        private bool _isMouseDown;
+        private bool _isReqeustCancelled;
+
+        public ObservableCollection<FileSharingInfo> FileSharingList { get; set; } = new ObservableCollection<FileSharingInfo>();
+
+        public ClientCanvas ClientCanvas { get; set; }
+
+        public KeyCodeConfig KeyCodeConfig { get; } = new KeyCodeConfig();
+
         private void OnClientReceive(SocketClientService context, string msg)
         {
             if (msg.Contains("type") == false)
@@ -188,7 +204,7 @@ namespace LormeLix
                                 if (connectedHost != null && connectedHost.IsFavorite == true)
                                 {
                                     Log.srvlog.Info("connect host is favorite");
-                                    RefreshFavoriteDevice(connectedHost.IPv4, connectedHost.Name, connectedHost.Uid);
+                                    RefreshFavoriteDevice(connectedHost.Name, connectedHost.IPv4, connectedHost.Uid);
                                 }
 
                                 IsLandscape = msgJson.ContainsKey("isLandscape") ? (bool)msgJson["isLandscape"] : true;
@@ -276,7 +292,7 @@ namespace LormeLix
                     return;
 
                 case "ready":
-                    StartWebRTCServiceAsync();
+                    StartWebRTCServiceAsync("");
                     return;
 
                 case "offer":
@@ -756,7 +772,7 @@ namespace LormeLix
                                             ConnectionWindow = (bool)msgJson["connectionWindow"];
                                             MirrorConfirmEnable = msgJson.ContainsKey("mirrorConfirmEnable") ? (bool)msgJson["mirrorConfirmEnable"] : true;
                                             ConnectionWindowEnable = msgJson.ContainsKey("connectionWindowEnable") ? (bool)msgJson["connectionWindowEnable"] : true;
-                                            SynchronizationEnable = msgJson.ContainsKey("synchronizationEnable") ? (bool)msgJson["synchronizationEnable"] : true;
+                                            SynchronizeEnabled = msgJson.ContainsKey("synchronizationEnable") ? (bool)msgJson["synchronizationEnable"] : true;
                                             AmsEnabled = (bool)msgJson["ams"];
                                             IsRestrictedUser = msgJson.ContainsKey("isRestrictedUser") ? (bool)msgJson["isRestrictedUser"] : false;
                                             DeviceCount = (int)msgJson["total"];
@@ -1018,11 +1034,14 @@ namespace LormeLix
                                         DialogManager.Dialog.Close();
                                         switch (CurrentMode)
                                         {
+                                            case ServiceMode.Mirror:
+                                            case ServiceMode.Camera:
                                             case ServiceMode.Desktop:
                                             case ServiceMode.Window:
                                             case ServiceMode.FileSharing:
                                                 SendStartCall();
                                                 break;
+                                            case ServiceMode.Image:
                                             case ServiceMode.PPT:
                                             case ServiceMode.Video:
                                             case ServiceMode.Music:

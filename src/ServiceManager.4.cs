@@ -1,5 +1,3 @@
-using Direct3D;
-using instashare_audiomsg;
 using LitJson;
 using log4net;
 using Microsoft.Win32;
@@ -27,11 +25,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using WebSocketSharp;
 using WebRtc.NET.Utils;
-using AudioDevice;
 using LormeLix.View;
 using Windows.Graphics.Capture;
-using static instashare_audiomsg.Message;
-using static HostClose.CleanUpManager;
 using System.Windows.Media.Animation;
 using System.Security.Cryptography;
 using System.Windows.Controls;
@@ -43,6 +38,39 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private WebRTCService _webRTCService;
+        private MediaShareWindow _mediaShareWindow;
+        private Dialog _waitConnectDialog;
+        private int _castFps = Config.CameraFps;
+        private int _castMinBitrate;
+        private int _castMaxBitrate;
+        private double _castRatio = 1;
+        private int _captureWidth;
+        private int _captureHeight;
+        private int _lastSizeWidth;
+        private int _lastSizeHeight;
+        private int _lastFrameWidth;
+        private int _lastFrameHeight;
+        private bool _hostTypeCast;
+        private bool _isCapturing;
+        private bool _captureSkip;
+        private bool _canPushFrame = true;
+        private bool _d3d9ReInit;
+        private bool _filterVideoFormat;
+        private string _videoDevice;
+        private MirrorItem.Type _lastCaptureItemType;
+        private IEnumerable<VideoFormat> _supportVideoFormat = new List<VideoFormat>();
+        private readonly object _screenCaptureLock = new object();
+        private readonly ManualResetEvent _captureSkipEvent = new ManualResetEvent(false);
+        private readonly ManualResetEvent _captureEnd = new ManualResetEvent(false);
+        // Signalled while no WebRTC session is open, so the first start does not wait.
+        private readonly ManualResetEvent _webRtcClose = new ManualResetEvent(true);
+        private readonly SemaphoreSlim _webRtcLifecycleGate = new SemaphoreSlim(1, 1);
+        private System.Threading.Timer _webrtcCloseTimer;
+
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private void ShowWaitConnectDialog()
         {
             _waitConnectDialog = new Dialog(Properties.Resources.Dialog_Connect_Title, Properties.Resources.Dialog_Connect_Description, 
@@ -94,7 +122,7 @@ namespace LormeLix
 
                 // The close signal is reset before the core start. The capture loop and the
                 // disposed callback treat an unset signal as "session running".
-                await StartWebRTCServiceCoreAsync(sdpHost);
+                await StartWebRtcMain(sdpHost);
             }
             catch (Exception ex)
             {
@@ -851,7 +879,7 @@ namespace LormeLix
             // Set rotation for WebcamWindow and webrtc
             System.Windows.Forms.ScreenOrientation vscreenOrentation = System.Windows.Forms.SystemInformation.ScreenOrientation;
             Log.srvlog.Debug($"[SetVideoCapturer] Get screen orientation in camera mode: {vscreenOrentation}");
-            if (await IsFrontCamera(_videoDevice))
+            if (await IsFrontCameraAsync(_videoDevice))
             {
                 Log.srvlog.Debug($"[SetVideoCapturer] {_videoDevice} IsFrontCamera");
 
@@ -895,7 +923,7 @@ namespace LormeLix
             {
                 Log.srvlog.Debug($"[SetVideoCapturer] {_videoDevice} Is NOT FrontCamera");
 
-                if (await IsBackCamera(_videoDevice))
+                if (await IsBackCameraAsync(_videoDevice))
                 {
                     Log.srvlog.Debug($"[SetVideoCapturer] {_videoDevice} IsBackCamera");
                     switch (vscreenOrentation)

@@ -8,21 +8,31 @@ using System.Windows.Media.Imaging;
 using LormeLix.Service.ScreenCapture;
 using Windows.Graphics.Capture;
 using LormeLix.View;
-using LormeLix.Model;
 using WebRtc.NET.Utils;
 using Microsoft.Win32;
 using System.Windows.Forms;
 using LormeLix.Properties;
 using System.Security.RightsManagement;
 using System.Buffers;
-using WindowsInput.Native;
-using WindowsInput.Events;
 using System.Windows.Media;
 
 namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private const uint EVENT_SYSTEM_MINIMIZESTART = 0x0016;
+        private const uint EVENT_OBJECT_HIDE = 0x8003;
+        private const uint EventObjectCreate = 0x8000;
+        private const uint EventObjectShow = 0x8002;
+
+        private BasicSampleApplication sample;
+        private Picker _picker;
+        private MirrorItem _captureItemBackup;
+        private IntPtr _allowlistWinEventHook;
+        private Util.WinEventDelegate _allowlistWinEventDelegate;
+        private readonly object _allowlistSnapshotLock = new object();
+        private List<string> _allowlistedExePathsSnapshot = new List<string>();
+
         /// <summary>
         /// Returns true once a cast has started and false when the picker closes without a
         /// selection. A usable preferred monitor or extend screen is cast directly and the method
@@ -127,7 +137,7 @@ namespace LormeLix
                 // Only a fresh open (Off) applies the preferred-or-primary rule. NextOn reselects
                 // the monitor currently being cast by its handle, and any other state selects
                 // nothing.
-                if (this.PickerState == State.Off)
+                if (this.PickerState == State.FirstOn)
                 {
                     if (SelectPreferredMonitor)
                     {

@@ -18,35 +18,25 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LormeLix.View;
-using FFmpegCapture;
-using FFmpegDecoder;
 using Makaretu.Dns;
-using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using Newtonsoft.Json;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using SharpDX;
-using Lennox.LibYuvSharp;
 using WebRtc.NET.Utils;
 using static System.Net.Mime.MediaTypeNames;
 using Application = System.Windows.Application;
 using LormeLix.Service;
-using FFmpegApi;
 using System.Net.Http;
 using GalaSoft.MvvmLight.Ioc;
-using RtspServer;
 using static LormeLix.View.Dialog;
 using System.Reflection;
 using System.Windows.Media.Media3D;
 using LormeLix.Properties;
-using ManagedWifi;
 using Microsoft.Win32;
 using Point = System.Windows.Point;
 using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
-using AudioDeviceCmdlets;
-using static Lennox.LibYuvSharp.LibYuv;
 using static OpenCvSharp.LineIterator;
 using TcpClient = System.Net.Sockets.TcpClient;
 using Cursor = System.Windows.Input.Cursor;
@@ -55,9 +45,7 @@ using Panel = System.Windows.Controls.Panel;
 using Window = System.Windows.Window;
 using Bitmap = System.Drawing.Bitmap;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using Microsoft.Expression.Interactivity.Layout;
 using static System.Collections.Specialized.BitVector32;
-using LormeLix.Service.JsonClass;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 
@@ -65,6 +53,34 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private AudioManager _audioManager;
+        private Direct3D9Service _d3d9Service;
+        private WebcamWindow _webcamWindow;
+        private OpenCvCapturer _openCvCapturer;
+        private SynchronizeManager _synchronizeManager;
+        private TcpMediaManager _tcpMediaManager;
+        private ByomManager _byomManager;
+        private CancellationTokenSource _renderTokenSource = new CancellationTokenSource();
+        private bool _cameraFlag;
+        private IntPtr _virtualCamera;
+        private IntPtr _byomArgbBuffer;
+        private IntPtr _byomBgrBuffer;
+        private int _byomBufferWidth;
+        private int _byomBufferHeight;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetAncestor(IntPtr hwnd, uint gaFlags);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool IsWindowVisible(IntPtr hWnd);
+
         /// <summary>
         /// WinEvent callback that decides, window by window, whether capture is allowed or excluded
         /// through the display affinity. Everything runs inside one try, so no exception reaches

@@ -26,6 +26,10 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private List<PingReply> _pingReplyList;
+        private string _testMiraIdentifer = string.Empty;
+        private CancellationTokenSource _testTokenSource = new CancellationTokenSource();
+
         #region Test Start
 
         public void DisposeAudioManager()

@@ -1,4 +1,3 @@
-using CommonUtil;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -15,17 +14,86 @@ using System.Windows.Controls;
 using WebRtc.NET.Utils;
 using LormeLix.View;
 using LormeLix.Properties;
-using LormeLix.Util;
 using WindowsDesktop;
-using MessagePackage;
-using LormeLix.VirtualDevice;
-using LormeLix.service;
+using VirtualDesktop.WPF;
 using Application = System.Windows.Application;
 
 namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private bool _captureEnabled = true;
+        private bool _isSupportScreenshot;
+        private bool _isLandscape;
+        private bool _isSupportByom;
+        private bool _isController;
+        private string _controlMode;
+        private string _supportMode;
+        private string _splitMode;
+        private int _splitCount;
+        private bool _mirrorConfirm;
+        private bool _connectionWindow;
+        private bool _mirrorConfirmEnable;
+        private bool _connectionWindowEnable;
+        private bool _synchronizationEnable;
+        private bool _synchronizeEnabled = true;
+        private bool _synchronizePermission = true;
+        private bool _amsEnabled;
+        private bool _isRestrictedUser;
+        private bool _isForeground;
+        private int _deviceCount;
+        private bool _isControlMenuOpen;
+        private string _paringCode;
+        private bool _doNotDisturb;
+        private bool _cameraEnabled;
+        private bool _extendedDesktop;
+        private string _testIp;
+        private string _testName;
+        private int _testCount;
+        private TestType _testType;
+        private int _testPersentage;
+        private int _pingSendCount;
+        private int _pingReceiveCount;
+        private int _pingLoss;
+        private bool _pingLossQuality;
+        private int _pingRoundTripTime;
+        private bool _pingRoundTripTimeQuality;
+        private double _downloadMbps;
+        private bool _downloadQuality;
+        private bool _downloadResult;
+        private bool _logUploadEnable;
+        private bool _isResumeCapture;
+        private bool _deviceClosed;
+        private bool _getHostDisconnect;
+        private ObservableCollection<ScanModeInfo> _basicPortTestList;
+        private ObservableCollection<ScanModeInfo> _mediaShareTestList;
+        private ObservableCollection<ScanModeInfo> _castSyncTestList;
+        private ObservableCollection<ScanModeInfo> _byomTestList;
+        private ObservableCollection<ScanModeInfo> _searchDeviceTestList;
+        private ObservableCollection<ScanModeInfo> _miracastTestList;
+        private ObservableCollection<ScanModeInfo> _chromecastTestList;
+        private bool _paringCodeConnectEnable;
+        private string _deviceName;
+        private string _filterDeviceName;
+        private bool _isSpecifiedWindow;
+        private State _pickerState;
+        private MirrorItem _captureItem = new MirrorItem();
+        private ByomItem _byomItem = new ByomItem();
+        private nint _winEventHook;
+        private nint _clientCanvasHandle;
+        private nint _instaShare2Handle;
+        private nint _extendScreenHandle;
+        private bool _isReconnectSameHost;
+        private int _isReconnectCount;
+        private bool _isChangeCaptureItem;
+        private List<string> _dialogFileNames = new List<string>();
+        private List<MediaInfo> _urlListBackup = new List<MediaInfo>();
+        private bool _isDownloading;
+        private bool _canDownload;
+        private int _indexBackup;
+        private DeviceInfo _selectCamera;
+        private DeviceInfo _selectMic;
+
         #region Websocket
         private async Task<bool> WebsocketTest(string ip, int port)
         {
@@ -1008,6 +1076,14 @@ namespace LormeLix
         #endregion
 
         #region Paring Code
+
+        private ObservableCollection<ParingCode> _paringCodeList = new ObservableCollection<ParingCode>();
+
+        public ObservableCollection<ParingCode> ParingCodeList
+        {
+            get => _paringCodeList;
+            set => SetField(ref _paringCodeList, value);
+        }
 
         private void SetPairingCode()
         {

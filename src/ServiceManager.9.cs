@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Drawing;
@@ -14,59 +15,36 @@ using NAudio.Wave;
 using WebRtc.NET;
 using WebRtc.NET.Utils;
 using LitJson;
-using ManagedWifi;
 using Microsoft.Win32;
 using SharpDX;
 using SharpDX.DXGI;
 using SharpDX.Multimedia;
 using UWP_DEVICE = Windows.Devices.Enumeration;
-using LormeLix.Model;
 using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using MouseButtons = System.Windows.Forms.MouseButtons;
 using Windows.Graphics.Capture;
-using LormeLix.ChromeTabCapture;
-using static LormeLix.ChromeTabCapture.ChromeTabHelper;
 using LormeLix.Properties;
 using LormeLix.View;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Drawing.Drawing2D;
-using WindowsInput;
-using Org.BouncyCastle.Utilities.IO;
 using System.Windows.Threading;
-using static LormeLix.NetworkHelper;
 using Windows.UI.WebUI;
-using TCD.System.TouchInjection;
 using System.Windows.Forms;
 using System.Threading;
 using System.Net.Http;
 using System.Windows.Media;
-using MyTouchScreen = global::LormeLix.TouchScreen;
 using Point = System.Drawing.Point;
-using static LormeLix.MouseServiceConstants;
 using OpenCvSharp;
 using Makaretu.Dns;
-using DirectShowLib;
-using LormeLix.Gesture;
-using WPoint = LormeLix.Gesture.Point;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
-using static LormeLix.DisplayController;
-using WindowsInput;
-using Org.BouncyCastle.Utilities.IO;
 using System.Windows.Threading;
-using TCD.System.TouchInjection;
 using System.Windows.Forms;
-using static LormeLix.DisplayController;
 using Microsoft.Win32;
 using NAudio.Wave;
-using static LormeLix.MouseServiceConstants;
-using Microsoft.WindowsAPICodePack.Shell;
-using LormeLix.WebRtcClient;
 using OpenCvSharp;
 using static LormeLix.SocketClientService;
-using LormeLix.ChromeTabCapture;
 using LormeLix.Properties;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -78,6 +56,7 @@ using Windows.Storage;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows;
 using VirtualDesktop.WPF;
+using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
 
 namespace LormeLix
 {
@@ -85,6 +64,26 @@ namespace LormeLix
 
 	public partial class ServiceManager : Notifier
     {
+        private bool _allowListEnable;
+        private bool _isSupportEncryption;
+        private bool _isSupportShareMedia;
+        private bool _isPreloadingDefaultApps;
+        private bool _selectPreferredMonitor;
+        private int _preferredMonitorIndex;
+
+        private const string PushNotificationsRegPath = @"Software\Microsoft\Windows\CurrentVersion\PushNotifications";
+        private const string PushNotificationsRegKey = "ToastEnabled";
+        private const uint WmSettingChange = 0x001A;
+
+        private static int? s_prevToastEnabled;
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr SendMessageTimeout(IntPtr hWnd, uint msg, IntPtr wParam, string lParam, uint fuFlags, uint uTimeout, out IntPtr lpdwResult);
+
+        public ObservableCollection<AllowlistEntry> AllowlistedExePaths { get; } = new ObservableCollection<AllowlistEntry>();
+
+        public AllowlistSettingWindow AllowlistSettingWindow { get; set; }
+
         /// <summary>
         /// Serialises the toast registry value and s_prevToastEnabled, so that disabling and
         /// restoring never interleave.
@@ -308,60 +307,6 @@ namespace LormeLix
                 out _);
         }
 
-        private void OnStartReceiveHost(WebRTCService context, JsonData msgJson)
-        {
-            Log.srvlog.Info("OnStartReceiveHost ");
-            // Events from a WebRTCService other than the current one are ignored.
-            if (_webRTCService != context)
-            {
-                Log.srvlog.Error("Error: webRTCService context not match.");
-                return;
-            }
-
-            Config.enableAudio = false;
-        }
-
-        private void OnStartMirror(WebRTCService context, JsonData msgJson)
-        {
-            var startTime = DateTime.Now;
-            if (_webRTCService != context)
-            {
-                Log.srvlog.Error("Error: webRTCService context not match.");
-                return;
-            }
-
-            if (Config.captureMode == Config.CaptureMode.Direct3D)
-            {
-                _d3d11Service.ResetOutput(false);
-                // On the "windows" build the unrotated size is reported; on others the rotated
-                // size is.
-                var size = _buildModel == "windows" ? _d3d11Service.GetSize() : _d3d11Service.GetRotatedSize();
-                // A specified window reports its target size instead of the output size.
-                if (IsSpecifiedWindow)
-                {
-                    string resolutionJson = new JsonFactory().GetClientResolutionJson(CaptureItem.TargetWidth, CaptureItem.TargetHeight);
-                    _client.Send(resolutionJson, SocketClientService.InfoType.Command);
-                }
-                else
-                {
-                    string resolutionJson = new JsonFactory().GetClientResolutionJson(size.Item1, size.Item2);
-                    _client.Send(resolutionJson, SocketClientService.InfoType.Command);
-                }
-            }
-
-            Config.enableAudio = true;
-            // Audio capture is started without waiting, so the time logged below covers only the
-            // synchronous setup.
-            Task.Factory.StartNew(() =>
-            {
-                _audioManager = new AudioManager(AudioManager.Mode.Wasapi, 0);
-                _audioManager.DataAvailable += OnAudioDataAvailable;
-                _audioManager.StartRecording();
-            });
-
-            Log.srvlog.Debug($"Mirror Up Prepare Time: {(DateTime.Now - startTime).TotalMilliseconds}ms");
-        }
-
         private async void OnStartCamera(WebRTCService context, JsonData msgJson)
         {
             _openCvCapturer = new OpenCvCapturer(_castFps, SelectCamera.Index);
@@ -424,15 +369,6 @@ namespace LormeLix
                 {
                     _audioManager.PreviousData = new byte[0];
                 }
-            }
-        }
-
-        private void OnStopCamera(WebRTCService context, JsonData msgJson)
-        {
-            // The video capturer is stopped only if camera mode is still active.
-            if (CurrentMode == ServiceMode.Camera)
-            {
-                SetVideoCapturer(false);
             }
         }
 

@@ -13,6 +13,63 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private bool _hasReconnectTimeoutOccurred;
+        private bool _isFirstTimeReconnect;
+        private bool _isShowReconnectCountdownDialog;
+        private bool _hostAudioEnable = true;
+        private int _hostWidth;
+        private int _hostHeight;
+        private CancellationTokenSource _reconnectTimeoutCts;
+        private UdpBroadcast _udpBroadcast;
+        private UdpListener _udpListener;
+        private RenderWindow _renderWindow;
+        private ServiceMode _currentMode;
+
+        public ServiceMode CurrentMode
+        {
+            get => _currentMode;
+            set => SetField(ref _currentMode, value);
+        }
+
+        public ServiceManager()
+        {
+            // The backing fields are loaded directly, so loading does not save the settings again.
+            _allowListEnable = Properties.Settings.Default.AllowListEnable;
+            _selectPreferredMonitor = Properties.Settings.Default.SelectPreferredMonitor;
+            _preferredMonitorIndex = Properties.Settings.Default.PreferredMonitorIndex;
+
+            // Each saved entry is "LocalizedName|ExecutablePath", as AllowlistSettingWindow writes it.
+            if (Properties.Settings.Default.AllowlistPaths != null)
+            {
+                foreach (string saved in Properties.Settings.Default.AllowlistPaths)
+                {
+                    string[] parts = saved.Split('|');
+                    AllowlistedExePaths.Add(new AllowlistEntry { Name = parts[0], LocalizedName = parts[0], ExecutablePath = parts[parts.Length - 1] });
+                }
+            }
+            // The hook callbacks read the paths from this snapshot, so every change of the list renews it.
+            _allowlistedExePathsSnapshot = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
+            AllowlistedExePaths.CollectionChanged += (s, e) =>
+            {
+                lock (_allowlistSnapshotLock)
+                    _allowlistedExePathsSnapshot = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
+            };
+
+            if (Properties.Settings.Default.ParingCodeList != null)
+            {
+                foreach (string code in Properties.Settings.Default.ParingCodeList)
+                {
+                    ParingCodeList.Add(new ParingCode { Value = code });
+                }
+            }
+
+            sample = new BasicSampleApplication();
+            _d3d11Service = new Direct3D11Service();
+            _d3d9Service = new Direct3D9Service();
+            _renderWindow = new RenderWindow();
+            InitializeComObjects();
+        }
+
         /// <summary>
         /// This is async void. The camera case awaits, so callers such as ReconnectService continue
         /// before the request is sent, and they cannot observe its exceptions.
@@ -334,7 +391,7 @@ namespace LormeLix
                 StopByomService();
             }
             ResetSettings();
-            StartConnect(ip, port);
+            StartSocketClient(ip, port);
         }
 
         public async Task ReconnectSameHost(string ip, ushort port)
@@ -356,7 +413,7 @@ namespace LormeLix
             // The mode saved in _reconnectMode is restored so that ReconnectService can restart
             // the same kind of cast.
             CurrentMode = _reconnectMode;
-            StartConnect(ip, port);
+            StartSocketClient(ip, port);
         }
 
         private void CancelReconnectTimeout()
@@ -723,7 +780,7 @@ namespace LormeLix
         public void ShowRecordDialog()
         {
             // An empty pairing code list shows a plain message instead of the record list.
-            if (_recordDialog.ParingCodeList.Count == 0)
+            if (ParingCodeList.Count == 0)
             {
                 var dialog = new Dialog(Properties.Resources.Dialog_Record_Title, Properties.Resources.Dialog_Record_None_Message, Properties.Resources.Dialog_Back, false);
                 DialogManager.Register(dialog, DialogManager.Type.Others);
