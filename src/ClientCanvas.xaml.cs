@@ -120,7 +120,7 @@ namespace LormeLix
             _main = System.Windows.Application.Current.MainWindow as MainWindow;
             _manager = _main.DataContext as ServiceManager;
 
-            IsMonitorItem = _manager.CaptureItem.ItemType != WindowItemType.Process;
+            IsMonitorItem = _manager.CaptureItem.ItemType != MirrorItem.Type.Window;
 
             (double scaleWidth, double scaleHeight) = WebRtc.NET.Utils.Util.GetPrimaryScreenScale();
             // A window capture anchors the overlay at the top-left from GetFirsetScreenLeftTop.
@@ -404,7 +404,7 @@ namespace LormeLix
 
             // The chosen item may now be a process or a monitor, so IsMonitorItem and the sent
             // resolution are refreshed only after the picker finishes.
-            IsMonitorItem = _manager.CaptureItem.ItemType != WindowItemType.Process;
+            IsMonitorItem = _manager.CaptureItem.ItemType != MirrorItem.Type.Window;
 
             string json = new JsonFactory().GetClientResolutionJson(_manager.CaptureItem.TargetWidth, _manager.CaptureItem.TargetHeight);
             _manager.SendCommend(json);

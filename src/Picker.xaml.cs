@@ -53,7 +53,7 @@ namespace LormeLix
 			// returned from the allowlist settings with OK, or changed the preferred-monitor box
 			// or the allowlist toggle from their values at open. In every other case
 			// IsButtonEnabled is left as it is.
-			if (SelectItem != null && SelectItem.ItemType != MirrorItem.Type.WindowApp && SelectItem.Handle == _manager.CaptureItem.Handle)
+			if (SelectItem != null && SelectItem.ItemType != MirrorItem.Type.Window && SelectItem.Handle == _manager.CaptureItem.Handle)
 			{
 				Log.srvlog.Info($"[UpdateButtonStateForSameMonitor] SelectItem.Handle: {SelectItem.Handle}, CaptureItem.Handle: {_manager.CaptureItem.Handle}, " +
 					$"ExtendScreenHandle: {_manager.ExtendScreenHandle}, CheckBoxSaveMonitor: {SelectPreferredMonitor}, manager.SelectPreferredMonitor: {_manager.SelectPreferredMonitor}, " +
@@ -382,7 +382,7 @@ namespace LormeLix
 
 			if (SelectItem != null)
 			{
-				if (SelectItem.ItemType == MirrorItem.Type.WindowApp)
+				if (SelectItem.ItemType == MirrorItem.Type.Window)
 				{
 					// Sharing a window always clears the preferred-monitor setting. Windows
 					// outside the allowlist are restored in the background only if an allowlist

@@ -39,7 +39,7 @@ namespace LormeLix
                         switch (type)
                         {
                             case MirrorItem.Type.PrimaryScreen:
-                            case MirrorItem.Type.NormalScreen:
+                            case MirrorItem.Type.Screen:
                                 displayType = "duplicate";
                                 break;
                             case MirrorItem.Type.IndirectDisplay:

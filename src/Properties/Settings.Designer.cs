@@ -250,5 +250,17 @@ namespace LormeLix.Properties {
                 this["AesGcmKey"] = value;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("<?xml version=\"1.0\" encoding=\"utf-16\"?>\r\n<ArrayOfHost xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" />")]
+        public global::System.Collections.Generic.List<global::LormeLix.Host> FavoriteDeviceList {
+            get {
+                return ((global::System.Collections.Generic.List<global::LormeLix.Host>)(this["FavoriteDeviceList"]));
+            }
+            set {
+                this["FavoriteDeviceList"] = value;
+            }
+        }
     }
 }

@@ -6,10 +6,10 @@ namespace LormeLix
     /// One port check for binding; each setter goes through SetField on Notifier so views see
     /// changes.
     /// </summary>
-    public class ScanPortInfo : Notifier
+    public class ScanModeInfo : Notifier
     {
-        ScanPortType _type;
-        public ScanPortType Type
+        ScanModeType _type;
+        public ScanModeType Type
         {
             set { SetField(ref _type, value); }
             get { return _type; }
@@ -29,8 +29,8 @@ namespace LormeLix
             get { return _description; }
         }
 
-        ScanPortResult _result;
-        public ScanPortResult Result
+        ScanModeResult _result;
+        public ScanModeResult Result
         {
             set { SetField(ref _result, value); }
             get { return _result; }
@@ -40,13 +40,13 @@ namespace LormeLix
     /// <summary>
     /// Scanning is the first member, so a new check reports Scanning until a result is set.
     /// </summary>
-    public enum ScanPortResult
+    public enum ScanModeResult
     {
-        Scanning, OK, Fail
+        Scanning, Success, Fail, LocationPermissionRequired
     }
 
-    public enum ScanPortType
+    public enum ScanModeType
     {
-        TCP, UDP, UDPBroadcast, MulticastUDP, HTTP
+        TCP, UDP, UDPBroadcast, MulticastUDP, HTTP, WebSocket, P2P
     }
 }

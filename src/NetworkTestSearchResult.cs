@@ -1,0 +1,9 @@
+namespace LormeLix
+{
+    public enum NetworkTestSearchResult
+    {
+        Success,
+        Fail,
+        Timeout
+    }
+}

@@ -1,0 +1,12 @@
+namespace LormeLix
+{
+    /// <summary>
+    /// The step of the network test that is running.
+    /// </summary>
+    public enum TestType
+    {
+        Ping,
+        Download,
+        ScanPorts
+    }
+}
