@@ -147,6 +147,9 @@ namespace LormeLix
         public static ushort socketServerPort = 7788;  // for receiving media info
         public static ushort hostHttpPort = 8080; // for lormelix host not used in this file
         public static ushort hostPort = 8888; // for miraecast tcp touch listening
+        public static string udpBroadcastAddress = "255.255.255.255"; // device search requests
+        public static int udpBroadcastPort = 20002; // receivers answer device search here
+        public static int udpListenerPort = 20000; // receivers announce themselves here
         public static double renderWindowScale = 0.80; //1080p
         public static int webRTCClientLimit = 1;
         public static int zeroConfRefreshMilliseconds = 5000;

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using LormeLix.Enum;
-using LormeLix.Model;
 using LormeLix.Properties;
 using LormeLix.Service;
 using LitJson;

@@ -7,7 +7,7 @@ using System.Windows;
 using System.Windows.Threading;
 using LormeLix.View;
 using LormeLix.Properties;
-using LitJSON;
+using LitJson;
 using Makaretu.Dns;
 using Zeroconf;
 using WebRtc.NET.Utils;

@@ -701,7 +701,7 @@ namespace LormeLix
                                     }
                                 }
                                 break;
-                            case Config.CaptureMode.Gdi:
+                            case Config.CaptureMode.GDI:
                                 _captureWidth = Util.ScreenResolutionWidth;
                                 _captureHeight = Util.ScreenResolutionHeight;
                                 yuvStart = GCHandle.Alloc(CopyScreen(), GCHandleType.Pinned).AddrOfPinnedObject();

@@ -15,7 +15,7 @@ namespace LormeLix
     /// </summary>
     public class UdpBroadcast
     {
-        private IPEndPoint _broadcastEndPoint = new IPEndPoint(IPAddress.Broadcast, Port);
+        private IPEndPoint _broadcastEndPoint = new IPEndPoint(IPAddress.Parse(Config.udpBroadcastAddress), Config.udpBroadcastPort);
         
         private const int Port = 20002;
         

@@ -25,7 +25,7 @@ namespace LormeLix
 
             try
             {
-                _listener = new UdpClient(20000);
+                _listener = new UdpClient(Config.udpListenerPort);
                 
                 // Only an exception leaves this loop. Stop closing the socket makes ReceiveAsync
                 // throw, which is logged below.
