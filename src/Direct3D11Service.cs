@@ -239,7 +239,8 @@ namespace LormeLix
                 OutputDuplicateFrameInformation duplicateFrameInformation;
 
                 // Get the desktop capture texture
-                SharpDX.Result result = duplicatedOutput.TryAcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
+                duplicatedOutput.AcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
+                SharpDX.Result result = SharpDX.Result.Ok;
                 if (result != SharpDX.Result.Ok)
                 {
                     // A timeout means the desktop did not change within
