@@ -197,14 +197,14 @@ namespace LormeLix
                                     // Allowed titles stay capturable; others are excluded from
                                     // capture.
                                     uint affinity = isAllow ? WDA_NONE_LOCAL : WDA_EXCLUDEFROMCAPTURE_LOCAL;
-                                    int currentAffinity = WindowHandler.GetDisplayAffinity(hWnd);
+                                    uint currentAffinity = WindowHandler.GetDisplayAffinity(hWnd);
                                     // Affinity is written only when it differs. Repeated
                                     // create/show events for the same window therefore only log.
                                     // For example, a current 0x11 and a target 0x11 skip the
                                     // write.
                                     if (currentAffinity != (int)affinity)
                                     {
-                                        bool ok = WindowHandler.SetWindowDisplayAffinityDirect(hWnd, (int)affinity);
+                                        bool ok = WindowHandler.SetWindowDisplayAffinityDirect(hWnd, affinity);
                                         Log.srvlog.Debug($"[Allowlist] AllowlistWinEventProc: Self PID (Unmatched) hwnd={hWnd}, title=\"{windowTitle}\", isAllowed={isAllow}, targetAffinity=0x{affinity:X}, result={ok}");
                                     }
                                     else
