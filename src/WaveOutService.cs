@@ -21,8 +21,7 @@ namespace LormeLix
         public void Start()
         {
             // The format comes from Config and must match the incoming sample bytes.
-            _provider = new BufferedWaveProvider(new WaveFormat(Config.SampleRate, Config.BitsPerSample, Config.Channels));
-            _provider.BufferDuration = TimeSpan.FromMilliseconds(AudioBufferDurationMs);
+            _provider = new BufferedWaveProvider(new WaveFormat(Config.SampleRate, Config.BitsPerSample, Config.Channels), TimeSpan.FromMilliseconds(AudioBufferDurationMs));
             // When the buffer is full, new samples are dropped instead of throwing, so queued
             // audio never exceeds 200 ms.
             _provider.DiscardOnBufferOverflow = true;

@@ -1,0 +1,130 @@
+using System;
+using FFmpeg.AutoGen;
+using WebRtc.NET.Utils;
+using WebSocketSharp;
+
+namespace LormeLix
+{
+    /// <summary>
+    /// Brings the receiver's camera and microphone to this PC (BYOM): each source arrives on its
+    /// own websocket of the receiver. Camera messages are H.264 that the decoder turns into I420
+    /// frames for DecoderCallback; microphone messages are PCM in Config's format, played into the
+    /// virtual microphone through WaveOutService.
+    /// </summary>
+    public class ByomManager
+    {
+        public enum ByomSourceType
+        {
+            Camera,
+            Microphone
+        }
+
+        public event FFmpegDecoder.FFmpegDecoderCallback DecoderCallback;
+
+        private FFmpegDecoder _videoDecoder;
+        private WaveOutService _waveOut;
+        private WebSocket _videoSocket;
+        private WebSocket _audioSocket;
+        private SerialQueue _videoQueue = new SerialQueue();
+        private volatile bool _audioMuted;
+
+        public void CreateDecoder(ByomSourceType sourceType)
+        {
+            Log.srvlog.Debug($"[ByomManager.CreateDecoder] {sourceType}");
+            if (sourceType == ByomSourceType.Camera)
+            {
+                var decoder = new FFmpegDecoder(AVCodecID.AV_CODEC_ID_H264);
+                decoder.YUVCallback = (y, u, v, strideY, strideU, strideV, width, height) =>
+                {
+                    DecoderCallback?.Invoke(y, u, v, strideY, strideU, strideV, width, height);
+                };
+                _videoDecoder = decoder;
+            }
+            else
+            {
+                _waveOut = new WaveOutService();
+                _waveOut.Start();
+            }
+        }
+
+        public void Connect(ByomSourceType sourceType, string ip, int port)
+        {
+            Log.srvlog.Debug($"[ByomManager.Connect] {sourceType} ws://{ip}:{port}/");
+            var socket = new WebSocket($"ws://{ip}:{port}/");
+            socket.OnMessage += (sender, e) =>
+            {
+                if (sourceType == ByomSourceType.Camera)
+                {
+                    var decoder = _videoDecoder;
+                    // Decoded one after another, off the socket's thread.
+                    _ = _videoQueue.Enqueue(() => decoder?.Decode(e.RawData));
+                }
+                else if (!_audioMuted)
+                {
+                    _waveOut?.AddSamples(e.RawData);
+                }
+            };
+            socket.OnError += (sender, e) =>
+            {
+                Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnError: {e.Message}");
+            };
+            socket.OnClose += (sender, e) =>
+            {
+                Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnClose: {e.Code} {e.Reason}");
+            };
+
+            if (sourceType == ByomSourceType.Camera)
+            {
+                _videoSocket = socket;
+            }
+            else
+            {
+                _audioSocket = socket;
+            }
+            socket.ConnectAsync();
+        }
+
+        /// <summary>
+        /// Closes the source's websocket and releases its decoder or audio output. The camera's
+        /// handlers are dropped too, since the next CreateDecoder comes with new ones.
+        /// </summary>
+        public void CloseTcpClient(ByomSourceType sourceType)
+        {
+            Log.srvlog.Debug($"[ByomManager.CloseTcpClient] {sourceType}");
+            if (sourceType == ByomSourceType.Camera)
+            {
+                _videoSocket?.Close();
+                _videoSocket = null;
+                DecoderCallback = null;
+                var decoder = _videoDecoder;
+                _videoDecoder = null;
+                if (decoder != null)
+                {
+                    // Queued behind the frames still waiting to be decoded.
+                    _ = _videoQueue.Enqueue(() => decoder.Dispose());
+                }
+            }
+            else
+            {
+                _audioSocket?.Close();
+                _audioSocket = null;
+                _waveOut?.Stop();
+                _waveOut = null;
+            }
+        }
+
+        /// <summary>
+        /// While muted, received microphone samples are dropped.
+        /// </summary>
+        public void MuteAudioOutput()
+        {
+            _audioMuted = true;
+            _waveOut?.ClearBuffer();
+        }
+
+        public void UnmuteAudioOutput()
+        {
+            _audioMuted = false;
+        }
+    }
+}
