@@ -5,7 +5,6 @@ using System.Text;
 using System.Net.Sockets;
 using System.Net;
 using WebRtc.NET.Utils;
-using WebRtc.NET.ManagedConductor;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Interop;

@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using WebRtc.NET.ManagedConductor;
 using WebRtc.NET.Utils;
 using WebSocketSharp;
 using WindowsInput;

@@ -42,7 +42,7 @@ namespace LormeLix.Style
                 if (ct.IsCancellationRequested)
                     return;
 
-                bool isConnected = await Service.WebService.CheckHttpConnection();
+                bool isConnected = await WebService.CheckHttpConnection();
                 Log.srvlog.Debug($"[OtaVersionCommand] isConnected: {isConnected}");
 
                 if (ct.IsCancellationRequested)
@@ -50,7 +50,7 @@ namespace LormeLix.Style
 
                 if (isConnected)
                 {
-                    bool isSuccess = await Service.WebService.CheckRequestSuccess();
+                    bool isSuccess = await WebService.CheckRequestSuccess();
                     Log.srvlog.Debug($"[OtaVersionCommand] isSuccess: {isSuccess}");
 
                     if (ct.IsCancellationRequested)
@@ -73,13 +73,13 @@ namespace LormeLix.Style
                     // The version comes from InstaShareInfo when its Item1 is true, otherwise from
                     // InstaShareInfoCn. If both Item1 values are false, the version is only
                     // logged.
-                    var version = Service.WebService.InstaShareInfo.Item1 ? Service.WebService.InstaShareInfo.Item3 : Service.WebService.InstaShareInfoCn.Item3;
+                    var version = WebService.InstaShareInfo.Item1 ? WebService.InstaShareInfo.Item3 : WebService.InstaShareInfoCn.Item3;
 
-                    Log.srvlog.Debug($"[OtaVersionCommand] InstaShareInfo: {Service.WebService.InstaShareInfo.Item1} {Service.WebService.InstaShareInfo.Item3} " +
-                                     $"InstaShareInfoCn: {Service.WebService.InstaShareInfoCn.Item1} {Service.WebService.InstaShareInfoCn.Item3} " +
+                    Log.srvlog.Debug($"[OtaVersionCommand] InstaShareInfo: {WebService.InstaShareInfo.Item1} {WebService.InstaShareInfo.Item3} " +
+                                     $"InstaShareInfoCn: {WebService.InstaShareInfoCn.Item1} {WebService.InstaShareInfoCn.Item3} " +
                                      $"CuurentVersion: {version}");
                     // An update is offered when either source reports Item1 true.
-                    if (Service.WebService.InstaShareInfo.Item1 || Service.WebService.InstaShareInfoCn.Item1)
+                    if (WebService.InstaShareInfo.Item1 || WebService.InstaShareInfoCn.Item1)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
