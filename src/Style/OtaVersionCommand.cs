@@ -32,7 +32,7 @@ namespace LormeLix.Style
             var dialog = new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_Checking, Properties.Resources.Dialog_Cancel, true);
             dialog.Closed += (s, e) => cts.Cancel();
 
-            View.DialogManager.Register(dialog, View.DialogManager.Type.Others);
+            DialogManager.Register(dialog, DialogManager.Type.Others);
 
             // The token passed here only stops a task that has not started yet. Once the task
             // runs, cancellation is seen only at the explicit checks after each await. A late
@@ -63,8 +63,8 @@ namespace LormeLix.Style
                         // through DialogManager.Dialog.
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoRespoense, "OK", false), View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoRespoense, "OK", false), DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
                         });
 
                         return;
@@ -84,8 +84,8 @@ namespace LormeLix.Style
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             var update = new View.UpdateDialog("v" + version, false) { Topmost = true };
-                            View.DialogManager.Register(update, View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(update, DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
 
                             // The download starts only if the update dialog returned true.
                             if (update.DialogResult == true)
@@ -98,8 +98,8 @@ namespace LormeLix.Style
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_UpToDate, "OK", false), View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_UpToDate, "OK", false), DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
                         });
                     }
                 }
@@ -107,8 +107,8 @@ namespace LormeLix.Style
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoNetwork, "OK", false), View.DialogManager.Type.Others);
-                        View.DialogManager.Dialog.ShowDialog();
+                        DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoNetwork, "OK", false), DialogManager.Type.Others);
+                        DialogManager.Dialog.ShowDialog();
                     });
                 }
             }, ct);
