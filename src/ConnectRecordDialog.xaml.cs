@@ -90,7 +90,7 @@ namespace LormeLix
             }
             LormeLix.Properties.Settings.Default.Save();
             // Notify main window the record is refreshed;
-            (((Application.Current.MainWindow as MainWindow).DataContext as ServiceManager).ParingCodeList = ParingCodeList);
+            ((Application.Current.MainWindow as MainWindow).DataContext as ServiceManager).ParingCodeList = ParingCodeList;
         }
 
         private void ButtonParingCode_Click(object sender, RoutedEventArgs e)

@@ -592,7 +592,7 @@ namespace LormeLix
                 // without waiting.
                 if (Settings.Default.AllowListSessionActive && !_manager.CaptureItem.IsWindow && _manager.AllowlistedExePaths.Count > 0)
                 {
-                    _ = Picker.ResetAllowlistDisplayAffinityAsync(
+                    Picker.ResetAllowlistDisplayAffinityAsync(
                         _manager.AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList()
                     );
                 }

@@ -32,7 +32,7 @@ namespace LormeLix.Style
             var dialog = new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_Checking, Properties.Resources.Dialog_Cancel, true);
             dialog.Closed += (s, e) => cts.Cancel();
 
-            View.DialogManager.Register(dialog, View.DialogManager.Type.Others);
+            DialogManager.Register(dialog, DialogManager.Type.Others);
 
             // The token passed here only stops a task that has not started yet. Once the task
             // runs, cancellation is seen only at the explicit checks after each await. A late
@@ -42,7 +42,7 @@ namespace LormeLix.Style
                 if (ct.IsCancellationRequested)
                     return;
 
-                bool isConnected = await Service.WebService.CheckHttpConnection();
+                bool isConnected = await WebService.CheckHttpConnection();
                 Log.srvlog.Debug($"[OtaVersionCommand] isConnected: {isConnected}");
 
                 if (ct.IsCancellationRequested)
@@ -50,7 +50,7 @@ namespace LormeLix.Style
 
                 if (isConnected)
                 {
-                    bool isSuccess = await Service.WebService.CheckRequestSuccess();
+                    bool isSuccess = await WebService.CheckRequestSuccess();
                     Log.srvlog.Debug($"[OtaVersionCommand] isSuccess: {isSuccess}");
 
                     if (ct.IsCancellationRequested)
@@ -63,8 +63,8 @@ namespace LormeLix.Style
                         // through DialogManager.Dialog.
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoRespoense, "OK", false), View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoRespoense, "OK", false), DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
                         });
 
                         return;
@@ -73,19 +73,19 @@ namespace LormeLix.Style
                     // The version comes from InstaShareInfo when its Item1 is true, otherwise from
                     // InstaShareInfoCn. If both Item1 values are false, the version is only
                     // logged.
-                    var version = Service.WebService.InstaShareInfo.Item1 ? Service.WebService.InstaShareInfo.Item3 : Service.WebService.InstaShareInfoCn.Item3;
+                    var version = WebService.InstaShareInfo.Item1 ? WebService.InstaShareInfo.Item3 : WebService.InstaShareInfoCn.Item3;
 
-                    Log.srvlog.Debug($"[OtaVersionCommand] InstaShareInfo: {Service.WebService.InstaShareInfo.Item1} {Service.WebService.InstaShareInfo.Item3} " +
-                                     $"InstaShareInfoCn: {Service.WebService.InstaShareInfoCn.Item1} {Service.WebService.InstaShareInfoCn.Item3} " +
+                    Log.srvlog.Debug($"[OtaVersionCommand] InstaShareInfo: {WebService.InstaShareInfo.Item1} {WebService.InstaShareInfo.Item3} " +
+                                     $"InstaShareInfoCn: {WebService.InstaShareInfoCn.Item1} {WebService.InstaShareInfoCn.Item3} " +
                                      $"CuurentVersion: {version}");
                     // An update is offered when either source reports Item1 true.
-                    if (Service.WebService.InstaShareInfo.Item1 || Service.WebService.InstaShareInfoCn.Item1)
+                    if (WebService.InstaShareInfo.Item1 || WebService.InstaShareInfoCn.Item1)
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             var update = new View.UpdateDialog("v" + version, false) { Topmost = true };
-                            View.DialogManager.Register(update, View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(update, DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
 
                             // The download starts only if the update dialog returned true.
                             if (update.DialogResult == true)
@@ -98,8 +98,8 @@ namespace LormeLix.Style
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_UpToDate, "OK", false), View.DialogManager.Type.Others);
-                            View.DialogManager.Dialog.ShowDialog();
+                            DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_UpToDate, "OK", false), DialogManager.Type.Others);
+                            DialogManager.Dialog.ShowDialog();
                         });
                     }
                 }
@@ -107,8 +107,8 @@ namespace LormeLix.Style
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        View.DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoNetwork, "OK", false), View.DialogManager.Type.Others);
-                        View.DialogManager.Dialog.ShowDialog();
+                        DialogManager.Register(new Dialog(Properties.Resources.Dialog_OTA_CheckUpdate, Properties.Resources.Dialog_OTA_NoNetwork, "OK", false), DialogManager.Type.Others);
+                        DialogManager.Dialog.ShowDialog();
                     });
                 }
             }, ct);

@@ -54,7 +54,7 @@ namespace LormeLix.View
                     _timestamp = DateTime.Now;
                     timer.Start();
 
-                    string url = HttpUtility.UrlDecode(info.fileURL).ToString();  
+                    string url = HttpUtility.UrlDecode(info.webUrl).ToString();  
                     WebRtc.NET.Utils.Log.srvlog.Debug("UrlDecode: " + url);
                     string message;
                     try

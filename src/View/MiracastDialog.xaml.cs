@@ -1,4 +1,3 @@
-using LormeLix.Util;
 using Makaretu.Dns;
 using System;
 using System.IO;

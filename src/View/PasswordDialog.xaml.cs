@@ -1,4 +1,3 @@
-using LormeLix.Util;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;

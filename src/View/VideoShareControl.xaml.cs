@@ -19,21 +19,21 @@ namespace LormeLix.View
         /// </summary>
         private void ButtonPrevious_Click(object sender, RoutedEventArgs e)
         {
-            var mss = DataContext as Service.MediaShareService;
+            var mss = DataContext as MediaShareService;
             mss.Index--;
-            mss.SendMediaIndexJson(Service.ServiceMode.Video);
+            mss.SendMediaIndexJson(ServiceMode.Video);
         }
 
         private void ButtonNext_Click(object sender, RoutedEventArgs e)
         {
-            var mss = DataContext as Service.MediaShareService;
+            var mss = DataContext as MediaShareService;
             mss.Index++;
-            mss.SendMediaIndexJson(Service.ServiceMode.Video);
+            mss.SendMediaIndexJson(ServiceMode.Video);
         }
 
         private void ButtonPlayPause_Click(object sender, RoutedEventArgs e)
         {
-            var mss = DataContext as Service.MediaShareService;
+            var mss = DataContext as MediaShareService;
             // A ToggleButton flips IsChecked before Click is raised, so checked means the user
             // just asked to resume. A null (indeterminate) state sends nothing.
             if (ButtonPlayPause.IsChecked == true)
@@ -52,12 +52,12 @@ namespace LormeLix.View
         /// </summary>
         private void SliderVideoBar_DragStarted(object sender, System.Windows.Controls.Primitives.DragStartedEventArgs e)
         {
-            (DataContext as Service.MediaShareService).SendPauseMediaJson();
+            (DataContext as MediaShareService).SendPauseMediaJson();
         }
 
         private void SliderVideoBar_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
-            (DataContext as Service.MediaShareService).SendSeekMediaJson();
+            (DataContext as MediaShareService).SendSeekMediaJson();
         }
 
         private void ButtonControl_Click(object sender, RoutedEventArgs e)
@@ -78,7 +78,7 @@ namespace LormeLix.View
             // playlist running.
             if ((bool)ofd.ShowDialog())
             {
-                var mss = DataContext as Service.MediaShareService;
+                var mss = DataContext as MediaShareService;
                 // The old share is stopped before the new list starts at index 0, and index 0 is
                 // then announced.
                 mss.Stop();
@@ -91,8 +91,8 @@ namespace LormeLix.View
         {
             // Capture is disabled on the ServiceManager before the screenshot request goes out.
             var mw = Application.Current.MainWindow as MainWindow;
-            (mw.DataContext as Service.ServiceManager).CaptureEnabled = false;
-            (DataContext as Service.MediaShareService).SendScreenshotJson();
+            (mw.DataContext as ServiceManager).CaptureEnabled = false;
+            (DataContext as MediaShareService).SendScreenshotJson();
         }
     }
 }
