@@ -201,7 +201,7 @@ namespace LormeLix
 
             this.Startup += new System.Windows.StartupEventHandler(this.Application_Startup);
 
-            System.Uri resourceLocater = new System.Uri("/InstaShare 2;component/app.xaml", System.UriKind.Relative);
+            System.Uri resourceLocater = new System.Uri("/LormeLix;component/app.xaml", System.UriKind.Relative);
 
             System.Windows.Application.LoadComponent(this, resourceLocater);
         }

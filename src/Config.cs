@@ -289,7 +289,7 @@ namespace LormeLix
 
         //others
         public static int MoveTimestamp = 10;
-        public static string NotifyIcon_Url = "pack://application:,,,/Icons/instashare-32.png";
+        public static string NotifyIcon_Url = "pack://application:,,,/Icons/tray-32.png";
         public static string NotifyIcon_Text = "InstaShare 2";
         /// <summary>
         /// Read from resources once at type initialisation, so it keeps the UI culture in effect at
