@@ -18,7 +18,6 @@ using System.Xml.Linq;
 using LormeLix.Properties;
 using LormeLix.Service;
 using LormeLix.Service.ScreenCapture;
-using GalaSoft.MvvmLight.CommandWpf;
 using WebRtc.NET.Utils;
 using static LormeLix.Service.WindowHandler;
 

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -11,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Newtonsoft.Json.Linq;
 using SharpDX.Direct3D11;
 using WebRtc.NET.Utils;
 

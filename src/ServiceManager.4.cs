@@ -1,7 +1,6 @@
 using LitJson;
 using log4net;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using System;

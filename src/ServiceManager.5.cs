@@ -314,7 +314,7 @@ namespace LormeLix
                             // Without the IDD driver the extension is undone and the user is told.
                             // The method then falls through and shows the picker.
                             ResetExtendedDesktop();
-                            DialogManager.Register(new LormeLix.View.Dialog(Resources.Dialog_Idd_Title, Resources.Dialog_Idd_Description, "OK", false), LormeLix.View.DialogManager.Type.Others);
+                            DialogManager.Register(new LormeLix.View.Dialog(Resources.Dialog_Idd_Title, Resources.Dialog_Idd_Description, "OK", false), DialogManager.Type.Others);
                             DialogManager.Dialog.ShowDialog();
                         }
                     }

@@ -21,7 +21,6 @@ using LormeLix.View;
 using Makaretu.Dns;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using Newtonsoft.Json;
 using OpenCvSharp;
 using SharpDX;
 using WebRtc.NET.Utils;
@@ -29,7 +28,6 @@ using static System.Net.Mime.MediaTypeNames;
 using Application = System.Windows.Application;
 using LormeLix.Service;
 using System.Net.Http;
-using GalaSoft.MvvmLight.Ioc;
 using static LormeLix.View.Dialog;
 using System.Reflection;
 using System.Windows.Media.Media3D;
@@ -438,7 +436,7 @@ namespace LormeLix
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 // The clipboard must be set on the UI (STA) thread.
-                                Clipboard.SetDataObject(BitmapToBitmapSource(sshot));
+                                Clipboard.SetDataObject(Util.BitmapToImageSource(sshot, 0));
                             }), Array.Empty<object>());
                             this._cameraFlag = false;
                         }
@@ -872,7 +870,7 @@ namespace LormeLix
                 bitmap.UnlockBits(bmpData);
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Clipboard.SetDataObject(BitmapToBitmapSource(bitmap));
+                    Clipboard.SetDataObject(Util.BitmapToImageSource(bitmap, 0));
                 }), Array.Empty<object>());
                 _cameraFlag = false;
                 
@@ -907,7 +905,7 @@ namespace LormeLix
             using MemoryStream ms = new MemoryStream();
             int read;
 
-            while ((read = provider.Read(bytes, 0, length)) > 0)
+            while ((read = provider.Read(bytes.AsSpan(0, length))) > 0)
             {
                 ms.Write(bytes, 0, read);
             }
