@@ -37,11 +37,19 @@ namespace LormeLix.Tests
             return Box("trak", Box("mdia", Handler(handlerType), Box("minf", Box("stbl", stsd))));
         }
 
-        private static string WriteTemp(string extension, byte[] bytes)
+        private static (bool, VideoFormat) CheckFile(string extension, byte[] bytes)
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
             File.WriteAllBytes(path, bytes);
-            return path;
+            try
+            {
+                bool found = new VideoFormatChecker().GetVideoFormat(path, out VideoFormat format);
+                return (found, format);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
 
         [Fact]
@@ -53,16 +61,9 @@ namespace LormeLix.Tests
                 .Concat(Box("mdat", new byte[16]))
                 .Concat(Box("moov", Track("soun", SampleDescription("mp4a", 2, 16)), Track("vide", SampleDescription("avc1", 3840, 2160))))
                 .ToArray();
-            string path = WriteTemp(".mp4", file);
-            try
-            {
-                Assert.True(new VideoFormatChecker().GetVideoFormat(path, out VideoFormat format));
-                Assert.Equal(("avc1", 3840, 2160), (format.Codec, format.Width, format.Height));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            var (found, format) = CheckFile(".mp4", file);
+            Assert.True(found);
+            Assert.Equal(("avc1", 3840, 2160), (format.Codec, format.Width, format.Height));
         }
 
         [Fact]
@@ -79,16 +80,9 @@ namespace LormeLix.Tests
             // A Segment of unknown size, as live recorders write it.
             byte[] segment = new byte[] { 0x18, 0x53, 0x80, 0x67, 0x01, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }
                 .Concat(tracks).Concat(new byte[] { 0x1F, 0x43, 0xB6, 0x75, 0xFF, 0xE7, 0x81, 0x00 }).ToArray();
-            string path = WriteTemp(".webm", ebmlHeader.Concat(segment).ToArray());
-            try
-            {
-                Assert.True(new VideoFormatChecker().GetVideoFormat(path, out VideoFormat format));
-                Assert.Equal(("V_VP9", 1280, 720), (format.Codec, format.Width, format.Height));
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            var (found, format) = CheckFile(".webm", ebmlHeader.Concat(segment).ToArray());
+            Assert.True(found);
+            Assert.Equal(("V_VP9", 1280, 720), (format.Codec, format.Width, format.Height));
         }
 
         [Fact]
@@ -97,16 +91,9 @@ namespace LormeLix.Tests
             byte[] file = Box("ftyp", Encoding.ASCII.GetBytes("M4A "), new byte[4])
                 .Concat(Box("moov", Track("soun", SampleDescription("mp4a", 2, 16))))
                 .ToArray();
-            string path = WriteTemp(".mp4", file);
-            try
-            {
-                Assert.False(new VideoFormatChecker().GetVideoFormat(path, out VideoFormat format));
-                Assert.Null(format);
-            }
-            finally
-            {
-                File.Delete(path);
-            }
+            var (found, format) = CheckFile(".mp4", file);
+            Assert.False(found);
+            Assert.Null(format);
         }
     }
 }
