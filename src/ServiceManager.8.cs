@@ -15,7 +15,6 @@ using WebRtc.NET.Utils;
 using LormeLix.View;
 using LormeLix.Properties;
 using WindowsDesktop;
-using VirtualDesktop.WPF;
 using Application = System.Windows.Application;
 
 namespace LormeLix

@@ -55,7 +55,6 @@ using static LormeLix.ServiceManager;
 using Windows.Storage;
 using System.Diagnostics.Eventing.Reader;
 using System.Windows;
-using VirtualDesktop.WPF;
 using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
 
 namespace LormeLix
