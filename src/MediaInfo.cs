@@ -4,12 +4,12 @@ namespace LormeLix
 {
     /// <summary>
     /// One shared media file as sent in playMedia. The type lists hold extensions with their dot,
-    /// matched as they are.
+    /// matched as they are; images and videos are the ones the file dialogs offer.
     /// </summary>
     public class MediaInfo
     {
-        public static readonly List<string> ImageTypes = new List<string> { ".jpg", ".jpeg", ".png" };
-        public static readonly List<string> VideoTypes = new List<string> { ".mp4", ".webm", ".mov" };
+        public static readonly List<string> ImageTypes = Config.ImageTypeList;
+        public static readonly List<string> VideoTypes = Config.VideoTypeList;
         public static readonly List<string> WordTypes = new List<string> { ".doc", ".docx" };
         public static readonly List<string> ExcelTypes = new List<string> { ".xls", ".xlsx" };
         public static readonly List<string> PptTypes = new List<string> { ".ppt", ".pptx" };
