@@ -24,18 +24,11 @@ namespace Ralvotia.HttpServerFramework.Domain
         }
 
         /// <summary>
-        /// Writes the data from its start, or only the byte range the request's Range header asks
-        /// for (206 Partial Content), so players can seek in a shared video.
+        /// Writes the (seekable) data from its start, or only the byte range the request's Range
+        /// header asks for (206 Partial Content), so players can seek in a shared video.
         /// </summary>
         public async Task WritePartial(Stream data, HttpRequest request)
         {
-            if (!data.CanSeek)
-            {
-                await WriteHeadersAsync(null, null);
-                await data.CopyToAsync(_stream);
-                return;
-            }
-
             long total = data.Length;
             long first = 0;
             long last = total - 1;
@@ -81,15 +74,12 @@ namespace Ralvotia.HttpServerFramework.Domain
             await _stream.WriteAsync(body, 0, body.Length);
         }
 
-        internal async Task WriteHeadersAsync(long? contentLength, string contentRange)
+        internal async Task WriteHeadersAsync(long contentLength, string contentRange)
         {
             var headers = new StringBuilder();
             headers.Append("HTTP/1.1 ").Append((int)ResponseCode).Append(' ').Append(ReasonPhrase(ResponseCode)).Append("\r\n");
             headers.Append("Content-Type: ").Append(ContentType).Append("\r\n");
-            if (contentLength != null)
-            {
-                headers.Append("Content-Length: ").Append(contentLength.Value).Append("\r\n");
-            }
+            headers.Append("Content-Length: ").Append(contentLength).Append("\r\n");
             headers.Append("Accept-Ranges: bytes\r\n");
             if (contentRange != null)
             {
