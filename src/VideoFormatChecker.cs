@@ -162,11 +162,7 @@ namespace LormeLix
             long position = start;
             while (position < end)
             {
-                reader.BaseStream.Position = position;
-                uint id = ReadElementId(reader);
-                long size = ReadElementSize(reader, out bool unknownSize);
-                long payload = reader.BaseStream.Position;
-                long elementEnd = unknownSize ? end : Math.Min(end, payload + size);
+                uint id = ReadElementHeader(reader, position, end, out long payload, out long elementEnd, out bool unknownSize);
 
                 if (id == SegmentId || id == TracksId)
                 {
@@ -201,11 +197,7 @@ namespace LormeLix
             long position = start;
             while (position < end)
             {
-                reader.BaseStream.Position = position;
-                uint id = ReadElementId(reader);
-                long size = ReadElementSize(reader, out bool unknownSize);
-                long payload = reader.BaseStream.Position;
-                long elementEnd = unknownSize ? end : Math.Min(end, payload + size);
+                uint id = ReadElementHeader(reader, position, end, out long payload, out long elementEnd, out bool unknownSize);
                 int length = (int)(elementEnd - payload);
 
                 switch (id)
@@ -229,6 +221,20 @@ namespace LormeLix
                 position = elementEnd;
             }
             return trackType == MatroskaVideoTrack ? format : null;
+        }
+
+        /// <summary>
+        /// Reads the ID and size of the element at position. An element of unknown size, or one
+        /// that claims more than its parent holds, ends where its parent ends.
+        /// </summary>
+        private static uint ReadElementHeader(BinaryReader reader, long position, long end, out long payload, out long elementEnd, out bool unknownSize)
+        {
+            reader.BaseStream.Position = position;
+            uint id = ReadElementId(reader);
+            long size = ReadElementSize(reader, out unknownSize);
+            payload = reader.BaseStream.Position;
+            elementEnd = unknownSize ? end : Math.Min(end, payload + size);
+            return id;
         }
 
         /// <summary>
