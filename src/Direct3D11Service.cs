@@ -72,7 +72,7 @@ namespace LormeLix
         }
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool DrawIconEx(IntPtr hdc, Int32 xLeft, Int32 yTop, IntPtr hIcon, Int32 cxWidth, Int32 cyWidth, Int32 istepIfAniCur, int hbrFlickerFreeDraw, Int32 diFlags);
+        private static extern bool DrawIconEx(IntPtr hdc, Int32 xLeft, Int32 yTop, IntPtr hIcon, Int32 cxWidth, Int32 cyWidth, Int32 istepIfAniCur, IntPtr hbrFlickerFreeDraw, Int32 diFlags);
 
         [DllImport("user32.dll")]
         private static extern bool GetCursorInfo(ref CURSORINFO pci);
