@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using LormeLix.Service;
 using Xunit;
 
 namespace LormeLix.Tests
@@ -94,6 +95,18 @@ namespace LormeLix.Tests
             var (found, format) = CheckFile(".mp4", file);
             Assert.False(found);
             Assert.Null(format);
+        }
+
+        [Fact]
+        public void AnOlderAffinityDecisionIsStaleAndNotWritten()
+        {
+            var hWnd = new IntPtr(0x5150);
+            long older = WindowHandler.IssueDecisionVersion(hWnd);
+            long newer = WindowHandler.IssueDecisionVersion(hWnd);
+            Assert.True(WindowHandler.IsDecisionStale(hWnd, older));
+            Assert.False(WindowHandler.IsDecisionStale(hWnd, newer));
+            // The stale write returns before it reaches the window.
+            Assert.False(WindowHandler.SetDisplayAffinity(hWnd, WindowHandler.WdaExcludeFromCapture, older));
         }
     }
 }
