@@ -72,7 +72,7 @@ namespace LormeLix
         }
 
         [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool DrawIconEx(IntPtr hdc, Int32 xLeft, Int32 yTop, IntPtr hIcon, Int32 cxWidth, Int32 cyWidth, Int32 istepIfAniCur, int hbrFlickerFreeDraw, Int32 diFlags);
+        private static extern bool DrawIconEx(IntPtr hdc, Int32 xLeft, Int32 yTop, IntPtr hIcon, Int32 cxWidth, Int32 cyWidth, Int32 istepIfAniCur, IntPtr hbrFlickerFreeDraw, Int32 diFlags);
 
         [DllImport("user32.dll")]
         private static extern bool GetCursorInfo(ref CURSORINFO pci);
@@ -239,7 +239,8 @@ namespace LormeLix
                 OutputDuplicateFrameInformation duplicateFrameInformation;
 
                 // Get the desktop capture texture
-                SharpDX.Result result = duplicatedOutput.TryAcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
+                duplicatedOutput.AcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
+                SharpDX.Result result = SharpDX.Result.Ok;
                 if (result != SharpDX.Result.Ok)
                 {
                     // A timeout means the desktop did not change within
