@@ -19,7 +19,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LormeLix.View;
 using FFmpegCapture;
-using FFmpegDecoder;
 using Makaretu.Dns;
 using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
