@@ -49,6 +49,7 @@ namespace WebRtc.NET
         private bool _disposed;
         private string _localDescription;
         private string _remoteDescription;
+        private string _candidateMid;
         private bool _remoteCandidate;
         private bool _connected;
         private IntPtr _frame;
@@ -296,7 +297,8 @@ namespace WebRtc.NET
         {
             // One host candidate on the first media section.
             string candidate = $"candidate:1 1 udp 2122260223 127.0.0.1 {Random.Shared.Next(49152, 65536)} typ host generation 0";
-            Post(() => Raise(OnIceCandidate, "0", 0, candidate));
+            string mid = _candidateMid;
+            Post(() => Raise(OnIceCandidate, mid, 0, candidate));
         }
 
         private void CheckConnected()
@@ -317,13 +319,20 @@ namespace WebRtc.NET
             // An answer takes the offer's media sections in order; an offer has the own tracks:
             // audio when SetAudio enabled it, and video.
             var kinds = new List<string>();
+            var mids = new List<string>();
             if (offer != null)
             {
                 foreach (string line in offer.Split('\n'))
                 {
-                    if (line.StartsWith("m="))
+                    string text = line.TrimEnd('\r');
+                    if (text.StartsWith("m="))
                     {
-                        kinds.Add(line.Substring(2).Split(' ')[0]);
+                        kinds.Add(text.Substring(2).Split(' ')[0]);
+                        mids.Add((kinds.Count - 1).ToString());
+                    }
+                    else if (text.StartsWith("a=mid:") && mids.Count > 0)
+                    {
+                        mids[mids.Count - 1] = text.Substring(6);
                     }
                 }
             }
@@ -334,18 +343,18 @@ namespace WebRtc.NET
                     kinds.Add("audio");
                 }
                 kinds.Add("video");
+                for (int i = 0; i < kinds.Count; i++)
+                {
+                    mids.Add(i.ToString());
+                }
             }
 
             var sdp = new StringBuilder();
             sdp.Append("v=0\r\n");
             sdp.Append($"o=- {_sessionId} 2 IN IP4 127.0.0.1\r\n");
             sdp.Append("s=-\r\nt=0 0\r\n");
-            sdp.Append("a=group:BUNDLE");
-            for (int i = 0; i < kinds.Count; i++)
-            {
-                sdp.Append(' ').Append(i);
-            }
-            sdp.Append("\r\n");
+            _candidateMid = mids.Count > 0 ? mids[0] : "0";
+            sdp.Append("a=group:BUNDLE ").Append(string.Join(" ", mids)).Append("\r\n");
             for (int i = 0; i < kinds.Count; i++)
             {
                 string kind = kinds[i];
@@ -353,7 +362,7 @@ namespace WebRtc.NET
                 string payload = kind == "audio" ? "111" : kind == "video" ? "96" : "0";
                 sdp.Append($"m={kind} 9 UDP/TLS/RTP/SAVPF {payload}\r\n");
                 sdp.Append("c=IN IP4 0.0.0.0\r\n");
-                sdp.Append($"a=mid:{i}\r\n");
+                sdp.Append($"a=mid:{mids[i]}\r\n");
                 sdp.Append(type == "offer" ? "a=setup:actpass\r\n" : "a=setup:active\r\n");
                 if (kind == "audio")
                 {
