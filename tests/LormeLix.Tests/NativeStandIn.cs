@@ -3,6 +3,10 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using LormeLix;
+using Xunit;
+
+// The tests bind the program's fixed ports (UDP 20002 among them): run them one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LormeLix.Tests
 {
