@@ -178,8 +178,11 @@ namespace LormeLix
 
                 return;
             };
-            _webRTCService.OnRenderRemote += OnRenderRemote;
-            _webRTCService.OnRenderARGBRemote += OnRenderARGBRemote;
+            unsafe
+            {
+                _webRTCService.OnRenderRemote += OnRenderRemote;
+                _webRTCService.OnRenderARGBRemote += OnRenderARGBRemote;
+            }
             _webRTCService.OnStartClientMirror += delegate (WebRTCService context, JsonData msgJson)
             {
                 var lastTime = DateTime.Now;

@@ -27,6 +27,8 @@ namespace LormeLix
         private bool _isHighResolution;
         private bool _isMouseDown;
         private bool _isReqeustCancelled;
+        private readonly TouchParser _touchParser = new TouchParser();
+        private readonly KeyParser _keyParser;
 
         public ObservableCollection<FileSharingInfo> FileSharingList { get; set; } = new ObservableCollection<FileSharingInfo>();
 

@@ -59,6 +59,7 @@ namespace LormeLix
         private string _videoDevice;
         private MirrorItem.Type _lastCaptureItemType;
         private IEnumerable<VideoFormat> _supportVideoFormat = new List<VideoFormat>();
+        private readonly VideoFormatChecker _videoFormatChecker = new VideoFormatChecker();
         private readonly object _screenCaptureLock = new object();
         private readonly ManualResetEvent _captureSkipEvent = new ManualResetEvent(false);
         private readonly ManualResetEvent _captureEnd = new ManualResetEvent(false);

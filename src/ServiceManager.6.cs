@@ -65,6 +65,10 @@ namespace LormeLix
         private IntPtr _byomBgrBuffer;
         private int _byomBufferWidth;
         private int _byomBufferHeight;
+        // I420 planes of one camera frame received over TCP, sized for the largest camera frame.
+        private readonly IntPtr _captureFramePointerY = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight);
+        private readonly IntPtr _captureFramePointerU = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight / 4);
+        private readonly IntPtr _captureFramePointerV = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight / 4);
 
         [DllImport("user32.dll")]
         private static extern IntPtr GetAncestor(IntPtr hwnd, uint gaFlags);

@@ -67,6 +67,7 @@ namespace LormeLix
             _d3d11Service = new Direct3D11Service();
             _d3d9Service = new Direct3D9Service();
             _renderWindow = new RenderWindow();
+            _keyParser = new KeyParser(KeyCodeConfig);
             InitializeComObjects();
         }
 
