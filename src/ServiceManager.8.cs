@@ -162,8 +162,9 @@ namespace LormeLix
                 };
 
                 // Connection failures arrive through OnError or OnClose rather than as exceptions
-                // here.
-                webSocket.ConnectAsync();
+                // here. ConnectAsync starts a delegate's BeginInvoke, which .NET does not support,
+                // so the blocking Connect runs on a pool thread instead.
+                _ = Task.Run(() => webSocket.Connect());
 
                 return await tcs.Task;
             }
