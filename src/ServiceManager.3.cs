@@ -136,7 +136,7 @@ namespace LormeLix
                                 Disconnect();
                                 DialogManager.Register(new Dialog(Resources.Dialog_Match_Title_ClientUpdate, Resources.Dialog_Match_ClientUpdate, Resources.Dialog_Update, false));
                                 DialogManager.Dialog.ShowDialog();
-                                Process.Start(Config.SoftwareDownloadLink);
+                                Process.Start(new ProcessStartInfo(Config.SoftwareDownloadLink) { UseShellExecute = true });
                             }));
 
                         }
