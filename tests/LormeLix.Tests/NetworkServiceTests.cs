@@ -1,8 +1,15 @@
+using LitJson;
+using Receiver;
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using WebRtc.NET.Utils;
 using Xunit;
 
 namespace LormeLix.Tests
@@ -41,6 +48,147 @@ namespace LormeLix.Tests
             }
             finally
             {
+                HttpService.Stop();
+            }
+        }
+    
+        /// <summary>
+        /// The receiver stand-in (stubs/Receiver) in this process, on 127.0.0.1 and free ports,
+        /// with its printout kept.
+        /// </summary>
+        private sealed class StandIn : IDisposable
+        {
+            private readonly StringWriter _text = new StringWriter();
+            private readonly TextWriter _output;
+
+            public StandIn()
+            {
+                _output = TextWriter.Synchronized(_text);
+                Device = new ReceiverDevice(new ReceiverOptions { HostPort = 0, DiscoveryPort = 0, HttpPort = 0, Probes = false, Output = _output });
+                Device.Start();
+            }
+
+            public ReceiverDevice Device { get; }
+
+            public bool Printed(string text)
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    lock (_output)
+                    {
+                        if (_text.ToString().Contains(text))
+                        {
+                            return true;
+                        }
+                    }
+                    Thread.Sleep(50);
+                }
+                return false;
+            }
+
+            public void Dispose()
+            {
+                Device.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Connects a SocketClientService and answers the receiver's connectPassword as
+        /// ServiceManager.OnClientReceive does without a password (SetClientInfo). Returns the
+        /// lines received and the hostInfo.
+        /// </summary>
+        private static (SocketClientService, BlockingCollection<string>, JsonData) Connect(StandIn receiver)
+        {
+            var lines = new BlockingCollection<string>();
+            var client = new SocketClientService("127.0.0.1", (ushort)receiver.Device.HostPort);
+            client.OnConnect = (context, args) => { };
+            client.OnConnectFail = (context, args) => lines.Add("connect failed: " + args);
+            client.OnSend = (context, args) => { };
+            client.OnServerDown = (context, args) => { };
+            client.OnError = (context, args) => { };
+            client.OnReceive = (context, args) =>
+            {
+                string msg = (string)args;
+                lines.Add(msg);
+                if (msg.Contains("connectPassword") && !(bool)JsonMapper.ToObject(msg)["action"])
+                {
+                    context.Send(new JsonFactory().GetClientInfoJson(), SocketClientService.InfoType.ClientInfo);
+                }
+            };
+            client.Start();
+
+            while (lines.TryTake(out string line, 5000))
+            {
+                if (line.Contains("\"hostInfo\""))
+                {
+                    return (client, lines, JsonMapper.ToObject(line));
+                }
+            }
+            throw new TimeoutException("no hostInfo");
+        }
+
+        [Fact]
+        public async Task UdpBroadcastFindsTheReceiver()
+        {
+            using var receiver = new StandIn();
+            Config.udpBroadcastAddress = "127.0.0.1";
+            Config.udpBroadcastPort = receiver.Device.DiscoveryPort;
+            var found = new TaskCompletionSource<Host>();
+            var broadcast = new UdpBroadcast { OnUdpCallback = host => found.TrySetResult(host) };
+            broadcast.Start();
+            try
+            {
+                Host host = await found.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Equal("Receiver stand-in", host.Name);
+                Assert.Equal("127.0.0.1", host.IPv4);
+                Assert.Equal(Config.hostPort, host.Port);
+            }
+            finally
+            {
+                broadcast.Stop();
+            }
+        }
+
+        [Fact]
+        public void SocketClientHandshakeGetsHostInfoAndHeartbeatAck()
+        {
+            using var receiver = new StandIn();
+            var (client, lines, hostInfo) = Connect(receiver);
+
+            Assert.Equal(9, (int)hostInfo["matchCode"]);
+            Assert.Equal("127.0.0.1", hostInfo["clientIP"].ToString());
+            Assert.True(lines.TryTake(out string ack, 5000));
+            Assert.Equal(Config.socketAck, ack);
+            client.Stop();
+            Assert.True(receiver.Printed("127.0.0.1 leaves"));
+        }
+
+        [Fact]
+        public void SharedPictureIsFetchedFromHttpService()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, "p.jpg"), new byte[1234]);
+            var guid = Guid.NewGuid();
+            HttpService.FileTable[guid] = "p.jpg";
+            HttpService.ThumbnailTable[guid] = "p.jpg";
+            Config.HttpServerPort = FreePort();
+            HttpService.Start(dir, null, dir);
+            using var receiver = new StandIn();
+            var (client, lines, hostInfo) = Connect(receiver);
+            try
+            {
+                // As ServiceManager (hostInfo) and MediaShareService.Start build the URLs.
+                Util.IPByHost = hostInfo["clientIP"].ToString();
+                string url = $"http://{Util.IPByHost}:{Config.HttpServerPort}";
+                var media = new MediaInfo { OriginalUrl = $"{url}/media/{guid}", ThumbnailUrl = $"{url}/thumbnail/{guid}", FileName = "p.jpg", FileType = "image", FileSize = "1.2 KB" };
+                string json = new JsonFactory().GetMediaShareJson(ServiceMode.Image, new List<MediaInfo> { media }, 0, 1, 1, false);
+                client.Send(json, SocketClientService.InfoType.Command);
+
+                Assert.True(receiver.Printed($"GET /media/{guid} -> 200, 1234 bytes, image/jpeg"));
+            }
+            finally
+            {
+                client.Stop();
                 HttpService.Stop();
             }
         }
