@@ -66,6 +66,10 @@ namespace Receiver
             HostPort = ((IPEndPoint)_control.LocalEndpoint).Port;
             _ = AcceptControlAsync(_control);
             Print($"control channel on {_options.Address}:{HostPort}");
+            if (_options.Address.AddressFamily == AddressFamily.InterNetwork && !_options.Address.Equals(IPAddress.Any))
+            {
+                Print($"pairing code {PairingCode(_options.Address)}");
+            }
 
             DiscoveryPort = BindUdp(_options.DiscoveryPort);
             if (DiscoveryPort != 0)
@@ -337,20 +341,21 @@ namespace Receiver
         }
 
         /// <summary>
-        /// GETs one URL and prints its size and type. Only the requester's own address is fetched
-        /// from. A picture is kept as the next screenshot.
+        /// GETs one URL and prints its size and type; returns the HTTP status, 0 when none came.
+        /// Only the requester's own address is fetched from. A picture is kept as the next
+        /// screenshot.
         /// </summary>
-        private async Task<bool> FetchAsync(string what, string url, string requesterIp, bool keep)
+        private async Task<int> FetchAsync(string what, string url, string requesterIp, bool keep)
         {
             if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri) || uri.Scheme != Uri.UriSchemeHttp)
             {
                 Print($"[media] {what}: no http URL ({url})");
-                return false;
+                return 0;
             }
             if (!IPAddress.TryParse(uri.Host, out IPAddress host) || host.ToString() != requesterIp)
             {
                 Print($"[media] {what}: {uri.Host} is not the requester's address {requesterIp}, not fetched");
-                return false;
+                return 0;
             }
 
             try
@@ -368,13 +373,13 @@ namespace Receiver
                             _pictureType = type;
                         }
                     }
-                    return response.IsSuccessStatusCode;
+                    return (int)response.StatusCode;
                 }
             }
             catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
             {
                 Print($"[media] {what}: GET {url} failed: {e.Message}");
-                return false;
+                return 0;
             }
         }
 
@@ -503,8 +508,9 @@ namespace Receiver
                 case "syn":
                     return Message(type, ("port", port), ("action", "ack"));
                 case "url_test":
-                    bool ok = await FetchAsync("url test", Field(msg, "url"), requesterIp, false);
-                    return Message(type, ("action", "url_test"), ("result", ok ? "success" : "failed"));
+                    // The check is whether the client's HTTP port can be reached: any answer will do.
+                    bool reached = await FetchAsync("url test", Field(msg, "url"), requesterIp, false) != 0;
+                    return Message(type, ("action", "url_test"), ("result", reached ? "success" : "failed"));
                 default:
                     return null;
             }
@@ -678,6 +684,19 @@ namespace Receiver
         }
 
         #endregion
+
+        /// <summary>
+        /// The code a receiver shows for the user to type, in the program's encoding
+        /// (Util.IpToShortCode): the address as one number in the mixed base 26 x 10^7 x 26,
+        /// written as a letter, seven digits and a letter.
+        /// </summary>
+        private static string PairingCode(IPAddress address)
+        {
+            byte[] bytes = address.GetAddressBytes();
+            long value = ((long)bytes[0] << 24) | ((long)bytes[1] << 16) | ((long)bytes[2] << 8) | bytes[3];
+            long first = value / 26 / 10000000;
+            return $"{(char)('A' + first)}{value / 26 % 10000000:D7}{(char)('A' + value % 26)}";
+        }
 
         private static string Field(JsonData json, string key)
         {
