@@ -189,7 +189,15 @@ namespace Receiver
                             continue;
                         }
                         Print($"[control] {clientIp} > {line}");
-                        HandleControl(line, clientIp, local.Address.ToString(), Send);
+                        try
+                        {
+                            HandleControl(line, clientIp, local.Address.ToString(), Send);
+                        }
+                        catch (Exception e) when (!(e is IOException || e is ObjectDisposedException))
+                        {
+                            // A message of an unexpected shape; the session goes on.
+                            Print($"[control] not handled: {e.Message}");
+                        }
                     }
                     Print($"[control] {remote} closed");
                 }
@@ -308,7 +316,7 @@ namespace Receiver
             var answer = new StringBuilder("v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\ns=-\r\nt=0 0\r\n");
             foreach (string line in offer.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
-                if (line.StartsWith("m="))
+                if (line.StartsWith("m=") && line.Split(' ').Length > 1)
                 {
                     string[] parts = line.Substring(2).Split(' ');
                     parts[1] = "0";
@@ -363,20 +371,33 @@ namespace Receiver
                 using (HttpResponseMessage response = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead))
                 {
                     string type = response.Content.Headers.ContentType?.MediaType ?? "no type";
-                    byte[] body = await response.Content.ReadAsByteArrayAsync();
-                    Print($"[media] {what}: GET {uri.AbsolutePath} -> {(int)response.StatusCode}, {body.Length} bytes, {type}");
-                    if (keep && response.IsSuccessStatusCode && type.StartsWith("image/"))
+                    keep = keep && response.IsSuccessStatusCode && type.StartsWith("image/");
+                    // Only a kept picture is held in memory; anything else (a video) is counted.
+                    var body = keep ? new MemoryStream() : Stream.Null;
+                    long size = 0;
+                    using (Stream content = await response.Content.ReadAsStreamAsync())
+                    {
+                        var buffer = new byte[81920];
+                        int read;
+                        while ((read = await content.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                        {
+                            body.Write(buffer, 0, read);
+                            size += read;
+                        }
+                    }
+                    Print($"[media] {what}: GET {uri.AbsolutePath} -> {(int)response.StatusCode}, {size} bytes, {type}");
+                    if (keep)
                     {
                         lock (_lock)
                         {
-                            _picture = body;
+                            _picture = ((MemoryStream)body).ToArray();
                             _pictureType = type;
                         }
                     }
                     return (int)response.StatusCode;
                 }
             }
-            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException || e is IOException)
             {
                 Print($"[media] {what}: GET {url} failed: {e.Message}");
                 return 0;
@@ -462,12 +483,14 @@ namespace Receiver
                 {
                     return null;
                 }
+                bool first;
                 lock (_lock)
                 {
-                    if (_announcers.Add(sender.ToString()))
-                    {
-                        _options.Output.WriteLine($"{DateTime.Now:HH:mm:ss} [discovery] {sender} searches; answered (further searches answered quietly)");
-                    }
+                    first = _announcers.Add(sender.ToString());
+                }
+                if (first)
+                {
+                    Print($"[discovery] {sender} searches; answered (further searches answered quietly)");
                 }
                 return Message(null, ("hostName", _options.Name), ("hostIp", AddressFor(sender.Address)), ("uid", _uid));
             }
@@ -507,7 +530,7 @@ namespace Receiver
                     return null;
                 case "syn":
                     return Message(type, ("port", port), ("action", "ack"));
-                case "url_test":
+                case "url_test" when !msg.ContainsKey("result"):
                     // The check is whether the client's HTTP port can be reached: any answer will do.
                     bool reached = await FetchAsync("url test", Field(msg, "url"), requesterIp, false) != 0;
                     return Message(type, ("action", "url_test"), ("result", reached ? "success" : "failed"));
