@@ -91,7 +91,7 @@ namespace LormeLix.View
         {
             // Capture is disabled on the ServiceManager before the screenshot request goes out.
             var mw = Application.Current.MainWindow as MainWindow;
-            (mw.DataContext as Service.ServiceManager).CaptureEnabled = false;
+            (mw.DataContext as ServiceManager).CaptureEnabled = false;
             (DataContext as MediaShareService).SendScreenshotJson();
         }
     }
