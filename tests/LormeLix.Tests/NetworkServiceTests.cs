@@ -1,0 +1,254 @@
+using LitJson;
+using Receiver;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using WebRtc.NET.Utils;
+using Xunit;
+
+namespace LormeLix.Tests
+{
+    public class NetworkServiceTests
+    {
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Answers every request on a loopback port with the given body; the last request's body
+        /// lands in Received.
+        /// </summary>
+        internal sealed class LocalServer : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+            public string Url { get; }
+            public string Received { get; private set; }
+            public int Requests { get; private set; }
+
+            public LocalServer(string answer)
+            {
+                Url = $"http://127.0.0.1:{FreePort()}/";
+                _listener.Prefixes.Add(Url);
+                _listener.Start();
+                Task.Run(async () =>
+                {
+                    while (_listener.IsListening)
+                    {
+                        var context = await _listener.GetContextAsync();
+                        using (var reader = new StreamReader(context.Request.InputStream))
+                        {
+                            Received = reader.ReadToEnd();
+                        }
+                        Requests++;
+                        byte[] body = Encoding.UTF8.GetBytes(answer);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose() => _listener.Close();
+        }
+
+        [Fact]
+        public void HttpServiceServesSharedFileAndThumbnailAnd404()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, "a.jpg"), new byte[] { 1, 2, 3, 4 });
+            File.WriteAllBytes(Path.Combine(dir, "a_thumb.png"), new byte[] { 9, 8 });
+            var guid = Guid.NewGuid();
+            HttpService.FileTable[guid] = "a.jpg";
+            HttpService.ThumbnailTable[guid] = "a_thumb.png";
+            Config.HttpServerPort = FreePort();
+            HttpService.Start(dir, null, dir);
+            try
+            {
+                using var client = new HttpClient();
+                string url = $"http://127.0.0.1:{Config.HttpServerPort}";
+                var media = client.GetAsync($"{url}/media/{guid}").Result;
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, media.Content.ReadAsByteArrayAsync().Result);
+                Assert.Equal("image/jpeg", media.Content.Headers.ContentType.MediaType);
+                Assert.Equal(new byte[] { 9, 8 }, client.GetByteArrayAsync($"{url}/thumbnail/{guid}").Result);
+                Assert.Equal(HttpStatusCode.NotFound, client.GetAsync($"{url}/media/{Guid.NewGuid()}").Result.StatusCode);
+            }
+            finally
+            {
+                HttpService.Stop();
+            }
+        }
+    
+        /// <summary>
+        /// The receiver stand-in (stubs/Receiver) in this process, on 127.0.0.1 and free ports,
+        /// with its printout kept.
+        /// </summary>
+        private sealed class StandIn : IDisposable
+        {
+            private readonly StringWriter _text = new StringWriter();
+            private readonly TextWriter _output;
+
+            public StandIn()
+            {
+                _output = TextWriter.Synchronized(_text);
+                Device = new ReceiverDevice(new ReceiverOptions { HostPort = 0, DiscoveryPort = 0, HttpPort = 0, Probes = false, Output = _output });
+                Device.Start();
+            }
+
+            public ReceiverDevice Device { get; }
+
+            public bool Printed(string text)
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    lock (_output)
+                    {
+                        if (_text.ToString().Contains(text))
+                        {
+                            return true;
+                        }
+                    }
+                    Thread.Sleep(50);
+                }
+                return false;
+            }
+
+            public void Dispose()
+            {
+                Device.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Connects a SocketClientService and answers the receiver's connectPassword as
+        /// ServiceManager.OnClientReceive does without a password (SetClientInfo). Returns the
+        /// lines received and the hostInfo.
+        /// </summary>
+        private static (SocketClientService, BlockingCollection<string>, JsonData) Connect(StandIn receiver)
+        {
+            var lines = new BlockingCollection<string>();
+            var client = new SocketClientService("127.0.0.1", (ushort)receiver.Device.HostPort);
+            client.OnConnect = (context, args) => { };
+            client.OnConnectFail = (context, args) => lines.Add("connect failed: " + args);
+            client.OnSend = (context, args) => { };
+            client.OnServerDown = (context, args) => { };
+            client.OnError = (context, args) => { };
+            client.OnReceive = (context, args) =>
+            {
+                string msg = (string)args;
+                lines.Add(msg);
+                if (msg.Contains("connectPassword") && !(bool)JsonMapper.ToObject(msg)["action"])
+                {
+                    context.Send(new JsonFactory().GetClientInfoJson(), SocketClientService.InfoType.ClientInfo);
+                }
+            };
+            client.Start();
+
+            while (lines.TryTake(out string line, 5000))
+            {
+                if (line.Contains("\"hostInfo\""))
+                {
+                    return (client, lines, JsonMapper.ToObject(line));
+                }
+            }
+            throw new TimeoutException("no hostInfo");
+        }
+
+        [Fact]
+        public async Task UdpBroadcastFindsTheReceiver()
+        {
+            using var receiver = new StandIn();
+            Config.udpBroadcastAddress = "127.0.0.1";
+            Config.udpBroadcastPort = receiver.Device.DiscoveryPort;
+            var found = new TaskCompletionSource<Host>();
+            var broadcast = new UdpBroadcast { OnUdpCallback = host => found.TrySetResult(host) };
+            broadcast.Start();
+            try
+            {
+                Host host = await found.Task.WaitAsync(TimeSpan.FromSeconds(5));
+                Assert.Equal("Receiver stand-in", host.Name);
+                Assert.Equal("127.0.0.1", host.IPv4);
+                Assert.Equal(Config.hostPort, host.Port);
+            }
+            finally
+            {
+                broadcast.Stop();
+            }
+        }
+
+        [Fact]
+        public void SocketClientHandshakeGetsHostInfoAndHeartbeatAck()
+        {
+            using var receiver = new StandIn();
+            var (client, lines, hostInfo) = Connect(receiver);
+
+            Assert.Equal(9, (int)hostInfo["matchCode"]);
+            Assert.Equal("127.0.0.1", hostInfo["clientIP"].ToString());
+            Assert.True(lines.TryTake(out string ack, 5000));
+            Assert.Equal(Config.socketAck, ack);
+            client.Stop();
+            Assert.True(receiver.Printed("127.0.0.1 leaves"));
+        }
+
+        [Fact]
+        public void SharedPictureIsFetchedFromHttpService()
+        {
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, "p.jpg"), new byte[1234]);
+            var guid = Guid.NewGuid();
+            HttpService.FileTable[guid] = "p.jpg";
+            HttpService.ThumbnailTable[guid] = "p.jpg";
+            Config.HttpServerPort = FreePort();
+            HttpService.Start(dir, null, dir);
+            using var receiver = new StandIn();
+            var (client, lines, hostInfo) = Connect(receiver);
+            try
+            {
+                // As ServiceManager (hostInfo) and MediaShareService.Start build the URLs.
+                Util.IPByHost = hostInfo["clientIP"].ToString();
+                string url = $"http://{Util.IPByHost}:{Config.HttpServerPort}";
+                var media = new MediaInfo { OriginalUrl = $"{url}/media/{guid}", ThumbnailUrl = $"{url}/thumbnail/{guid}", FileName = "p.jpg", FileType = "image", FileSize = "1.2 KB" };
+                string json = new JsonFactory().GetMediaShareJson(ServiceMode.Image, new List<MediaInfo> { media }, 0, 1, 1, false);
+                client.Send(json, SocketClientService.InfoType.Command);
+
+                Assert.True(receiver.Printed($"GET /media/{guid} -> 200, 1234 bytes, image/jpeg"));
+            }
+            finally
+            {
+                client.Stop();
+                HttpService.Stop();
+            }
+        }
+    
+
+        [Fact]
+        public async Task LogUploadPostsTheZippedLogs()
+        {
+            Log.srvlog.Info("[LogUploadPostsTheZippedLogs] a line to upload");
+            using var server = new LocalServer("{}");
+            Config.ApiUrlProduction = server.Url;
+            string referenceId = await LogUpload.Upload();
+
+            Assert.NotNull(referenceId);
+            JsonData sent = JsonMapper.ToObject(server.Received);
+            Assert.Equal(referenceId, sent["unique_id"].ToString());
+            Assert.Equal("application/zip", sent["content_type"].ToString());
+            byte[] zip = Convert.FromBase64String(sent["log_file"].ToString());
+            Assert.Equal(zip.Length.ToString(), sent["size"].ToString());
+            using var archive = new ZipArchive(new MemoryStream(zip));
+            Assert.Contains(archive.Entries, entry => entry.Name == "service.log");
+        }
+    }
+}
