@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using LitJson;
 using WebRtc.NET.Utils;
@@ -104,6 +105,63 @@ namespace LormeLix.Tests
             Assert.Equal(zip.Length.ToString(), sent["size"].ToString());
             using var archive = new ZipArchive(new MemoryStream(zip));
             Assert.Contains(archive.Entries, entry => entry.Name == "service.log");
+        }
+    
+
+        [Fact]
+        public void WebRtcServiceOffersOnTheControlChannelAndAppliesTheAnswer()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var client = new SocketClientService("127.0.0.1", (ushort)((IPEndPoint)server.LocalEndpoint).Port);
+            Action<SocketClientService, object> none = (c, o) => { };
+            client.OnConnect = client.OnConnectFail = client.OnSend = client.OnReceive = client.OnServerDown = client.OnError = none;
+            client.Start();
+            using var peer = server.AcceptTcpClient();
+            using var reader = new StreamReader(peer.GetStream());
+            SpinWait.SpinUntil(() => client.IsAvailable, 5000);
+            try
+            {
+                var connected = new ManualResetEventSlim();
+                var rtc = new WebRTCService { OnCreateOfferFinish = (s, d) => { }, OnConnected = (s, d) => connected.Set() };
+                rtc.Start(client, "", 0, 0);
+
+                JsonData offer = null, candidate = null;
+                while (offer == null || candidate == null)
+                {
+                    string line = reader.ReadLine();
+                    if (line == Config.socketHi)
+                    {
+                        continue;
+                    }
+                    JsonData message = JsonMapper.ToObject(line);
+                    if (message["type"].ToString() == "offer")
+                    {
+                        offer = message;
+                    }
+                    else if (message["type"].ToString() == "candidate")
+                    {
+                        candidate = message;
+                    }
+                }
+                Assert.StartsWith("v=0", offer["sdp"].ToString());
+                Assert.Contains("typ host", candidate["candidate"].ToString());
+
+                // What ServiceManager does with the receiver's answer and candidate.
+                var session = rtc.GetSession();
+                session.WebRtc.OnOfferReply("answer", "v=0\r\nm=video 9 UDP/TLS/RTP/SAVPF 96\r\na=mid:0\r\n");
+                session.WebRtc.AddIceCandidate("0", 0, "candidate:1 1 udp 2122260223 127.0.0.1 50000 typ host");
+                Assert.True(connected.Wait(5000));
+                Assert.True(session.WebRtc.PeerConnectionActive());
+
+                rtc.StopAsync().Wait();
+                Assert.False(session.IsConnect);
+            }
+            finally
+            {
+                client.Closing = true;
+                server.Stop();
+            }
         }
     }
 }
