@@ -36,7 +36,7 @@ namespace LormeLix.Tests
             public string Received { get; private set; }
             public int Requests { get; private set; }
 
-            public LocalServer(string answer)
+            public LocalServer(string answer, int status = 200)
             {
                 Url = $"http://127.0.0.1:{FreePort()}/";
                 _listener.Prefixes.Add(Url);
@@ -51,6 +51,7 @@ namespace LormeLix.Tests
                             Received = reader.ReadToEnd();
                         }
                         Requests++;
+                        context.Response.StatusCode = status;
                         byte[] body = Encoding.UTF8.GetBytes(answer);
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
@@ -105,6 +106,14 @@ namespace LormeLix.Tests
             Assert.Equal(zip.Length.ToString(), sent["size"].ToString());
             using var archive = new ZipArchive(new MemoryStream(zip));
             Assert.Contains(archive.Entries, entry => entry.Name == "service.log");
+        }
+
+        [Fact]
+        public async Task LogUploadRefusedByTheServerGivesNoReferenceId()
+        {
+            using var server = new LocalServer("{}", 500);
+            Config.ApiUrlProduction = server.Url;
+            Assert.Null(await LogUpload.Upload());
         }
     
 
