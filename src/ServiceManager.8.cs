@@ -90,8 +90,8 @@ namespace LormeLix
         private bool _isDownloading;
         private bool _canDownload;
         private int _indexBackup;
-        private DeviceInfo _selectCamera;
-        private DeviceInfo _selectMic;
+        private DeviceInfo _selectCamera = new DeviceInfo();
+        private DeviceInfo _selectMic = new DeviceInfo();
 
         #region Websocket
         private async Task<bool> WebsocketTest(string ip, int port)
