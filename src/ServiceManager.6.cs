@@ -18,34 +18,23 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using LormeLix.View;
-using FFmpegCapture;
 using Makaretu.Dns;
-using Microsoft.Web.WebView2.Core;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
-using Newtonsoft.Json;
 using OpenCvSharp;
-using OpenCvSharp.Extensions;
 using SharpDX;
-using Lennox.LibYuvSharp;
 using WebRtc.NET.Utils;
 using static System.Net.Mime.MediaTypeNames;
 using Application = System.Windows.Application;
 using LormeLix.Service;
-using FFmpegApi;
 using System.Net.Http;
-using GalaSoft.MvvmLight.Ioc;
-using RtspServer;
 using static LormeLix.View.Dialog;
 using System.Reflection;
 using System.Windows.Media.Media3D;
 using LormeLix.Properties;
-using ManagedWifi;
 using Microsoft.Win32;
 using Point = System.Windows.Point;
 using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
-using AudioDeviceCmdlets;
-using static Lennox.LibYuvSharp.LibYuv;
 using static OpenCvSharp.LineIterator;
 using TcpClient = System.Net.Sockets.TcpClient;
 using Cursor = System.Windows.Input.Cursor;
@@ -54,9 +43,7 @@ using Panel = System.Windows.Controls.Panel;
 using Window = System.Windows.Window;
 using Bitmap = System.Drawing.Bitmap;
 using PixelFormat = System.Drawing.Imaging.PixelFormat;
-using Microsoft.Expression.Interactivity.Layout;
 using static System.Collections.Specialized.BitVector32;
-using LormeLix.Service.JsonClass;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 
 
@@ -64,6 +51,38 @@ namespace LormeLix
 {
     public partial class ServiceManager : Notifier
     {
+        private AudioManager _audioManager;
+        private Direct3D9Service _d3d9Service;
+        private WebcamWindow _webcamWindow;
+        private OpenCvCapturer _openCvCapturer;
+        private SynchronizeManager _synchronizeManager;
+        private TcpMediaManager _tcpMediaManager;
+        private ByomManager _byomManager;
+        private CancellationTokenSource _renderTokenSource = new CancellationTokenSource();
+        private bool _cameraFlag;
+        private IntPtr _virtualCamera;
+        private IntPtr _byomArgbBuffer;
+        private IntPtr _byomBgrBuffer;
+        private int _byomBufferWidth;
+        private int _byomBufferHeight;
+        // I420 planes of one camera frame received over TCP, sized for the largest camera frame.
+        private readonly IntPtr _captureFramePointerY = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight);
+        private readonly IntPtr _captureFramePointerU = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight / 4);
+        private readonly IntPtr _captureFramePointerV = Marshal.AllocHGlobal(Config.CameraWidth * Config.CameraHeight / 4);
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetAncestor(IntPtr hwnd, uint gaFlags);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
+
+        [DllImport("user32.dll")]
+        [return: MarshalAs(UnmanagedType.Bool)]
+        private static extern bool IsWindowVisible(IntPtr hWnd);
+
         /// <summary>
         /// WinEvent callback that decides, window by window, whether capture is allowed or excluded
         /// through the display affinity. Everything runs inside one try, so no exception reaches
@@ -421,7 +440,7 @@ namespace LormeLix
                             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                             {
                                 // The clipboard must be set on the UI (STA) thread.
-                                Clipboard.SetDataObject(BitmapToBitmapSource(sshot));
+                                Clipboard.SetDataObject(Util.BitmapToImageSource(sshot, 0));
                             }), Array.Empty<object>());
                             this._cameraFlag = false;
                         }
@@ -855,7 +874,7 @@ namespace LormeLix
                 bitmap.UnlockBits(bmpData);
                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    Clipboard.SetDataObject(BitmapToBitmapSource(bitmap));
+                    Clipboard.SetDataObject(Util.BitmapToImageSource(bitmap, 0));
                 }), Array.Empty<object>());
                 _cameraFlag = false;
                 
@@ -890,7 +909,7 @@ namespace LormeLix
             using MemoryStream ms = new MemoryStream();
             int read;
 
-            while ((read = provider.Read(bytes, 0, length)) > 0)
+            while ((read = provider.Read(bytes.AsSpan(0, length))) > 0)
             {
                 ms.Write(bytes, 0, read);
             }
