@@ -172,5 +172,25 @@ namespace LormeLix.Tests
                 server.Stop();
             }
         }
+    
+        [Fact]
+        public async Task WebServiceReadsTheOfferedUpdateAndNoneForAnotherCode()
+        {
+            using (var server = new LocalServer("{\"ResultCode\":\"9906\",\"getUpdateList\":{\"downloadLink\":\"http://127.0.0.1/u.msi\",\"versionName\":\"1.12.0\"}}"))
+            {
+                Config.WebUrlProduction = server.Url;
+                Assert.True(await WebService.CheckRequestSuccess());
+                Assert.Equal(2, server.Requests);
+                Assert.Equal((true, "http://127.0.0.1/u.msi", "1.12.0"), WebService.InstaShareInfo);
+                Assert.True(WebService.InstaShareInfoCn.canUpdate);
+            }
+            using (var server = new LocalServer("{\"ResultCode\":\"9907\"}"))
+            {
+                Config.WebUrlProduction = server.Url;
+                Assert.True(await WebService.CheckRequestSuccess());
+                Assert.Equal((false, "", ""), WebService.InstaShareInfo);
+                Assert.False(WebService.InstaShareInfoCn.canUpdate);
+            }
+        }
     }
 }
