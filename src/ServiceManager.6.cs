@@ -57,7 +57,7 @@ namespace LormeLix
         private OpenCvCapturer _openCvCapturer;
         private SynchronizeManager _synchronizeManager;
         private TcpMediaManager _tcpMediaManager;
-        private ByomManager _byomManager;
+        private ByomManager _byomManager = new ByomManager();
         private CancellationTokenSource _renderTokenSource = new CancellationTokenSource();
         private bool _cameraFlag;
         private IntPtr _virtualCamera;
