@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using FFmpeg.AutoGen;
 using WebRtc.NET.Utils;
 using WebSocketSharp;
@@ -81,7 +82,7 @@ namespace LormeLix
             {
                 _audioSocket = socket;
             }
-            socket.ConnectAsync();
+            _ = Task.Run(() => socket.Connect());
         }
 
         /// <summary>

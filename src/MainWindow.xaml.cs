@@ -79,6 +79,7 @@ namespace LormeLix
             // Host discovery starts with the window, both by Bonjour and by UDP broadcast.
             _manager.StartBonjour();
             _manager.UdpBroadcastStart();
+            _manager.UdpListenerStart();
 
         }
 

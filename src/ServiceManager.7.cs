@@ -237,8 +237,12 @@ namespace LormeLix
                     TestCount++;
                     _pingReplyList.Add(e.Reply);
                 };
+                // On .NET only SendAsync raises PingCompleted; the loop waits for it.
+                var completed = new TaskCompletionSource<bool>();
+                ping.PingCompleted += (s, e) => completed.TrySetResult(true);
                 PingSendCount++;
-                await ping.SendPingAsync(ip, Config.PingTimeout);
+                ping.SendAsync(ip, Config.PingTimeout, null);
+                await completed.Task;
                 if (_testTokenSource.IsCancellationRequested)
                 {
                     throw new OperationCanceledException();

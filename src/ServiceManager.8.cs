@@ -60,7 +60,7 @@ namespace LormeLix
         private double _downloadMbps;
         private bool _downloadQuality;
         private bool _downloadResult;
-        private bool _logUploadEnable;
+        private bool _logUploadEnable = true;
         private bool _isResumeCapture;
         private bool _deviceClosed;
         private bool _getHostDisconnect;

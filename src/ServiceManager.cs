@@ -726,7 +726,7 @@ namespace LormeLix
             _tokenSource.Cancel();
             if (Environment.OSVersion.Version.Major == 10)
             {
-                _mdnsTimer.Stop();
+                _mdnsTimer?.Stop();
                 _mdns.Dispose();
             }
         }

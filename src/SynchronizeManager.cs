@@ -84,12 +84,12 @@ namespace LormeLix
                     // wait. Without this check, a session the user closed would reconnect.
                     if (_needReconnect)
                     {
-                        _webSocket.ConnectAsync();
+                        _ = Task.Run(() => _webSocket.Connect());
                     }
                 }
             };
             
-            _webSocket.ConnectAsync();
+            _ = Task.Run(() => _webSocket.Connect());
         }
 
         public async void CloseTcpClient()

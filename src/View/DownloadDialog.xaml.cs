@@ -70,7 +70,7 @@ namespace LormeLix.View
                     WebRtc.NET.Utils.Log.srvlog.Info($"[StartDownload] DownloadFileTaskAsync message: {message}");
                     if (message == null)
                     {
-                        Process.Start(Config.DownloadFile);
+                        Process.Start(new ProcessStartInfo(Config.DownloadFile) { UseShellExecute = true });
                         Process.GetCurrentProcess().Kill();
                         return;
                     }
