@@ -154,15 +154,6 @@ namespace WebRtc.NET.Utils
         [return: MarshalAs(UnmanagedType.Bool)]
         public static extern bool UnhookWinEvent(IntPtr hWinEventHook);
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern IntPtr OpenProcess(uint desiredAccess, bool inheritHandle, uint processId);
-
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern bool QueryFullProcessImageName(IntPtr hProcess, int flags, StringBuilder exeName, ref int size);
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        private static extern bool CloseHandle(IntPtr handle);
-
         [DllImport("user32.dll")]
         private static extern int SetDisplayConfig(uint numPathArrayElements, IntPtr pathArray, uint numModeInfoArrayElements, IntPtr modeInfoArray, uint flags);
 
@@ -243,7 +234,6 @@ namespace WebRtc.NET.Utils
         [DllImport("setupapi.dll", SetLastError = true)]
         private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
 
-        private const uint ProcessQueryLimitedInformation = 0x1000;
         private const int EnumCurrentSettings = -1;
         private const uint SdcTopologyExtend = 0x00000004;
         private const uint SdcApply = 0x00000080;
@@ -295,21 +285,7 @@ namespace WebRtc.NET.Utils
         public static string GetMainModuleFileName(IntPtr hWnd)
         {
             GetWindowThreadProcessId(hWnd, out uint processId);
-            IntPtr process = OpenProcess(ProcessQueryLimitedInformation, false, processId);
-            if (process == IntPtr.Zero)
-            {
-                return string.Empty;
-            }
-            try
-            {
-                var buffer = new StringBuilder(1024);
-                int size = buffer.Capacity;
-                return QueryFullProcessImageName(process, 0, buffer, ref size) ? buffer.ToString() : string.Empty;
-            }
-            finally
-            {
-                CloseHandle(process);
-            }
+            return LormeLix.Service.WindowHandler.GetProcessExePath((int)processId);
         }
 
         /// <summary>
