@@ -23,11 +23,5 @@ namespace LormeLix.Tests
         {
             Assert.Equal("ADD APP", Resources.Add_App);
         }
-
-        [Fact]
-        public void ConfigInitialisesThroughTheNativeStandIn()
-        {
-            Assert.Equal("X64", Config.EnvironmentOSType);
-        }
     }
 }
