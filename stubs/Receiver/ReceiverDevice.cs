@@ -246,7 +246,15 @@ namespace Receiver
                     send(Message("ready"));
                     break;
                 case "offer":
-                    send(Message("answer", ("sdp", Answer(Field(msg, "sdp")))));
+                    string offerSdp = Field(msg, "sdp");
+                    send(Message("answer", ("sdp", Answer(offerSdp))));
+                    // One host candidate of its own, so the client's peer connection completes.
+                    string mid = offerSdp.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("a=mid:"))?.Substring(6) ?? "0";
+                    send(Message("candidate", ("label", 0), ("id", mid), ("candidate", $"candidate:1 1 udp 2122260223 {localIp} 9 typ host")));
+                    break;
+                case "bye":
+                    // The client waits for this before it starts another WebRTC session.
+                    send(Message("webrtc", ("cmd", "close")));
                     break;
                 case "playMedia" when msg.ContainsKey("data"):
                     _ = FetchMediaAsync(msg, clientIp);
