@@ -38,22 +38,22 @@ namespace LormeLix
             _selectPreferredMonitor = Properties.Settings.Default.SelectPreferredMonitor;
             _preferredMonitorIndex = Properties.Settings.Default.PreferredMonitorIndex;
 
-            // Each saved entry is "LocalizedName|ExecutablePath", as AllowlistSettingWindow writes it.
-            if (Properties.Settings.Default.AllowlistPaths != null)
-            {
-                foreach (string saved in Properties.Settings.Default.AllowlistPaths)
-                {
-                    string[] parts = saved.Split('|');
-                    AllowlistedExePaths.Add(new AllowlistEntry { Name = parts[0], LocalizedName = parts[0], ExecutablePath = parts[parts.Length - 1] });
-                }
-            }
-            // The hook callbacks read the paths from this snapshot, so every change of the list renews it.
-            _allowlistedExePathsSnapshot = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
+            // The hook callbacks read the paths from this snapshot, so every change of the list,
+            // the loading below included, renews it.
             AllowlistedExePaths.CollectionChanged += (s, e) =>
             {
                 lock (_allowlistSnapshotLock)
                     _allowlistedExePathsSnapshot = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
             };
+            // Each saved entry is "LocalizedName|ExecutablePath", as AllowlistSettingWindow writes it.
+            if (Properties.Settings.Default.AllowlistPaths != null)
+            {
+                foreach (string saved in Properties.Settings.Default.AllowlistPaths)
+                {
+                    string[] parts = saved.Split(Config.AllowlistEntryDelimiter);
+                    AllowlistedExePaths.Add(new AllowlistEntry { Name = parts[0], LocalizedName = parts[0], ExecutablePath = parts[parts.Length - 1] });
+                }
+            }
 
             if (Properties.Settings.Default.ParingCodeList != null)
             {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Ralvotia.HttpServerFramework;
 using Ralvotia.HttpServerFramework.Handlers;
@@ -19,10 +18,7 @@ namespace LormeLix.Tests
 
         public HttpServerFrameworkTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            _port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            _port = NetworkServiceTests.FreePort();
             _server = new HttpServer(new HttpServerConfiguration { Port = _port, ListenAddress = IPAddress.Loopback });
         }
 
