@@ -1,8 +1,10 @@
 using System;
+using System.IO;
+using System.Net.WebSockets;
+using System.Threading;
 using System.Threading.Tasks;
 using FFmpeg.AutoGen;
 using WebRtc.NET.Utils;
-using WebSocketSharp;
 
 namespace LormeLix
 {
@@ -24,8 +26,8 @@ namespace LormeLix
 
         private FFmpegDecoder _videoDecoder;
         private WaveOutService _waveOut;
-        private WebSocket _videoSocket;
-        private WebSocket _audioSocket;
+        private ClientWebSocket _videoSocket;
+        private ClientWebSocket _audioSocket;
         private SerialQueue _videoQueue = new SerialQueue();
         private volatile bool _audioMuted;
 
@@ -51,29 +53,7 @@ namespace LormeLix
         public void Connect(ByomSourceType sourceType, string ip, int port)
         {
             Log.srvlog.Debug($"[ByomManager.Connect] {sourceType} ws://{ip}:{port}/");
-            var socket = new WebSocket($"ws://{ip}:{port}/");
-            socket.OnMessage += (sender, e) =>
-            {
-                if (sourceType == ByomSourceType.Camera)
-                {
-                    var decoder = _videoDecoder;
-                    // Decoded one after another, off the socket's thread.
-                    _ = _videoQueue.Enqueue(() => decoder?.Decode(e.RawData));
-                }
-                else if (!_audioMuted)
-                {
-                    _waveOut?.AddSamples(e.RawData);
-                }
-            };
-            socket.OnError += (sender, e) =>
-            {
-                Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnError: {e.Message}");
-            };
-            socket.OnClose += (sender, e) =>
-            {
-                Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnClose: {e.Code} {e.Reason}");
-            };
-
+            var socket = new ClientWebSocket();
             if (sourceType == ByomSourceType.Camera)
             {
                 _videoSocket = socket;
@@ -82,7 +62,57 @@ namespace LormeLix
             {
                 _audioSocket = socket;
             }
-            _ = Task.Run(() => socket.Connect());
+            _ = ReceiveAsync(sourceType, socket, new Uri($"ws://{ip}:{port}/"));
+        }
+
+        /// <summary>
+        /// Hands each binary message to the decoder or the audio output. The receiver starts
+        /// streaming at once, so .NET's own websocket takes it: WebSocketSharp dispatches a message
+        /// that arrives while it still opens through a delegate's BeginInvoke, which .NET does not
+        /// support.
+        /// </summary>
+        private async Task ReceiveAsync(ByomSourceType sourceType, ClientWebSocket socket, Uri uri)
+        {
+            try
+            {
+                await socket.ConnectAsync(uri, CancellationToken.None);
+                var buffer = new byte[64 * 1024];
+                var message = new MemoryStream();
+                while (true)
+                {
+                    WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnClose: {result.CloseStatus} {result.CloseStatusDescription}");
+                        return;
+                    }
+                    message.Write(buffer, 0, result.Count);
+                    if (!result.EndOfMessage)
+                    {
+                        continue;
+                    }
+                    byte[] data = message.ToArray();
+                    message.SetLength(0);
+                    if (sourceType == ByomSourceType.Camera)
+                    {
+                        var decoder = _videoDecoder;
+                        // Decoded one after another, off the socket's thread.
+                        _ = _videoQueue.Enqueue(() => decoder?.Decode(data));
+                    }
+                    else if (!_audioMuted)
+                    {
+                        _waveOut?.AddSamples(data);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.srvlog.Debug($"[ByomManager] {sourceType} websocket OnError: {ex.Message}");
+            }
+            finally
+            {
+                socket.Dispose();
+            }
         }
 
         /// <summary>
@@ -94,7 +124,7 @@ namespace LormeLix
             Log.srvlog.Debug($"[ByomManager.CloseTcpClient] {sourceType}");
             if (sourceType == ByomSourceType.Camera)
             {
-                _videoSocket?.Close();
+                _videoSocket?.Abort();
                 _videoSocket = null;
                 DecoderCallback = null;
                 var decoder = _videoDecoder;
@@ -107,7 +137,7 @@ namespace LormeLix
             }
             else
             {
-                _audioSocket?.Close();
+                _audioSocket?.Abort();
                 _audioSocket = null;
                 _waveOut?.Stop();
                 _waveOut = null;

@@ -28,6 +28,6 @@ namespace LormeLix {
             Dialog.Tag = type;
         }
 
-        public static Window Dialog { private set; get; } = new Window();
+        public static Window Dialog { private set; get; } = new Window { Tag = Type.Others };
     }
 }

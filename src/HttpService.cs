@@ -53,6 +53,8 @@ namespace LormeLix
             }
         }
 
+        public static bool IsRunning => _listener != null && _listener.IsListening;
+
         public static void Stop()
         {
             lock (_lock)

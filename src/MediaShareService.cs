@@ -513,12 +513,12 @@ namespace LormeLix
         }
 
         /// <summary>
-        /// The extension is matched with its dot and case unchanged. The first matching list wins,
+        /// The extension is matched with its dot, in lower case as Start filters it. The first matching list wins,
         /// and no match gives "unknown".
         /// </summary>
         public string GetFileType(string filePath)
         {
-            string extension = Path.GetExtension(filePath);
+            string extension = Path.GetExtension(filePath).ToLower();
             Log.srvlog.Debug("Get file type from extension: " + extension);
             if (MediaInfo.ImageTypes.Contains(extension))
             {

@@ -774,7 +774,7 @@ namespace LormeLix
                                             ConnectionWindow = (bool)msgJson["connectionWindow"];
                                             MirrorConfirmEnable = msgJson.ContainsKey("mirrorConfirmEnable") ? (bool)msgJson["mirrorConfirmEnable"] : true;
                                             ConnectionWindowEnable = msgJson.ContainsKey("connectionWindowEnable") ? (bool)msgJson["connectionWindowEnable"] : true;
-                                            SynchronizeEnabled = msgJson.ContainsKey("synchronizationEnable") ? (bool)msgJson["synchronizationEnable"] : true;
+                                            SynchronizationEnable = msgJson.ContainsKey("synchronizationEnable") ? (bool)msgJson["synchronizationEnable"] : true;
                                             AmsEnabled = (bool)msgJson["ams"];
                                             IsRestrictedUser = msgJson.ContainsKey("isRestrictedUser") ? (bool)msgJson["isRestrictedUser"] : false;
                                             DeviceCount = (int)msgJson["total"];

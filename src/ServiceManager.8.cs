@@ -118,22 +118,6 @@ namespace LormeLix
                 Log.srvlog.Debug($"[WebsocketTest] Connect {url}");
                 webSocket = new WebSocketSharp.WebSocket(url);
 
-                webSocket.OnOpen += (sender, e) =>
-                {
-
-                    try
-                    {
-                        webSocket.Send(Config.socketHi);
-                        Log.srvlog.Debug($"[WebsocketTest] Send {Config.socketHi} to port {port}");
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.srvlog.Debug($"[WebsocketTest] Send to port {port} error: {ex.Message}");
-                        tcs.TrySetResult(false);
-
-                    }
-                };
-
                 // Success needs an actual reply to socketHi; an open that is never answered still
                 // times out as false.
                 webSocket.OnMessage += (sender, e) =>
@@ -163,8 +147,29 @@ namespace LormeLix
 
                 // Connection failures arrive through OnError or OnClose rather than as exceptions
                 // here. ConnectAsync starts a delegate's BeginInvoke, which .NET does not support,
-                // so the blocking Connect runs on a pool thread instead.
-                _ = Task.Run(() => webSocket.Connect());
+                // so the blocking Connect runs on a pool thread instead. socketHi goes out once
+                // Connect has returned: an ack that came back while OnOpen still ran would be
+                // dispatched through BeginInvoke too, and lost.
+                _ = Task.Run(() =>
+                {
+                    webSocket.Connect();
+                    if (webSocket.ReadyState != WebSocketSharp.WebSocketState.Open)
+                    {
+                        return;
+                    }
+
+                    try
+                    {
+                        webSocket.Send(Config.socketHi);
+                        Log.srvlog.Debug($"[WebsocketTest] Send {Config.socketHi} to port {port}");
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.srvlog.Debug($"[WebsocketTest] Send to port {port} error: {ex.Message}");
+                        tcs.TrySetResult(false);
+
+                    }
+                });
 
                 return await tcs.Task;
             }
@@ -194,8 +199,15 @@ namespace LormeLix
 
         private async Task<bool> HttpTest(string ip)
         {
+            // The receiver fetches the test URL from the program's HTTP service, which otherwise
+            // listens only while a picture or video share runs.
+            bool httpStarted = !HttpService.IsRunning;
             try
             {
+                if (httpStarted)
+                {
+                    HttpService.Start(null, null, null);
+                }
                 // Binds local UDP port 20002, the same port the request goes to. If that port is
                 // already in use the constructor throws and the test returns false.
                 using var client = new UdpClient(20002);
@@ -277,6 +289,13 @@ namespace LormeLix
             {
                 Log.srvlog.Debug($"[HttpTest] Exception {ex.Message}");
                 return false;
+            }
+            finally
+            {
+                if (httpStarted)
+                {
+                    HttpService.Stop();
+                }
             }
         }
         #endregion

@@ -11,11 +11,12 @@ namespace LormeLix
         Image,
         Video,
         Display,
-        WinAndroid,
         Desktop,
         Window,
         FileSharing,
         PPT,
-        Music
+        Music,
+        // Another name for the screen mirror, as the receiver handlers test it.
+        WinAndroid = Mirror
     }
 }

@@ -41,18 +41,6 @@ namespace LormeLix
             _webSocket.OnOpen += (sender, e) =>
             {
                 Log.srvlog.Debug("websocket OnOpen");
-                
-                // MainWindow and its properties may only be touched on the dispatcher thread. The
-                // synchronization request is sent after the service is unlocked.
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    var window = Application.Current.MainWindow as MainWindow;
-                    window.IsServiceLocked = false;
-
-                    var jf = new JsonFactory();
-                    var json = jf.GetSynchronizationJson();
-                    _webSocket.Send(json);
-                });
             };
 
             _webSocket.OnMessage += async (sender, e) =>
@@ -84,12 +72,38 @@ namespace LormeLix
                     // wait. Without this check, a session the user closed would reconnect.
                     if (_needReconnect)
                     {
-                        _ = Task.Run(() => _webSocket.Connect());
+                        _ = Task.Run(ConnectAndRequest);
                     }
                 }
             };
             
-            _ = Task.Run(() => _webSocket.Connect());
+            _ = Task.Run(ConnectAndRequest);
+        }
+
+        /// <summary>
+        /// The request goes out once Connect has returned: a message that arrived while
+        /// WebSocketSharp still ran OnOpen would be dispatched through a delegate's BeginInvoke,
+        /// which .NET does not support, and lost.
+        /// </summary>
+        private void ConnectAndRequest()
+        {
+            _webSocket.Connect();
+            if (_webSocket.ReadyState != WebSocketState.Open)
+            {
+                return;
+            }
+
+            // MainWindow and its properties may only be touched on the dispatcher thread. The
+            // synchronization request is sent after the service is unlocked.
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                var window = Application.Current.MainWindow as MainWindow;
+                window.IsServiceLocked = false;
+
+                var jf = new JsonFactory();
+                var json = jf.GetSynchronizationJson();
+                _webSocket.Send(json);
+            });
         }
 
         public async void CloseTcpClient()

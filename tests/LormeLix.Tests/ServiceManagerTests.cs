@@ -71,10 +71,9 @@ namespace LormeLix.Tests
         }
 
         /// <summary>
-        /// A WebSocket host that takes one connection and, if told to, echoes the first message a
-        /// little later, as a host across the network does: WebSocketSharp (client and server alike)
-        /// hands a message that arrives while its OnOpen handlers still run to a delegate's
-        /// BeginInvoke, which .NET does not support, so the host here is .NET's own.
+        /// A WebSocket host that takes one connection and, if told to, echoes the first message at
+        /// once. The host is .NET's own: WebSocketSharp's server, too, hands a message that arrives
+        /// while it still opens to a delegate's BeginInvoke, which .NET does not support.
         /// </summary>
         private static (HttpListener listener, int port) WebSocketHost(bool answer)
         {
@@ -90,7 +89,6 @@ namespace LormeLix.Tests
                 var received = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 if (answer)
                 {
-                    await Task.Delay(200);
                     await socket.SendAsync(new ArraySegment<byte>(buffer, 0, received.Count), WebSocketMessageType.Text, true, CancellationToken.None);
                 }
                 await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
