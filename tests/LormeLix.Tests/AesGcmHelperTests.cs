@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using LitJson;
 using LormeLix.Properties;
 using Xunit;
 
@@ -15,20 +17,16 @@ namespace LormeLix.Tests
         }
 
         [Fact]
-        public void EncryptedTextDecryptsBack()
+        public void EncryptedMediaShareUrlDecryptsBackAndTamperedToEmpty()
         {
-            string cipher = AesGcmHelper.AesEncrypt("http://127.0.0.1/media/1");
+            var media = new MediaInfo { OriginalUrl = "http://127.0.0.1/media/1", ThumbnailUrl = "http://127.0.0.1/thumbnail/1", FileName = "1.jpg", FileType = "image", FileSize = "1 KB" };
+            JsonData page = JsonMapper.ToObject(new JsonFactory().GetMediaShareJson(ServiceMode.Image, new List<MediaInfo> { media }, 0, 1, 1, true));
+            string cipher = (string)page["data"]["list"][0]["url"];
 
-            Assert.NotEqual("http://127.0.0.1/media/1", cipher);
-            Assert.Equal("http://127.0.0.1/media/1", AesGcmHelper.AESDecrypt(cipher));
-        }
-
-        [Fact]
-        public void TamperedTextDecryptsToEmpty()
-        {
-            byte[] bytes = Convert.FromBase64String(AesGcmHelper.AesEncrypt("http://127.0.0.1/media/1"));
+            Assert.NotEqual(media.OriginalUrl, cipher);
+            Assert.Equal(media.OriginalUrl, AesGcmHelper.AESDecrypt(cipher));
+            byte[] bytes = Convert.FromBase64String(cipher);
             bytes[14] ^= 1;
-
             Assert.Equal(string.Empty, AesGcmHelper.AESDecrypt(Convert.ToBase64String(bytes)));
         }
 

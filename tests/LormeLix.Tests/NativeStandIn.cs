@@ -11,8 +11,8 @@ using Xunit;
 namespace LormeLix.Tests
 {
     /// <summary>
-    /// Maps the program's kernel32 imports to the test stand-in that .ci/run builds
-    /// (tests/native/libkernel32.so), so that Config's initialiser runs on Linux.
+    /// Maps the program's kernel32 imports to the test stand-in that the test project builds
+    /// off Windows (tests/native/libkernel32.so), so that Config's initialiser runs on Linux.
     /// </summary>
     internal static class NativeStandIn
     {
