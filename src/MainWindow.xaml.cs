@@ -347,6 +347,7 @@ namespace LormeLix
             ButtonSearch.Visibility = Visibility.Visible;
             ButtonRefresh.Visibility = Visibility.Visible;
             TextBoxSearch.Text = string.Empty;
+            this.HostListGrid.ItemsSource = _manager.HostList;
         }
 
         private void TextBoxSearch_TextChanged(object sender, TextChangedEventArgs e)
