@@ -253,8 +253,8 @@ namespace LormeLix
                         state.ByteList.Clear();
                     }
 
-                    // The next single-byte read is always issued, which keeps the receive loop
-                    // running until the socket fails.
+                    // The next single-byte read is issued after each byte, which keeps the receive
+                    // loop running until the socket fails or a read returns no byte.
                     clientSocket.BeginReceive(state.Buffer, 0, StateObject.BufferSize, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
                 }
                 catch(ObjectDisposedException ODex)

@@ -309,7 +309,7 @@ namespace LormeLix
 
         private void ButtonSearchDevice_Click(object sender, RoutedEventArgs e)
         {
-            // Bonjour is stopped and the screen resolution is computed before StartConnect.
+            // Bonjour is stopped and the screen resolution is computed before StartSocketClient.
             _manager.StopBonjour();
             Util.CalculateScreenResolution();
             Host host = (Host)((Button)sender).DataContext;

@@ -134,7 +134,7 @@ namespace LormeLix
                 bool isSelectedMonitor = false;
                 bool isPreferredMonitor = false;
 
-                // Only a fresh open (Off) applies the preferred-or-primary rule. NextOn reselects
+                // Only a fresh open (FirstOn) applies the preferred-or-primary rule. NextOn reselects
                 // the monitor currently being cast by its handle, and any other state selects
                 // nothing.
                 if (this.PickerState == State.FirstOn)
