@@ -239,8 +239,16 @@ namespace LormeLix
                 OutputDuplicateFrameInformation duplicateFrameInformation;
 
                 // Get the desktop capture texture
-                duplicatedOutput.AcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
                 SharpDX.Result result = SharpDX.Result.Ok;
+                try
+                {
+                    duplicatedOutput.AcquireNextFrame(Config.Direct3D11CaptureTimeout, out duplicateFrameInformation, out screenResource);
+                }
+                catch (SharpDXException e)
+                {
+                    result = e.ResultCode;
+                    screenResource = null;
+                }
                 if (result != SharpDX.Result.Ok)
                 {
                     // A timeout means the desktop did not change within
@@ -348,7 +356,7 @@ namespace LormeLix
 
 
                 screenResource.Dispose();
-                // The frame must be released before the next TryAcquireNextFrame, because only one
+                // The frame must be released before the next AcquireNextFrame, because only one
                 // frame may be held at a time.
                 duplicatedOutput.ReleaseFrame();
 
