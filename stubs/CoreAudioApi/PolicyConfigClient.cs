@@ -79,9 +79,6 @@ namespace CoreAudioApi
 
             [PreserveSig]
             int SetDefaultEndpoint([MarshalAs(UnmanagedType.LPWStr)] string deviceId, ERole role);
-
-            [PreserveSig]
-            int SetEndpointVisibility([MarshalAs(UnmanagedType.LPWStr)] string deviceId, int visible);
         }
     }
 }

@@ -1,18 +1,14 @@
 // Stands in for FFMediaToolkit.Decoding.MediaFile (FFMediaToolkit is not served): opens a media
 // file for reading its video stream, here through OpenCvSharp's VideoCapture.
-using System;
 using System.IO;
 using OpenCvSharp;
 
 namespace FFMediaToolkit.Decoding
 {
-    public sealed class MediaFile : IDisposable
+    public sealed class MediaFile
     {
-        private readonly VideoCapture _capture;
-
         private MediaFile(VideoCapture capture)
         {
-            _capture = capture;
             Video = new VideoStream(capture);
         }
 
@@ -34,11 +30,6 @@ namespace FFMediaToolkit.Decoding
                 throw new InvalidDataException($"Cannot open the video stream of {path}.");
             }
             return new MediaFile(capture);
-        }
-
-        public void Dispose()
-        {
-            _capture.Dispose();
         }
     }
 }

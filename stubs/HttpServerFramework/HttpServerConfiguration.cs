@@ -6,18 +6,18 @@ namespace Ralvotia.HttpServerFramework
 {
     public sealed class HttpServerConfiguration
     {
-        public int Port { get; set; } = 80;
+        public int Port { get; } = 80;
 
-        public IPAddress ListenAddress { get; set; } = IPAddress.Any;
+        public IPAddress ListenAddress { get; } = IPAddress.Any;
 
         /// <summary>
         /// How many connections are served at once; further clients wait to be accepted.
         /// </summary>
-        public int MaxClients { get; set; } = 10;
+        public int MaxClients { get; } = 10;
 
         /// <summary>
         /// The largest request body, in bytes, that the server reads.
         /// </summary>
-        public int MaxPostSize { get; set; } = 25 * 1024 * 1024;
+        public int MaxPostSize { get; } = 25 * 1024 * 1024;
     }
 }

@@ -1,8 +1,8 @@
 // Stands in for Lennox.LibYuvSharp.LibYuv, the .NET binding of libyuv's planar-to-packed
 // converters, which no registry serves. Only the two conversions the program calls are here,
 // done in C# with libyuv's conventions: I420 is BT.601 limited range, "ARGB" is stored as
-// B,G,R,A bytes and "RGB24" as B,G,R bytes, a negative height writes the image bottom-up, and
-// the result is 0, or -1 for invalid arguments.
+// B,G,R,A bytes and "RGB24" as B,G,R bytes, and the result is 0, or -1 for invalid arguments
+// such as a negative height.
 namespace Lennox.LibYuvSharp
 {
     public static unsafe class LibYuv
@@ -22,15 +22,9 @@ namespace Lennox.LibYuvSharp
         private static int I420ToPacked(byte* srcY, int strideY, byte* srcU, int strideU, byte* srcV, int strideV,
             byte* dst, int dstStride, int width, int height, int bytesPerPixel)
         {
-            if (srcY == null || srcU == null || srcV == null || dst == null || width <= 0 || height == 0)
+            if (srcY == null || srcU == null || srcV == null || dst == null || width <= 0 || height <= 0)
             {
                 return -1;
-            }
-            if (height < 0)
-            {
-                height = -height;
-                dst += (height - 1) * dstStride;
-                dstStride = -dstStride;
             }
 
             for (int row = 0; row < height; row++)

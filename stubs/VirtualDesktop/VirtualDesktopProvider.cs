@@ -1,5 +1,5 @@
-// A plain stand-in for the VirtualDesktop library's VirtualDesktopProvider: Initialize records the
-// scheduler that CurrentChanged is raised on and sets up the first desktop.
+// A plain stand-in for the VirtualDesktop library's VirtualDesktopProvider: Initialize has nothing
+// to set up for the one desktop.
 using System.Threading.Tasks;
 
 namespace WindowsDesktop
@@ -8,12 +8,8 @@ namespace WindowsDesktop
     {
         public static VirtualDesktopProvider Default { get; } = new VirtualDesktopProvider();
 
-        internal TaskScheduler Scheduler { get; private set; } = TaskScheduler.Default;
-
         public Task Initialize(TaskScheduler scheduler)
         {
-            Scheduler = scheduler;
-            VirtualDesktop.EnsureCurrent();
             return Task.CompletedTask;
         }
     }

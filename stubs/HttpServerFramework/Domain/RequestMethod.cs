@@ -4,10 +4,6 @@ namespace Ralvotia.HttpServerFramework.Domain
 {
     public enum RequestMethod
     {
-        GET,
-        HEAD,
-        POST,
-        PUT,
-        DELETE
+        GET
     }
 }
