@@ -39,7 +39,7 @@ namespace LormeLix
                 _rootDir = rootDir;
                 _previewFile = previewFile;
                 _thumbnailDir = thumbnailDir;
-                if (_listener != null && _listener.IsListening)
+                if (IsRunning)
                 {
                     return;
                 }
