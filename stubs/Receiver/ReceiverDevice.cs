@@ -17,9 +17,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
-using WebSocketSharp;
 using WebSocketSharp.Server;
 
 namespace Receiver
@@ -36,7 +38,7 @@ namespace Receiver
         private readonly string _uid;
         private readonly object _lock = new object();
         private readonly List<IDisposable> _sockets = new List<IDisposable>();
-        private readonly List<WebSocketServer> _webSockets = new List<WebSocketServer>();
+        private readonly List<int> _webSocketPorts = new List<int>();
         private readonly HashSet<string> _announcers = new HashSet<string>();
         private WebSocketSharp.Server.HttpServer _http;
         private TcpListener _control;
@@ -103,10 +105,6 @@ namespace Receiver
             foreach (IDisposable socket in sockets)
             {
                 socket.Dispose();
-            }
-            foreach (WebSocketServer server in _webSockets)
-            {
-                server.Stop();
             }
             if (_http != null && _http.IsListening)
             {
@@ -627,17 +625,16 @@ namespace Receiver
             {
                 try
                 {
-                    var server = new WebSocketServer(_options.Address, port);
-                    server.Log.Output = (data, file) => { };
-                    server.AddWebSocketService<ProbeBehavior>("/", behavior =>
+                    var listener = new TcpListener(_options.Address, port);
+                    listener.Start();
+                    lock (_lock)
                     {
-                        behavior.Print = Print;
-                        behavior.Port = port;
-                    });
-                    server.Start();
-                    _webSockets.Add(server);
+                        _sockets.Add(new ListenerStop(listener));
+                    }
+                    _webSocketPorts.Add(port);
+                    _ = AcceptProbesAsync(listener, port);
                 }
-                catch (Exception e)
+                catch (SocketException e)
                 {
                     Print($"WebSocket {port} not started: {e.Message}");
                 }
@@ -662,7 +659,7 @@ namespace Receiver
             }
 
             int bound = ReceiverOptions.UdpProbePorts.Count(port => BindUdp(port) != 0);
-            Print($"network test probes: WebSocket {string.Join(", ", _webSockets.Select(w => w.Port))}; " +
+            Print($"network test probes: WebSocket {string.Join(", ", _webSocketPorts)}; " +
                   $"TCP {string.Join(", ", ReceiverOptions.TcpProbePorts)} (where bound); {bound} UDP ports");
         }
 
@@ -681,21 +678,93 @@ namespace Receiver
             }
         }
 
-        /// <summary>Answers the network test's "hi" with "ack"; prints what else arrives (Display's synchronization).</summary>
-        private class ProbeBehavior : WebSocketBehavior
+        private async Task AcceptProbesAsync(TcpListener listener, int port)
         {
-            public Action<string> Print { get; set; }
-
-            public int Port { get; set; }
-
-            protected override void OnMessage(MessageEventArgs e)
+            try
             {
-                if (e.IsText && e.Data == Hi)
+                while (true)
                 {
-                    Send(Ack);
-                    return;
+                    TcpClient client = await listener.AcceptTcpClientAsync();
+                    _ = ServeProbeAsync(client, port);
                 }
-                Print($"[ws {Port}] {(e.IsText ? e.Data : e.RawData.Length + " bytes")}");
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+            {
+                // Stopped.
+            }
+        }
+
+        /// <summary>Answers the network test's "hi" with "ack"; prints what else arrives (Display's synchronization).</summary>
+        private async Task ServeProbeAsync(TcpClient client, int port)
+        {
+            lock (_lock)
+            {
+                _sockets.Add(client);
+            }
+            using (client)
+            using (NetworkStream stream = client.GetStream())
+            {
+                try
+                {
+                    // The upgrade request, read a byte at a time so that nothing after it is taken.
+                    var request = new StringBuilder();
+                    var one = new byte[1];
+                    while (!request.ToString().EndsWith("\r\n\r\n") && request.Length < 8192)
+                    {
+                        if (await stream.ReadAsync(one, 0, 1) == 0)
+                        {
+                            return;
+                        }
+                        request.Append((char)one[0]);
+                    }
+                    string key = request.ToString().Split("\r\n")
+                        .Where(header => header.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))
+                        .Select(header => header.Substring(header.IndexOf(':') + 1).Trim())
+                        .FirstOrDefault();
+                    if (key == null)
+                    {
+                        return;
+                    }
+                    string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+                    byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\n" +
+                                                              $"Connection: Upgrade\r\nSec-WebSocket-Accept: {accept}\r\n\r\n");
+                    await stream.WriteAsync(response, 0, response.Length);
+
+                    using (WebSocket socket = WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30)))
+                    {
+                        var buffer = new byte[64 * 1024];
+                        var message = new MemoryStream();
+                        while (true)
+                        {
+                            WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                            if (result.MessageType == WebSocketMessageType.Close)
+                            {
+                                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                                return;
+                            }
+                            message.Write(buffer, 0, result.Count);
+                            if (!result.EndOfMessage)
+                            {
+                                continue;
+                            }
+                            bool text = result.MessageType == WebSocketMessageType.Text;
+                            string data = text ? Encoding.UTF8.GetString(message.ToArray()) : null;
+                            if (text && data == Hi)
+                            {
+                                await socket.SendAsync(Encoding.UTF8.GetBytes(Ack), WebSocketMessageType.Text, true, CancellationToken.None);
+                            }
+                            else
+                            {
+                                Print($"[ws {port}] {(text ? data : message.Length + " bytes")}");
+                            }
+                            message.SetLength(0);
+                        }
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is WebSocketException || e is ObjectDisposedException)
+                {
+                    // The client went away, or the stand-in stopped.
+                }
             }
         }
 
