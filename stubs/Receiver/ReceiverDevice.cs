@@ -66,7 +66,7 @@ namespace Receiver
             _control = new TcpListener(_options.Address, _options.HostPort);
             _control.Start();
             HostPort = ((IPEndPoint)_control.LocalEndpoint).Port;
-            _ = AcceptControlAsync(_control);
+            _ = AcceptAsync(_control, client => Task.Run(() => ServeControl(client)));
             Print($"control channel on {_options.Address}:{HostPort}");
             if (_options.Address.AddressFamily == AddressFamily.InterNetwork && !_options.Address.Equals(IPAddress.Any))
             {
@@ -123,14 +123,14 @@ namespace Receiver
 
         #region Control channel
 
-        private async Task AcceptControlAsync(TcpListener listener)
+        /// <summary>Hands each accepted client to serve until the listener stops.</summary>
+        private static async Task AcceptAsync(TcpListener listener, Action<TcpClient> serve)
         {
             try
             {
                 while (true)
                 {
-                    TcpClient client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => ServeControl(client));
+                    serve(await listener.AcceptTcpClientAsync());
                 }
             }
             catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
@@ -632,7 +632,7 @@ namespace Receiver
                         _sockets.Add(new ListenerStop(listener));
                     }
                     _webSocketPorts.Add(port);
-                    _ = AcceptProbesAsync(listener, port);
+                    _ = AcceptAsync(listener, client => _ = ServeProbeAsync(client, port));
                 }
                 catch (SocketException e)
                 {
@@ -650,7 +650,7 @@ namespace Receiver
                     {
                         _sockets.Add(new ListenerStop(listener));
                     }
-                    _ = AcceptAndCloseAsync(listener);
+                    _ = AcceptAsync(listener, client => client.Dispose());
                 }
                 catch (SocketException e)
                 {
@@ -661,37 +661,6 @@ namespace Receiver
             int bound = ReceiverOptions.UdpProbePorts.Count(port => BindUdp(port) != 0);
             Print($"network test probes: WebSocket {string.Join(", ", _webSocketPorts)}; " +
                   $"TCP {string.Join(", ", ReceiverOptions.TcpProbePorts)} (where bound); {bound} UDP ports");
-        }
-
-        private static async Task AcceptAndCloseAsync(TcpListener listener)
-        {
-            try
-            {
-                while (true)
-                {
-                    (await listener.AcceptTcpClientAsync()).Dispose();
-                }
-            }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-            {
-                // Stopped.
-            }
-        }
-
-        private async Task AcceptProbesAsync(TcpListener listener, int port)
-        {
-            try
-            {
-                while (true)
-                {
-                    TcpClient client = await listener.AcceptTcpClientAsync();
-                    _ = ServeProbeAsync(client, port);
-                }
-            }
-            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-            {
-                // Stopped.
-            }
         }
 
         /// <summary>Answers the network test's "hi" with "ack"; prints what else arrives (Display's synchronization).</summary>
