@@ -203,36 +203,38 @@ namespace LormeLix
         private async void ComboBoxCamera_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _selectCamera = ComboBoxCamera.SelectedItem as DeviceInfo;
+            // Taken once: _selectCamera can be replaced by a later selection, or set to null
+            // when the list is rebuilt, while this handler awaits.
+            var camera = _selectCamera;
 
-            if (_selectCamera != null)
+            if (camera != null)
             {
                 // 新增：先檢查設備是否真的存在
                 var devicesInfo = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
                 // Matched by name, ignoring case, because the list can still hold a camera that
                 // was just unplugged; two cameras with the same name both count as present.
-                bool isDeviceExist = devicesInfo.Any(device => device.Name.Equals(_selectCamera.Name, StringComparison.OrdinalIgnoreCase));
+                bool isDeviceExist = devicesInfo.Any(device => device.Name.Equals(camera.Name, StringComparison.OrdinalIgnoreCase));
 
                 if (isDeviceExist)
                 {
                     // Skips the reinit when the selection already matches the manager, as when
                     // LoadCameraList or the revert below sets it in code.
-                    if (_selectCamera.ID != _manager.SelectCamera.ID)
+                    if (camera.ID != _manager.SelectCamera.ID)
                     {
-                        // Reinit runs off the UI thread; _selectCamera can be replaced by a later
-                        // selection meanwhile, hence the null check inside.
+                        // Reinit runs off the UI thread on the camera taken above.
                         await Task.Run(async () => {
-                            _manager.SelectCamera = _selectCamera;
+                            _manager.SelectCamera = camera;
                             bool available = await _manager.ReInitOpenCv();
                             Log.srvlog.Info($"[ComboBoxCamera_SelectionChanged] Available {available}");
                             if (available)
                             {
-                                if (_selectCamera == null)
+                                if (camera == null)
                                 {
                                     Log.srvlog.Warn("[ComboBoxCamera_SelectionChanged] _selectCamera is null after ReInitOpenCv.");
                                     return;
                                 }
-                                _manager.SetVideoDevice(_selectCamera.Name);
-                                Log.srvlog.Info("[ComboBoxCamera_SelectionChanged] " + _selectCamera.Name);
+                                _manager.SetVideoDevice(camera.Name);
+                                Log.srvlog.Info("[ComboBoxCamera_SelectionChanged] " + camera.Name);
 
                                 _manager.SetVideoCapturer();
                             }
@@ -262,6 +264,9 @@ namespace LormeLix
         {
             // 讀取初始設備列表
             var devicesInfo = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
+            // Until a load has finished there is no snapshot to compare with, so this load counts
+            // as the first.
+            _isFirstTimeLoad |= _previousVideoDevices == null;
 
             // 檢查設備是否有更動
             bool noChanges = !_isFirstTimeLoad &&
