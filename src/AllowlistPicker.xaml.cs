@@ -24,6 +24,7 @@ namespace LormeLix
         }
 
         private readonly List<string> _initialAllowedPaths;
+        private bool _isClosed;
         
         private ObservableCollection<InstalledAppItem> _filteredAppList = new ObservableCollection<InstalledAppItem>();
 
@@ -33,6 +34,7 @@ namespace LormeLix
             _initialAllowedPaths = currentAllowedPaths != null ? new List<string>(currentAllowedPaths) : new List<string>();
             InitializeComponent();
             DataContext = this;
+            Closed += (s, e) => _isClosed = true;
             // Not awaited: the constructor returns while loading runs, and the overlay and
             // disabled controls cover that time.
             LoadInstalledApplicationsAsync();
@@ -51,8 +53,9 @@ namespace LormeLix
                 // controls can be touched afterwards.
                 var items = await Task.Run(() => InstalledAppHelper.CollectAllApps(allowedSnapshot));
                 WebRtc.NET.Utils.Util.ApplyLocalizedNameOverrides(items);
-                // Results are applied only while the window is loaded, and discarded otherwise.
-                if (!IsLoaded)
+                // Results are applied unless the window has been closed, even when collection
+                // finishes before the window is shown.
+                if (_isClosed)
                 {
                     return;
                 }
@@ -66,7 +69,7 @@ namespace LormeLix
             }
             finally
             {
-                if (IsLoaded)
+                if (!_isClosed)
                 {
                     LoadingOverlay.Visibility = Visibility.Collapsed;
                     SearchTextBox.IsEnabled = true;
