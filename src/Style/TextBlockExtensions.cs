@@ -29,14 +29,17 @@ namespace LormeLix.Style
 
         /// <summary>
         /// Only TextBlock targets are affected. The old inlines are cleared first, so each new
-        /// value replaces the content rather than appending to it.
+        /// value replaces the content rather than appending to it, and null just clears it.
         /// </summary>
         private static void OnBindableInlinesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is TextBlock textBlock)
             {
                 textBlock.Inlines.Clear();
-                textBlock.Inlines.AddRange((System.Collections.IEnumerable)e.NewValue);
+                if (e.NewValue is System.Collections.IEnumerable inlines)
+                {
+                    textBlock.Inlines.AddRange(inlines);
+                }
             }
         }
     }
