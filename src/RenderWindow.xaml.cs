@@ -528,7 +528,8 @@ namespace LormeLix
         {
             if (IsTouchEnabled && IsTouchChecked)
             {
-                var vkCode = KeyInterop.VirtualKeyFromKey(e.Key);
+                // With Alt held, e.Key is Key.System and the released key is in e.SystemKey.
+                var vkCode = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
                 // A modifier remembered from the previous key-up marks this release as the end of
                 // a combination. After Ctrl+C, the C release is sent with Ctrl (162), and the
                 // following Ctrl release is skipped.
