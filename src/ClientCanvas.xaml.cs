@@ -391,6 +391,7 @@ namespace LormeLix
         {
             BorderToolbar.Width = 32;
             BorderNormalBar.Width = 24;
+            SharingTextBlock.Visibility = System.Windows.Visibility.Collapsed;
             GridRightButtons.Visibility = System.Windows.Visibility.Collapsed;
         }
 

@@ -1363,7 +1363,9 @@ namespace LormeLix
             var selectedList = _manager.FileSharingList.Where(f => f.IsSelected).ToList();
             _manager.IsDownloading = true;
             // Counters are reset before any download starts, because an item that fails at once
-            // reports completion before this loop ends.
+            // reports completion before this loop ends. A service cancel flag left by a cancel
+            // with no batch running is cleared too.
+            _cancelledByService = false;
             _currentDownloadSuccessCount = 0;
             _currentDownloadFailCount = 0;
             _currentDownloadCompletedCount = 0;
@@ -1405,10 +1407,6 @@ namespace LormeLix
         private void StartSingleDownload(FileSharingInfo item, int targetCount)
         {
             var url = item.Url;
-            if (string.IsNullOrEmpty(url))
-            {
-                return;
-            }
 
             var localDir = Config.DownloadDirectory;
             // The folder is created on demand; CreateDirectory also creates any missing parent
@@ -1420,12 +1418,13 @@ namespace LormeLix
 
             var fileName = item.FileName;
             // FileName comes from the shared list. A name like "..\x" or an absolute path would
-            // resolve outside the download folder. Such an item fails without any network request
-            // but still counts toward the batch, so the summary can still be reached.
+            // resolve outside the download folder. Such an item, like one without a URL, fails
+            // without any network request but still counts toward the batch, so the summary can
+            // still be reached.
             var localPath = Path.Combine(localDir, fileName);
-            if (!IsPathInsideDirectory(localDir, localPath))
+            if (string.IsNullOrEmpty(url) || !IsPathInsideDirectory(localDir, localPath))
             {
-                Log.srvlog.Error($"[StartSingleDownload] File name resolves outside download directory: {item.FileName}");
+                Log.srvlog.Error($"[StartSingleDownload] No URL, or file name resolves outside download directory: {item.FileName}");
                 item.IsInProgress = false;
                 item.Status = DownloadStatus.Failed;
                 item.IsSelected = false;

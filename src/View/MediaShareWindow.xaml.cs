@@ -93,11 +93,11 @@ namespace LormeLix.View
                     drawingContext.DrawVideo(mediaPlayer, new Rect(0, 0, mediaPlayer.NaturalVideoWidth, mediaPlayer.NaturalVideoHeight));
 
                 renderTargetBitmap.Render(drawingVisual);
-                mediaPlayer.Close();
 
                 this.Service.Start(renderTargetBitmap);
                 this.Service.SendMediaShareJson(0);
             }
+            mediaPlayer.Close();
         }
 
         private void ButtonBack_Click(object sender, RoutedEventArgs e)

@@ -88,18 +88,19 @@ namespace LormeLix.View
                     {
                         // Stopping the listener when the window closes ends this pending accept
                         // with an exception, which the catch handles.
-                        TcpClient client = await _listener7236.AcceptTcpClientAsync();
+                        using TcpClient client = await _listener7236.AcceptTcpClientAsync();
                         if (client.Connected)
                         {
                             TB_TcpReceive_7236.Text = "O";
                             NetworkStream stream = client.GetStream();
                             byte[] buffer = new byte[client.ReceiveBufferSize];
-                            stream.Read(buffer, 0, buffer.Length);
+                            await stream.ReadAsync(buffer, 0, buffer.Length);
                             // One read fills the buffer, the unused part stays zero, and only the
-                            // text before the first newline is treated as the UDP port.
+                            // text before the first newline is treated as the UDP port; text that is
+                            // not a number gives -1, which UdpTest reports as a parse failure.
                             string message = Encoding.UTF8.GetString(buffer).Split('\n').First();
                             Log.srvlog.Debug($"TCP Test Socket Receive: {message}");
-                            int.TryParse(message, out int port);
+                            int port = int.TryParse(message, out int parsed) ? parsed : -1;
                             UdpTest(port);
                         }
                     }

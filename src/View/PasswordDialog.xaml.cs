@@ -30,10 +30,11 @@ namespace LormeLix.View
 
         /// <summary>
         /// A digit from the top row or the numpad fills the first empty box. Backspace clears the
-        /// box just before the first empty one.
+        /// box just before the first empty one, or the last box when all four are filled.
         /// </summary>
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
+            var wasFull = Tb4.Text != string.Empty;
             foreach (TextBox tb in StackPanelPassword.Children)
             {
                 if (tb.Text == string.Empty)
@@ -56,6 +57,10 @@ namespace LormeLix.View
                     break;
                 }
             }
+            if (wasFull && e.Key == Key.Back)
+            {
+                Tb4.Text = string.Empty;
+            }
             // Typing a first digit again after a wrong PIN hides the message and clears the red
             // tags. Those tags drive the red border style.
             if (Tb1.Text != string.Empty)
@@ -66,8 +71,9 @@ namespace LormeLix.View
                     tb.Tag = null;
                 }
             }
-            // The four boxes give the PIN in order: 1, 2, 3, 4 sends "1234".
-            if (Tb4.Text != string.Empty)
+            // The four boxes give the PIN in order: 1, 2, 3, 4 sends "1234". It is sent once, by
+            // the key that fills the fourth box.
+            if (!wasFull && Tb4.Text != string.Empty)
             {
                 TextBlockWrong.Visibility = Visibility.Hidden;
                 var password = Tb1.Text + Tb2.Text + Tb3.Text + Tb4.Text;

@@ -26,6 +26,7 @@ namespace LormeLix.View
             _timer.Interval = TimeSpan.FromSeconds(1);
             _timer.Tick += Timer_Tick;
             _timer.Start();
+            Closed += (s, e) => _timer.Stop();
             UpdateCountdownDisplay();
         }
         private void LeftButton_Click(object sender, RoutedEventArgs e)
