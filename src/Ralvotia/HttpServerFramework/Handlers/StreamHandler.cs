@@ -28,12 +28,10 @@ namespace Ralvotia.HttpServerFramework.Handlers
             // This is a plain prefix match, so the default "/" matches every URL.
             if (request.Url.StartsWith(_mountPath))
             {
-                using (_stream)
-                {
-                    response.ContentType = "image/jpeg";
-                    response.ResponseCode = HttpResponseCode.Ok;
-                    await response.WritePartial(_stream, request);
-                }
+                // The stream is left open: every request to the mount path is served from it.
+                response.ContentType = "image/jpeg";
+                response.ResponseCode = HttpResponseCode.Ok;
+                await response.WritePartial(_stream, request);
                 return true;
             }
 
