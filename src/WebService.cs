@@ -57,17 +57,18 @@ namespace LormeLix
                     {
                         // canUpdateVersion always has value when request is success
                         string canUpdateVersion = InstaShareInfo.canUpdate ? InstaShareInfo.versionName : InstaShareInfoCn.versionName;
-                        // Version throws unless the string looks like
-                        // "major.minor[.build[.revision]]". The same applies to the saved setting.
-                        var currentOtaVersion = new Version(canUpdateVersion);
+                        // Only strings like "major.minor[.build[.revision]]" parse. Where the offered
+                        // version or the saved setting does not, the saved setting suppresses the
+                        // dialog only when it is the same string.
+                        bool isCurrentParsed = Version.TryParse(canUpdateVersion, out Version currentOtaVersion);
 
-                        var savedOtaVersion = new Version(Properties.Settings.Default.OtaVersion);
+                        bool isSavedParsed = Version.TryParse(Properties.Settings.Default.OtaVersion, out Version savedOtaVersion);
 
                         Log.srvlog.Info($"[CheckVersion] canUpdateVersion: {canUpdateVersion}, propertiesOtaVersion: {Properties.Settings.Default.OtaVersion}");
                         
                         // Parts compare numerically, so a saved "1.2.0" is less than an offered
                         // "1.10.0" (2 < 10), and the dialog shows.
-                        if (savedOtaVersion.CompareTo(currentOtaVersion) < 0)
+                        if (isCurrentParsed && isSavedParsed ? savedOtaVersion.CompareTo(currentOtaVersion) < 0 : Properties.Settings.Default.OtaVersion != canUpdateVersion)
                         {
                             Log.srvlog.Info("[CheckVersion] propertiesOtaVersion is less than canUpdateVersion");
                             var updateDialog = new View.UpdateDialog($"v{canUpdateVersion}", true) { Topmost = true };
