@@ -242,7 +242,10 @@ namespace LormeLix
             }
 
             request.KeepAlive = keepAlive;
+            // Timeout bounds the wait for the response headers; ReadWriteTimeout bounds each read
+            // of the body, which otherwise waits five minutes.
             request.Timeout = timeout;
+            request.ReadWriteTimeout = timeout;
             request.Method = method;
 
             return request;
