@@ -89,7 +89,10 @@ namespace LormeLix
                             break;
                         case ServiceMode.Video:
 
-                            ImageSource = ToBitmap(MediaFile.Open(path).Video.ReadFrame(0));
+                            using (MediaFile mediaFile = MediaFile.Open(path))
+                            {
+                                ImageSource = ToBitmap(mediaFile.Video.ReadFrame(0));
+                            }
                             break;
                     }
                 }

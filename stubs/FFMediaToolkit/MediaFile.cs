@@ -1,14 +1,18 @@
 // Stands in for FFMediaToolkit.Decoding.MediaFile (FFMediaToolkit is not served): opens a media
 // file for reading its video stream, here through OpenCvSharp's VideoCapture.
+using System;
 using System.IO;
 using OpenCvSharp;
 
 namespace FFMediaToolkit.Decoding
 {
-    public sealed class MediaFile
+    public sealed class MediaFile : IDisposable
     {
+        private readonly VideoCapture _capture;
+
         private MediaFile(VideoCapture capture)
         {
+            _capture = capture;
             Video = new VideoStream(capture);
         }
 
@@ -30,6 +34,14 @@ namespace FFMediaToolkit.Decoding
                 throw new InvalidDataException($"Cannot open the video stream of {path}.");
             }
             return new MediaFile(capture);
+        }
+
+        /// <summary>
+        /// Closes the file and releases its native decoder.
+        /// </summary>
+        public void Dispose()
+        {
+            _capture.Dispose();
         }
     }
 }
