@@ -246,7 +246,7 @@ namespace LormeLix
         {
             Log.srvlog.Debug("MediaSahre Service Start. " + Util.IPByHost);
             // The caller's list becomes the file list itself, so later changes the caller makes to
-            // it show here too.
+            // it show here too, and the unsupported files dropped below leave the caller's list.
             _fileList.Clear();
             _fileList = fileNames;
 
@@ -261,10 +261,10 @@ namespace LormeLix
 
 
                 UrlList = new List<MediaInfo>();
-                foreach (string path in fileNames)
+                foreach (string path in fileNames.ToList())
                 {
                     // Files whose lowercased extension is not in the list for the current mode get
-                    // no entry, so UrlList can be shorter than the file list.
+                    // no entry and leave the file list too, so Index points at the same file in both.
                     List<string> typeList = _mode == ServiceMode.Image ? Config.ImageTypeList : Config.VideoTypeList;
                     if (typeList.Contains(Path.GetExtension(path).ToLower()))
                     {
@@ -280,6 +280,10 @@ namespace LormeLix
                         string fileSize = Util.FormatFileSize(new FileInfo(path).Length); // Format file size
 
                         UrlList.Add(new MediaInfo() { OriginalUrl = originalFileUrl, ThumbnailUrl = thumbnailImageUrl, FileName = Path.GetFileName(path), FileType = GetFileType(path), FileSize = fileSize });
+                    }
+                    else
+                    {
+                        fileNames.Remove(path);
                     }
 
                 }
