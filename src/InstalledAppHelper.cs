@@ -213,8 +213,8 @@ namespace LormeLix
                         var exePath = TryResolveExePath(displayIcon, installLocation);
                         // A resolved path that no longer exists on disk drops the entry.
                         if (string.IsNullOrEmpty(exePath) || !File.Exists(exePath)) continue;
-                        // Skip system components
-                        if (appKey.GetValue("SystemComponent") != null) continue;
+                        // Skip system components, whose SystemComponent value is 1
+                        if (appKey.GetValue("SystemComponent") is int systemComponent && systemComponent == 1) continue;
                         // Avoid duplicate exe/package (exe or shortcut/update pointing to same exe)
                         if (dedup.Contains(exePath)) continue;
                         // Only an exact full-path match, ignoring case, marks the item as allowed.
@@ -295,8 +295,9 @@ namespace LormeLix
                             dedup.Add(target);
                             Log.srvlog.Info($"[CollectFromStartMenu] Name: {displayName}, LocalizedName: {displayName}, ExecutablePath: {target}");
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
+                            Log.srvlog.Warn($"[CollectFromStartMenu] lnkPath: {lnkPath}, exception: {ex.Message}");
                         }
                         finally
                         {

@@ -90,11 +90,12 @@ namespace LormeLix.Service
             string UUID = "";
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystemProduct");
+                using ManagementObjectCollection instances = searcher.Get();
 
                 // With no instance a random GUID is returned, so the result differs on every call.
                 // Get() runs the query again each time it is called.
-                if (searcher.Get().Count == 0)
+                if (instances.Count == 0)
                 {
                     Log.srvlog.Info("searcher.Get().Count is 0");
                     UUID = Guid.NewGuid().ToString();
@@ -104,10 +105,14 @@ namespace LormeLix.Service
                 {
                     // With several instances the last one wins. A null UUID property throws into
                     // the catch and yields a random GUID.
-                    foreach (ManagementObject obj in searcher.Get())
-                    {                        
-                        Log.srvlog.Info(string.Format("Find UUID: {0}", obj["UUID"]));
-                        UUID = obj["UUID"].ToString();
+                    using ManagementObjectCollection results = searcher.Get();
+                    foreach (ManagementObject obj in results)
+                    {
+                        using (obj)
+                        {
+                            Log.srvlog.Info(string.Format("Find UUID: {0}", obj["UUID"]));
+                            UUID = obj["UUID"].ToString();
+                        }
                     }
                 }
             }
@@ -128,7 +133,7 @@ namespace LormeLix.Service
             try
             {
                 // A missing BIOS key or value makes the dereference throw; the catch returns "NA".
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
                 LogMessage = key.GetValue("SystemManufacturer").ToString();
             }
             catch (Exception e)
@@ -143,7 +148,7 @@ namespace LormeLix.Service
             string BuildModel = "NA";
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
                 BuildModel = key.GetValue("SystemProductName").ToString();
             }
             catch (Exception e)
@@ -216,7 +221,8 @@ namespace LormeLix.Service
             {
                 // Where the key or the DisplayVersion value is absent, the null dereference is
                 // caught and "NA" is returned.
-                WindowsCodenamed = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion").GetValue("DisplayVersion").ToString();
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                WindowsCodenamed = key.GetValue("DisplayVersion").ToString();
             }
             catch (Exception e)
             {
