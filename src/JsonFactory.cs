@@ -7,21 +7,20 @@ using WebRtc.NET.Utils;
 namespace LormeLix;
 
 /// <summary>
-/// Each method fills the shared JSON object with one message's fields and returns it serialised as
-/// a string.
+/// Each method fills the JSON object anew with one message's fields and returns it serialised as a
+/// string.
 /// </summary>
 public class JsonFactory
 {
 	/// <summary>
-	/// Every method writes into this one object and nothing ever clears it. Each result therefore
-	/// also carries any key an earlier call set and this call did not overwrite. For example, a
-	/// touch message sent after GetClientInfoJson still holds "protocolVersion", "uid" and the
-	/// other client fields.
+	/// Every method starts this object empty, so each result holds only the keys that call
+	/// sets. For example, a touch message sent after GetClientInfoJson holds no "uid".
 	/// </summary>
 	private JsonData _jsonData = new JsonData();
 
 	public string GetTouchModeJson(string mode)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "touchMode";
 		_jsonData["mode"] = mode;
 		return _jsonData.ToJson();
@@ -29,6 +28,7 @@ public class JsonFactory
 
 	public string GetTouchJson(int x, int y, string action, string mode)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "touch";
 		_jsonData["x"] = x;
 		_jsonData["y"] = y;
@@ -39,6 +39,7 @@ public class JsonFactory
 
 	public string GetAnnotationColortJson(int color)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "annotationConfigure";
 		_jsonData["strokeColor"] = color;
 		return _jsonData.ToJson();
@@ -49,6 +50,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetAnnotationWidthJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "annotationConfigure";
 		_jsonData["strokeWidth"] = Config.AnnotationWidth;
 		return _jsonData.ToJson();
@@ -56,6 +58,7 @@ public class JsonFactory
 
 	public string GetClearAnnotationJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "clearAnnotation";
 		_jsonData["action"] = "all";
 		return _jsonData.ToJson();
@@ -67,6 +70,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetUndoAnnotationJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "clearAnnotation";
 		_jsonData["action"] = "undo";
 		return _jsonData.ToJson();
@@ -74,6 +78,7 @@ public class JsonFactory
 
 	public string GetKeyPressJson(int keyCode)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "keyPress";
 		_jsonData["keyCode"] = keyCode;
 		return _jsonData.ToJson();
@@ -86,6 +91,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetClientInfoJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "clientInfo";
 		_jsonData["protocolVersion"] = 1;
 		_jsonData["buildModel"] = SystemDeviceInfo.GetBuildModel();
@@ -102,11 +108,12 @@ public class JsonFactory
 	}
 
 	/// <summary>
-	/// "codecName" and "category" are written only when they apply. Otherwise those keys keep any
-	/// value from an earlier call.
+	/// "codecName" and "category" are written only when they apply. Otherwise those keys are
+	/// left out.
 	/// </summary>
 	public string GetStartCallJson(string direction, string category, string codecName = null)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "startCall";
 		_jsonData["direction"] = direction;
 		if (codecName != null)
@@ -123,6 +130,7 @@ public class JsonFactory
 
 	public string GetCandidateJson(string id, int label, string candidate)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "candidate";
 		_jsonData["id"] = id;
 		_jsonData["label"] = label;
@@ -132,6 +140,7 @@ public class JsonFactory
 
 	public string GetOfferJson(string sdp)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "offer";
 		_jsonData["sdp"] = sdp;
 		return _jsonData.ToJson();
@@ -139,6 +148,7 @@ public class JsonFactory
 
 	public string GetAnswerJson(string sdp)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "answer";
 		_jsonData["sdp"] = sdp;
 		return _jsonData.ToJson();
@@ -146,6 +156,7 @@ public class JsonFactory
 
 	public string GetByeJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "bye";
 		return _jsonData.ToJson();
 	}
@@ -157,6 +168,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetMediaShareJson(ServiceMode mode, List<MediaInfo> urlList, int index, int currentPartition, int totalPartition, bool supportEncrypt, int startTimeMs = 0)
 	{
+		_jsonData = new JsonData();
 		// Any mode other than Image or Video leaves this empty, so "mediaType" is sent as an empty
 		// string.
 		string text = "";
@@ -177,7 +189,7 @@ public class JsonFactory
 		_jsonData["currentPartition"] = currentPartition;
 		_jsonData["totalPartition"] = totalPartition;
 		// A fresh "data" object and "list" are made on each call, so the list holds only this
-		// call's items even though other keys persist.
+		// call's items.
 		_jsonData["data"] = new JsonData();
 		_jsonData["data"]["list"] = new JsonData();
 		foreach (MediaInfo url in urlList)
@@ -205,8 +217,9 @@ public class JsonFactory
 
 	public string GetMediaIndexJson(ServiceMode mode, int index)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "playMedia";
-		// No default case, so any other mode leaves whatever "mediaType" an earlier call set.
+		// No default case, so any other mode sends no "mediaType".
 		switch (mode)
 		{
 		case ServiceMode.Image:
@@ -222,18 +235,21 @@ public class JsonFactory
 
 	public string GetPauseMediaJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "pauseMedia";
 		return _jsonData.ToJson();
 	}
 
 	public string GetResumeMediaJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "resumeMedia";
 		return _jsonData.ToJson();
 	}
 
 	public string GetSeekMediaJson(int timeMs)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "seekMedia";
 		_jsonData["timeMs"] = timeMs;
 		return _jsonData.ToJson();
@@ -241,12 +257,14 @@ public class JsonFactory
 
 	public string GetStopMediaJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "stopMedia";
 		return _jsonData.ToJson();
 	}
 
 	public string GetScreenShotJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "screenshot";
 		_jsonData["callbackId"] = Config.ScreenshotCallbackId;
 		return _jsonData.ToJson();
@@ -254,10 +272,11 @@ public class JsonFactory
 
 	/// <summary>
 	/// Request, abandon and cancel carry this client's own name, IP and uid. Approve and deny set
-	/// none of these, though such keys may remain from earlier calls.
+	/// none of these.
 	/// </summary>
 	public string GetControlRequestJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "request";
@@ -269,6 +288,7 @@ public class JsonFactory
 
 	public string GetControlAbandonJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "abandon";
@@ -280,6 +300,7 @@ public class JsonFactory
 
 	public string GetControlCancelJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "cancel";
@@ -291,6 +312,7 @@ public class JsonFactory
 
 	public string GetControlApproveJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "approve";
@@ -299,6 +321,7 @@ public class JsonFactory
 
 	public string GetControlDenyJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "deny";
@@ -311,6 +334,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetClientRefreshJson(string name, string ip, int status, bool annotation, bool touch, bool visible, string uid, int displayindex)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "clientRefresh";
 		_jsonData["action"] = "refreshClient";
@@ -327,6 +351,7 @@ public class JsonFactory
 
 	public string GetHostRefreshJson(bool mirrorConfirm, bool connectionWindow, bool isForeground)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "hostRefresh";
 		_jsonData["mirrorConfirm"] = mirrorConfirm;
@@ -337,6 +362,7 @@ public class JsonFactory
 
 	public string GetHostRefreshModeJson(string mode, string ip, string name, string uid)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "hostRefresh";
 		_jsonData["mode"] = mode;
@@ -348,6 +374,7 @@ public class JsonFactory
 
 	public string GetControlTransferJson(string name, string ip, string uid)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "transfer";
 		_jsonData["action"] = "transfer";
@@ -362,6 +389,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetClearAllAnnotationJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "clearAnnotation";
 		return _jsonData.ToJson();
@@ -372,6 +400,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetDoNotDisturbJson(bool isOpen)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "doNotDisturb";
 		_jsonData["cmd"] = "status";
 		_jsonData["action"] = isOpen;
@@ -380,6 +409,7 @@ public class JsonFactory
 
 	public string GetDisconnectByIpNameJson(string ip, string name, string uid)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "connection";
 		_jsonData["action"] = "disconnect";
@@ -391,6 +421,7 @@ public class JsonFactory
 
 	public string GetDisconnectAllJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "hostController";
 		_jsonData["cmd"] = "connection";
 		_jsonData["action"] = "disconnectAll";
@@ -402,6 +433,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetSynchronizeJson(bool enabled)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "synchronize";
 		_jsonData["cmd"] = "status";
 		_jsonData["action"] = enabled;
@@ -410,6 +442,7 @@ public class JsonFactory
 
 	public string GetSynchronizationJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "synchronization";
 		_jsonData["uid"] = Util.Uid;
 		return _jsonData.ToJson();
@@ -417,6 +450,7 @@ public class JsonFactory
 
 	public string GetDeviceNameJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "client";
 		_jsonData["cmd"] = "update";
 		_jsonData["name"] = Settings.Default.DeviceName;
@@ -429,6 +463,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetCastRequestJson(string category, bool isAutoReconnect, string url = "", string castType = "")
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "castRequest";
 		_jsonData["cmd"] = "request";
 		_jsonData["ip"] = Util.IPByHost;
@@ -443,6 +478,7 @@ public class JsonFactory
 
 	public string GetCastResponseApproveJson(string ip, string name, string uid)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "castRequest";
 		_jsonData["cmd"] = "response";
 		_jsonData["action"] = "approve";
@@ -454,6 +490,7 @@ public class JsonFactory
 
 	public string GetCastResponseDenyJson(string ip, string name, string uid)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "castRequest";
 		_jsonData["cmd"] = "response";
 		_jsonData["action"] = "deny";
@@ -465,6 +502,7 @@ public class JsonFactory
 
 	public string GetCastResponseCancelJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "castRequest";
 		_jsonData["cmd"] = "response";
 		_jsonData["action"] = "cancel";
@@ -476,6 +514,7 @@ public class JsonFactory
 
 	public string GetConnectPasswordJson(string password)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "connectPassword";
 		_jsonData["cmd"] = "request";
 		_jsonData["password"] = password;
@@ -487,6 +526,7 @@ public class JsonFactory
 	/// </summary>
 	public string GetStartCallUpTcpJson(int width, int height, string category)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "startCallTcp";
 		_jsonData["direction"] = "up";
 		_jsonData["codecName"] = "MPEG4";
@@ -498,6 +538,7 @@ public class JsonFactory
 
 	public string GetStartCallDownTcpJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "startCallTcp";
 		_jsonData["direction"] = "down";
 		return _jsonData.ToJson();
@@ -505,6 +546,7 @@ public class JsonFactory
 
 	public string GetStopCallTcpJson(string direction)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "stopCallTcp";
 		_jsonData["direction"] = direction;
 		return _jsonData.ToJson();
@@ -512,6 +554,7 @@ public class JsonFactory
 
 	public string GetConnectionStopJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "connection";
 		_jsonData["cmd"] = "stop";
 		return _jsonData.ToJson();
@@ -519,6 +562,7 @@ public class JsonFactory
 
 	public string GetNetworkTestStartJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "instashare2_network_test";
 		_jsonData["action"] = "start";
 		return _jsonData.ToJson();
@@ -526,6 +570,7 @@ public class JsonFactory
 
 	public string GetNetworkTestStopJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "instashare2_network_test";
 		_jsonData["action"] = "stop";
 		return _jsonData.ToJson();
@@ -533,6 +578,7 @@ public class JsonFactory
 
 	public string GetNetworkTestSynJson(int port)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "instashare2_network_test";
 		_jsonData["port"] = port;
 		_jsonData["action"] = "syn";
@@ -541,6 +587,7 @@ public class JsonFactory
 
 	public string GetNetworkTestHttpJson(string url)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "instashare2_network_test";
 		_jsonData["action"] = "url_test";
 		_jsonData["url"] = url;
@@ -549,6 +596,7 @@ public class JsonFactory
 
 	public string GetByomStopJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "byom";
 		_jsonData["action"] = "stop";
 		return _jsonData.ToJson();
@@ -556,6 +604,7 @@ public class JsonFactory
 
 	public string GetByomStartJson()
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "byom";
 		_jsonData["action"] = "start";
 		return _jsonData.ToJson();
@@ -563,6 +612,7 @@ public class JsonFactory
 
 	public string GetByomRefreshJson(string mediaType)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "byom";
 		_jsonData["action"] = "refresh";
 		_jsonData["mediaType"] = mediaType;
@@ -570,10 +620,11 @@ public class JsonFactory
 	}
 
 	/// <summary>
-	/// This message sets no "type" key, so any "type" an earlier call wrote is sent along with it.
+	/// This message sets no "type" key.
 	/// </summary>
 	public string GetLogUploadJson(string site, string uniqueId, string contentType, string logFile, string size)
 	{
+		_jsonData = new JsonData();
 		_jsonData["site"] = site;
 		_jsonData["unique_id"] = uniqueId;
 		_jsonData["content_type"] = contentType;
@@ -584,6 +635,7 @@ public class JsonFactory
 
 	public string GetClientResolutionJson(int width, int height)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "client";
 		_jsonData["cmd"] = "resolution";
 		_jsonData["screenWidth"] = width;
@@ -593,6 +645,7 @@ public class JsonFactory
 
 	public string GetKeyBoardJson(string keycode)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "keyboard";
 		_jsonData["action"] = keycode;
 		return _jsonData.ToJson();
@@ -600,6 +653,7 @@ public class JsonFactory
 
 	public string GetKeepDisplayJson(bool keepDisplay)
 	{
+		_jsonData = new JsonData();
 		_jsonData["type"] = "client";
 		_jsonData["cmd"] = "settings";
 		_jsonData["keepDisplay"] = keepDisplay;

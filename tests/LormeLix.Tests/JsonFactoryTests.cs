@@ -26,5 +26,14 @@ namespace LormeLix.Tests
             Assert.Equal("http://127.0.0.1/media/c.jpg", (string)page["data"]["list"][0]["url"]);
             Assert.Equal("c.jpg", (string)page["data"]["list"][0]["fileName"]);
         }
+
+        [Fact]
+        public void MessageCarriesNoKeysOfTheMessageBuiltBefore()
+        {
+            var factory = new JsonFactory();
+            factory.GetTouchJson(10, 20, "down", "touch");
+
+            Assert.Equal("{\"type\":\"bye\"}", factory.GetByeJson());
+        }
     }
 }
