@@ -181,8 +181,9 @@ namespace LormeLix
             try
             {
                 // Returning here still releases the gate in finally. A stop on a missing or
-                // disconnected session does nothing.
-                if (_webRTCService == null || _webRTCService.GetSession().IsConnect == false)
+                // already stopped session does nothing; one that a failure marked disconnected is
+                // still stopped.
+                if (_webRTCService == null || _webRTCService.GetSession().Cancel.IsCancellationRequested)
                     return;
 
                 switch (mode)

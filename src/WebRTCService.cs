@@ -104,21 +104,7 @@ namespace LormeLix
 
                 // There is no timeout, so the caller stays blocked until the worker reaches
                 // go.Set.
-                if (go.WaitOne())
-                {
-                    // A non-empty sdpHost is the remote offer, and this side answers it. An empty
-                    // string makes this side create the offer.
-                    if (sdpHost != "")
-                    {
-                        Log.srvlog.Info("[webRTC]Continue OnOfferRequest");
-                        _session.WebRtc.OnOfferRequest(sdpHost);
-                    }
-                    else
-                    {
-                        Log.srvlog.Info("[webRTC]Continue CreateOffer");
-                        _session.WebRtc.CreateOffer();
-                    }
-                }
+                go.WaitOne();
             }
 
             // Signalling messages are sent only while the socket client is available. Otherwise
@@ -213,6 +199,21 @@ namespace LormeLix
                     OnDisposed(this, null);
                 }
             };
+
+            // The offer or answer is made only once the handlers above are attached, because the
+            // running message loop raises it and its candidates at once, and drops them when no
+            // handler is attached. A non-empty sdpHost is the remote offer, and this side answers
+            // it. An empty string makes this side create the offer.
+            if (sdpHost != "")
+            {
+                Log.srvlog.Info("[webRTC]Continue OnOfferRequest");
+                _session.WebRtc.OnOfferRequest(sdpHost);
+            }
+            else
+            {
+                Log.srvlog.Info("[webRTC]Continue CreateOffer");
+                _session.WebRtc.CreateOffer();
+            }
         }
         /// <summary>
         /// Set on native dispose and reset only after StopAsync's wait succeeds, so the next stop
@@ -222,8 +223,9 @@ namespace LormeLix
 
         /// <summary>
         /// The bye message is always sent first, even with no connected session. Cancelling and
-        /// waiting happen only while IsConnect is true. If Config.waitTimeOut elapses, the event is
-        /// left as is. Exceptions are logged and not rethrown.
+        /// waiting happen once per session, also after a failure or error has set IsConnect false.
+        /// If Config.waitTimeOut elapses, the event is left as is. Exceptions are logged and not
+        /// rethrown.
         /// </summary>
         public async Task StopAsync()
         {
@@ -233,7 +235,7 @@ namespace LormeLix
                 string str = new JsonFactory().GetByeJson();
                 _client.Send(str, SocketClientService.InfoType.Command);
 
-                if(_session != null && _session.IsConnect)
+                if(_session != null && !_session.Cancel.IsCancellationRequested)
                 {
                     _session.Cancel.Cancel();
                     if (await Task.Run(() => _webrtcDisposed.WaitOne(Config.waitTimeOut)))

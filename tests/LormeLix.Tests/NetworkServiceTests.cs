@@ -263,6 +263,25 @@ namespace LormeLix.Tests
         }
     
         [Fact]
+        public void WebRtcServiceStopEndsASessionThatAFailureMarkedDisconnected()
+        {
+            // A client that is never started: nothing is sent.
+            var client = new SocketClientService("127.0.0.1", 1);
+            var disposed = new ManualResetEventSlim();
+            var rtc = new WebRTCService { OnCreateOfferFinish = (s, d) => { }, OnDisposed = (s, d) => disposed.Set() };
+            rtc.Start(client, "", 0, 0);
+            var session = rtc.GetSession();
+            var failed = new ManualResetEventSlim();
+            session.WebRtc.OnFailure += error => failed.Set();
+
+            session.WebRtc.OnOfferReply("answer", "");
+            Assert.True(failed.Wait(5000));
+            rtc.StopAsync().Wait();
+
+            Assert.True(disposed.Wait(5000));
+        }
+
+        [Fact]
         public async Task WebServiceReadsTheOfferedUpdateAndNoneForAnotherCode()
         {
             using (var server = new LocalServer("{\"ResultCode\":\"9906\",\"getUpdateList\":{\"downloadLink\":\"http://127.0.0.1/u.msi\",\"versionName\":\"1.12.0\"}}"))
