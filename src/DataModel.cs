@@ -91,7 +91,8 @@ namespace LormeLix
 
         /// <summary>
         /// Closing is set first, so that the heartbeat loop does not report an error when it ends
-        /// and a late connect is shut down. The stop command is queued before the shutdown.
+        /// and a late connect is shut down and closed. The stop command is queued before the
+        /// shutdown and close.
         /// </summary>
         public void Stop()
         {
@@ -102,6 +103,7 @@ namespace LormeLix
                 var stopJson = new JsonFactory().GetConnectionStopJson();
                 Send(stopJson, InfoType.Command);
                 clientSocket.Shutdown(SocketShutdown.Both);
+                clientSocket.Close();
             }
             catch (Exception ex)
             {
@@ -119,6 +121,7 @@ namespace LormeLix
                 if (Closing)
                 {
                     clientSocket.Shutdown(SocketShutdown.Both);
+                    clientSocket.Close();
                     return;
                 }
 
@@ -278,7 +281,7 @@ namespace LormeLix
 
     /// <summary>
     /// A jitter buffer. Frames are shown from a single-shot timer that is restarted after each
-    /// tick, so ticks never overlap.
+    /// tick, so ticks never overlap, until the window has closed.
     /// </summary>
     public class VideoBuffer
     {
@@ -290,13 +293,13 @@ namespace LormeLix
         private int frameRate = 20;
 
 
-        public Queue<ImageSource> videoBuffer;
+        public ConcurrentQueue<ImageSource> videoBuffer;
         private System.Timers.Timer timer;
 
         public VideoBuffer(RenderWindow window)
         {
             parent = window;
-            videoBuffer = new Queue<ImageSource>();
+            videoBuffer = new ConcurrentQueue<ImageSource>();
 
             timer = new System.Timers.Timer(emptyFrameTick);
             timer.AutoReset = false; // 自動重設為 false
@@ -315,7 +318,7 @@ namespace LormeLix
             // Drops the oldest frame once more than 20 are queued, so the queue holds at most 21.
             if(videoBuffer.Count > defaultBufferSize * 2)
             {
-                videoBuffer.Dequeue();
+                videoBuffer.TryDequeue(out _);
             }
             videoBuffer.Enqueue(frame);
             AdjustFrameRate();
@@ -349,9 +352,13 @@ namespace LormeLix
 
         private void OnTimerEvent(Object source, System.Timers.ElapsedEventArgs args)
         {
-            if (videoBuffer.Count > 0)
+            if (parent.IsClosed)
             {
-                var frame = videoBuffer.Dequeue();
+                timer.Dispose();
+                return;
+            }
+            if (videoBuffer.TryDequeue(out var frame))
+            {
                 // The image is set on the window's UI thread because the timer fires on a pool
                 // thread.
                 parent.Dispatcher.BeginInvoke(new Action(() => { parent.RemoteImage.Source = frame; }));
