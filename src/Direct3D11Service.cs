@@ -115,7 +115,8 @@ namespace LormeLix
         public (int, int) GetPrimarySize()
         {
             // Uses the bounds of adapter output 0 but the rotation of the selected output.
-            SharpDX.Mathematics.Interop.RawRectangle desktopBounds = adapter.GetOutput(0).Description.DesktopBounds;
+            using Output primaryOutput = adapter.GetOutput(0);
+            SharpDX.Mathematics.Interop.RawRectangle desktopBounds = primaryOutput.Description.DesktopBounds;
 
             if (output.Description.Rotation == DisplayModeRotation.Identity || output.Description.Rotation == DisplayModeRotation.Rotate180)
             {
@@ -189,8 +190,8 @@ namespace LormeLix
         }
 
         /// <summary>
-        /// Unlike Init(), this leaves _canCapture unchanged and only logs failures, so the caller
-        /// gets no result.
+        /// Unlike Init(), this gives the caller no result and only logs failures. A failed
+        /// duplication sets _canCapture false, so the next ScreenCapture rebuilds it.
         /// </summary>
         public void Init(bool extendedDesktop)
         {
@@ -213,7 +214,7 @@ namespace LormeLix
                 Log.srvlog.Debug("output device name: " + output1.Description.DeviceName);
 
                 CreateTexture();
-                duplicatedOutput = output1.DuplicateOutput(device);
+                DuplicateOutput();
 
                 Log.srvlog.Debug("D3D11 init(extendedDesktop) success.");
             }
@@ -311,8 +312,10 @@ namespace LormeLix
                         gdiSurface.ReleaseDC();
                     }
 
-                    // This copy happens after drawing, so the staging texture holds the frame with
-                    // the cursor.
+                    // The previous frame stays mapped until here, because its pointer was handed
+                    // out. This copy happens after drawing, so the staging texture holds the frame
+                    // with the cursor.
+                    UnmapPrevious();
                     device.ImmediateContext.CopyResource(gdiTexture, screenTexture);
                 }
 
@@ -350,10 +353,8 @@ namespace LormeLix
 
                     var filePath = directoryPath + "\\" + DateTime.Now.ToString("yyyyMMdHHmmssfff") + ".bmp";
                     bitmap.Save(filePath);
+                    bitmap.Dispose();
                 }
-
-                device.ImmediateContext.UnmapSubresource(screenTexture, 0);
-
 
                 screenResource.Dispose();
                 // The frame must be released before the next AcquireNextFrame, because only one
@@ -361,7 +362,7 @@ namespace LormeLix
                 duplicatedOutput.ReleaseFrame();
 
                 // Kept for the timeout paths, which hand this pointer back when no new frame
-                // arrives.
+                // arrives. The texture stays mapped until the next copy or Reset.
                 previousData = data;
                 return (data.DataPointer, data.RowPitch);
             }
@@ -392,6 +393,7 @@ namespace LormeLix
         /// </summary>
         public void Reset()
         {
+            UnmapPrevious();
             screenTexture.Dispose();
             gdiTexture.Dispose();
             duplicatedOutput.Dispose();
@@ -428,11 +430,13 @@ namespace LormeLix
         }
 
         /// <summary>
-        /// Both textures share the output's unrotated size and B8G8R8A8 format. GDI compatibility
-        /// requires this format with render-target binding, and CPU reads require staging usage.
+        /// Both textures share the output's unrotated size and B8G8R8A8 format, and width and
+        /// height keep that size for the debug copy. GDI compatibility requires this format with
+        /// render-target binding, and CPU reads require staging usage.
         /// </summary>
         private void CreateTexture()
         {
+            (width, height) = GetSize();
             var textureDescription = new Texture2DDescription
             {
                 CpuAccessFlags = CpuAccessFlags.Read,
@@ -467,11 +471,25 @@ namespace LormeLix
         }
 
         /// <summary>
+        /// Unmaps the staging texture that the last returned pointer points into and forgets that
+        /// pointer. Nothing is mapped while previousData is empty.
+        /// </summary>
+        private void UnmapPrevious()
+        {
+            if (!previousData.IsEmpty)
+            {
+                device.ImmediateContext.UnmapSubresource(screenTexture, 0);
+                previousData = default;
+            }
+        }
+
+        /// <summary>
         /// Null checks let this run before Init or after a partial Init, which ResetOutput relies
         /// on.
         /// </summary>
         public void Dispose()
         {
+            UnmapPrevious();
             factory?.Dispose();
             adapter?.Dispose();
             device?.Dispose();
