@@ -30,6 +30,9 @@ namespace LormeLix
         private Texture2DDescription textureDesc;
         private SharpDX.DataBox mapSource;
         private SharpDX.DataBox previousData;
+        // Guards previousData and the mapped texture behind it between the frame thread and the
+        // resend timer.
+        private readonly object _frameLock = new object();
         private ServiceManager _manager;
         private DateTime lastFrameTime;
         public TimeSpan Interval { set; get; }
@@ -81,9 +84,12 @@ namespace LormeLix
         {
             try
             {
-                if (!previousData.IsEmpty)
+                lock (_frameLock)
                 {
-                    _manager.StartCapturePickerItem(previousData.DataPointer, previousData.RowPitch, targetWidth, targetHeight);
+                    if (!previousData.IsEmpty)
+                    {
+                        _manager.StartCapturePickerItem(previousData.DataPointer, previousData.RowPitch, targetWidth, targetHeight);
+                    }
                 }
             }
             catch (Exception ex)
@@ -130,6 +136,18 @@ namespace LormeLix
             lastFrameTime = now;
             using (var frame = framePool.TryGetNextFrame())
             {
+                // The last frame's texture stays mapped for the resend timer until a new frame
+                // replaces it, and is released here, before the target size can change.
+                lock (_frameLock)
+                {
+                    if (!previousData.IsEmpty)
+                    {
+                        d3dDevice.ImmediateContext.UnmapSubresource(screenTexture, 0);
+                        previousData = default;
+                    }
+                    screenTexture?.Dispose();
+                }
+
                 // lastSize starts at 0x0, so the first frame always takes this branch and sends a
                 // resolution.
                 if (frame.ContentSize.Width != lastSize.Width ||
@@ -177,7 +195,6 @@ namespace LormeLix
 
                 // A staging texture is rebuilt at target size for every frame. Only a staging
                 // texture with CPU read access can be mapped for reading.
-                screenTexture?.Dispose();
                 textureDesc = new Texture2DDescription
                 {
                     CpuAccessFlags = SharpDX.Direct3D11.CpuAccessFlags.Read,
@@ -206,13 +223,14 @@ namespace LormeLix
                     {
                         d3dDevice.ImmediateContext.CopyResource(screenFrameTexture, screenTexture);
                     }
-                    // DataPointer and RowPitch are valid only until the unmap below, so the frame
-                    // is handed on while mapped. RowPitch can exceed width times 4.
+                    // DataPointer and RowPitch are valid only until the texture is unmapped when the
+                    // next frame arrives. RowPitch can exceed width times 4.
                     mapSource = d3dDevice.ImmediateContext.MapSubresource(screenTexture, 0, SharpDX.Direct3D11.MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
-                    previousData = mapSource;
+                    lock (_frameLock)
+                    {
+                        previousData = mapSource;
+                    }
                     _manager.StartCapturePickerItem(mapSource.DataPointer, mapSource.RowPitch, targetWidth, targetHeight);
-
-                    d3dDevice.ImmediateContext.UnmapSubresource(screenTexture, 0);
                 }
 
                 // Recreate comes after the copy so this frame is still used. Later frames arrive
