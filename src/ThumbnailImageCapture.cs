@@ -37,7 +37,9 @@ namespace LormeLix
         {
             try
             {
-                Bitmap bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                // The new bitmap is disposed on return; a replacing icon stays the caller's.
+                using Bitmap canvas = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+                Bitmap bmp = canvas;
 
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
