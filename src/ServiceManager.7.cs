@@ -226,7 +226,7 @@ namespace LormeLix
             PingRoundTripTime = 0;
             for (int i = 0; i < Config.PingCount; i++)
             {
-                Ping ping = new Ping();
+                using Ping ping = new Ping();
                 ping.PingCompleted += (s, e) =>
                 {
                     Log.srvlog.Debug($"[Ping] {e.Reply.Status}, round trip time:{e.Reply.RoundtripTime}ms");
@@ -292,6 +292,8 @@ namespace LormeLix
                 else
                 {
                     Log.srvlog.Debug("[NetworkTestFail] Download WebRequest timed out, Fail");
+                    // Aborting ends the pending request, so a late response holds no connection.
+                    request.Abort();
                     // Jumps progress past the whole download segment so the count stays aligned
                     // with the steps that follow.
                     TestCount = Config.PingCount + Config.DownloadProgressCount;
@@ -365,7 +367,9 @@ namespace LormeLix
                 {
                     await webClient.DownloadFileTaskAsync(address, Config.NetworkTestFile);
                 }
-                catch (TaskCanceledException e1)
+                // Only a stop of the test is rethrown. The stall timer's cancel fails the download
+                // below, and the test goes on to the port scan.
+                catch (TaskCanceledException e1) when (_testTokenSource.IsCancellationRequested)
                 {
                     Log.srvlog.Debug($"[NetworkTestFail] DownloadFileTaskAsync Fail: {e1}");
                     DownloadResult = false;
