@@ -602,9 +602,15 @@ namespace LormeLix
                                         };
                                         Microsoft.Win32.SystemEvents.DisplaySettingsChanged += reconnectIddHandler;
                                         // The capture below needs the handle that GetIdd stores.
-                                        // This await completes only when DisplaySettingsChanged is
-                                        // raised.
-                                        await tcs.Task;
+                                        // The wait is capped at 5 seconds, as in
+                                        // StartCreatePickerAsync: when the display was already
+                                        // extended no change is raised, so the handler is detached
+                                        // and GetIdd looks the display up as it is.
+                                        if (await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromSeconds(5))) != tcs.Task)
+                                        {
+                                            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= reconnectIddHandler;
+                                            GetIdd(null, EventArgs.Empty);
+                                        }
                                     }
                                     else
                                     {
