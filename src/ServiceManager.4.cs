@@ -305,9 +305,8 @@ namespace LormeLix
                         {
                             bool isVideoFormatSupported = true;
                             List<string> supportVideos = new List<string>();
-                            // The check scans every file in the folder of the first chosen file,
-                            // not only the chosen files.
-                            string[] files = System.IO.Directory.GetFiles(System.IO.Path.GetDirectoryName(openFileDialog.FileName));
+                            // Only the chosen files are checked.
+                            string[] files = openFileDialog.FileNames;
                             foreach (string file in files)
                             {
                                 var videoFormats = _supportVideoFormat.Where(f => f.Codec == "default");
@@ -496,6 +495,10 @@ namespace LormeLix
                 // here.
                 Log.srvlog.Error($"[ShowWebcamPreviewAndStopServiceAsync] failed, exception: {ex}");
             }
+            finally
+            {
+                bitmap.Dispose();
+            }
         }
 
         private unsafe void OnRenderARGBRemote(byte* argb, uint w, uint h)
@@ -522,10 +525,10 @@ namespace LormeLix
                     case ServiceMode.Camera:
                         if (_d3d9Service.Status == SharpDX.Result.Ok)
                         {
-                            // The device is rebuilt only when both width and height differ from
-                            // the stored capture size. In that case, the frame that reports the
-                            // new size is not drawn.
-                            if (w != _captureWidth && h != _captureHeight)
+                            // The device is rebuilt when the width or the height differs from the
+                            // stored capture size. In that case, the frame that reports the new
+                            // size is not drawn.
+                            if (w != _captureWidth || h != _captureHeight)
                             {
                                 // _d3d9ReInit keeps a second frame from starting another rebuild
                                 // while one is in progress.
@@ -623,11 +626,12 @@ namespace LormeLix
         /// </summary>
         private unsafe void UpdateRenderView(byte* argb, uint w, uint h)
         {
-            BitmapSource bitmapSource;
+            // The frame is copied here, before OnRenderARGBRemote releases the native buffer, and
+            // frozen so that the UI thread can use the copy.
+            BitmapSource bitmapSource = Util.FromNativePointer((IntPtr)argb, (int)w, (int)h, 4);
+            bitmapSource.Freeze();
             _renderWindow.Dispatcher.BeginInvoke(new Action(() =>
             {
-                bitmapSource = Util.FromNativePointer((IntPtr)argb, (int)w, (int)h, 4);
-
                 // In debug mode, every frame overwrites the same test.png.
                 if (Config.debugMode)
                 {
@@ -687,6 +691,7 @@ namespace LormeLix
                 int yuvWidth = 0;
                 int yuvHeight = 0;
                 int yuvType = 0;
+                GCHandle screenHandle = default;
                 try
                 {
                     // While skipping, the loop raises _captureSkipEvent on every tick. This tells
@@ -732,7 +737,8 @@ namespace LormeLix
                             case Config.CaptureMode.GDI:
                                 _captureWidth = Util.ScreenResolutionWidth;
                                 _captureHeight = Util.ScreenResolutionHeight;
-                                yuvStart = GCHandle.Alloc(CopyScreen(), GCHandleType.Pinned).AddrOfPinnedObject();
+                                screenHandle = GCHandle.Alloc(CopyScreen(), GCHandleType.Pinned);
+                                yuvStart = screenHandle.AddrOfPinnedObject();
                                 break;
                         }
 
@@ -749,6 +755,14 @@ namespace LormeLix
                 catch (Exception ex)
                 {
                     Log.srvlog.Error("Excption: " + ex.Message);
+                }
+                finally
+                {
+                    // The GDI screen copy is pinned for this tick only.
+                    if (screenHandle.IsAllocated)
+                    {
+                        screenHandle.Free();
+                    }
                 }
             }
 
