@@ -62,7 +62,7 @@ namespace LormeLix
                 {
                     try
                     {
-                        var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
+                        using var icon = System.Drawing.Icon.ExtractAssociatedIcon(exePath);
                         if (icon != null)
                         {
                             iconBitmap = icon.ToBitmap();
@@ -98,6 +98,8 @@ namespace LormeLix
                     ItemType = MirrorItem.Type.Window,
                     Area = window.Bounds
                 };
+                // Both images above are copies, so the icon bitmap's GDI handle is released here.
+                iconBitmap?.Dispose();
 
                 // The app's own windows are never offered as cast targets.
                 if (item.Handle != this.InstaShare2Handle && item.Handle != this.ClientCanvasHandle)
@@ -431,10 +433,10 @@ namespace LormeLix
         {
             Log.srvlog.Info($"[UpdateMonitorList] getCurrentMonitors");
             var currentMonitors = new List<MonitorInfo>(MonitorEnumerationHelper.GetMonitors());
-            // Starts true for any named capture item and is cleared only when a monitor with the
-            // same display name is found again. Matching is by name because handles can change
-            // after a display change.
-            bool captureItemIsClose = this.CaptureItem.Name != null;
+            // Starts true for any named monitor capture item and is cleared only when a monitor with
+            // the same display name is found again. Matching is by name because handles can change
+            // after a display change. A cast window is no monitor, so it never starts true.
+            bool captureItemIsClose = this.CaptureItem.Name != null && this.CaptureItem.ItemType != MirrorItem.Type.Window;
 
             Log.srvlog.Info($"[UpdateMonitorList] Clear MonitorList");
             // The list is emptied before it is rebuilt from the current monitors.
