@@ -54,6 +54,8 @@ namespace LormeLix
                 // every mdnsSendQueryInterval milliseconds.
                 _mdns.SendUnicastQuery(Config.lormelixServiceLocal, DnsClass.IN, DnsType.ANY);
 
+                // Each discovered interface replaces the timer, so the previous one is stopped.
+                _mdnsTimer?.Stop();
                 _mdnsTimer = new DispatcherTimer();
                 _mdnsTimer.Interval = TimeSpan.FromMilliseconds(Config.mdnsSendQueryInterval);
                 _mdnsTimer.Tick += (o, a) =>

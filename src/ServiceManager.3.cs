@@ -638,7 +638,7 @@ namespace LormeLix
                                     Task.Run(async () =>
                                     {
                                         fileSharing.ThumbnailImage = fileType == "image" ? (ImageSource)Application.Current.Resources["DefaultImage"] : (ImageSource)Application.Current.Resources["DefaultVideo"];
-                                        HttpClient httpClient = new HttpClient();
+                                        using HttpClient httpClient = new HttpClient();
                                         using (MemoryStream memoryStream = new MemoryStream(await httpClient.GetByteArrayAsync(thumbnailPath)))
                                         {
                                             BitmapImage bitmap = new BitmapImage();

@@ -578,7 +578,6 @@ namespace LormeLix
                     return;
                 }
                 WriteableBitmap? writeableBitmap = null;
-                byte[]? pixelBuffer = null;
                 _byomManager.CreateDecoder(sourceType);
                 _byomManager.DecoderCallback += (IntPtr y, IntPtr u, IntPtr v, int strideY, int strideU, int strideV, int width, int height) =>
                 {
@@ -614,10 +613,9 @@ namespace LormeLix
 
                     // The UI thread reads a managed copy, not the native buffer.
                     // DisableByomManager may free the native buffer before the dispatcher runs.
-                    if (pixelBuffer == null || pixelBuffer.Length != pixelSize)
-                    {
-                        pixelBuffer = new byte[pixelSize];
-                    }
+                    // Each frame gets its own copy, so a later frame neither overwrites nor
+                    // resizes the one a queued update reads.
+                    byte[] pixelBuffer = new byte[pixelSize];
                     Marshal.Copy(_byomArgbBuffer, pixelBuffer, 0, pixelSize);
 
                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
