@@ -23,6 +23,11 @@ namespace LormeLix
 
             this.session?.Dispose();
             this.framePool?.Dispose();
+            // The last frame's texture is still mapped for the resend timer.
+            if (!this.previousData.IsEmpty)
+            {
+                this.d3dDevice.ImmediateContext.UnmapSubresource(this.screenTexture, 0);
+            }
             this.screenTexture?.Dispose();
             this.d3dDevice?.Dispose();
 
