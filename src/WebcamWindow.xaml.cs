@@ -228,11 +228,6 @@ namespace LormeLix
                             Log.srvlog.Info($"[ComboBoxCamera_SelectionChanged] Available {available}");
                             if (available)
                             {
-                                if (camera == null)
-                                {
-                                    Log.srvlog.Warn("[ComboBoxCamera_SelectionChanged] _selectCamera is null after ReInitOpenCv.");
-                                    return;
-                                }
                                 _manager.SetVideoDevice(camera.Name);
                                 Log.srvlog.Info("[ComboBoxCamera_SelectionChanged] " + camera.Name);
 
