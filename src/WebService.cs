@@ -182,8 +182,7 @@ namespace LormeLix
         public static bool HasInternetConnected()
         {
             uint pdwflags = 0;
-            bool IsConnect = InternetGetConnectedState(ref pdwflags, 0);
-            return IsConnect;
+            return InternetGetConnectedState(ref pdwflags, 0);
         }
 
         /// <summary>
