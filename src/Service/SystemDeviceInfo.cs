@@ -129,33 +129,33 @@ namespace LormeLix.Service
 
         public static string GetManufacturer()
         {
-            string LogMessage = "NA";
+            string manufacturer = "NA";
             try
             {
                 // A missing BIOS key or value makes the dereference throw; the catch returns "NA".
                 using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-                LogMessage = key.GetValue("SystemManufacturer").ToString();
+                manufacturer = key.GetValue("SystemManufacturer").ToString();
             }
             catch (Exception e)
             {
                 Log.srvlog.Error("Exception: " + e.Message);
             }
-            return LogMessage;
+            return manufacturer;
         }
 
         public static string GetModel()
         {
-            string BuildModel = "NA";
+            string model = "NA";
             try
             {
                 using RegistryKey key = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
-                BuildModel = key.GetValue("SystemProductName").ToString();
+                model = key.GetValue("SystemProductName").ToString();
             }
             catch (Exception e)
             {
                 Log.srvlog.Error("Exception: " + e.Message);
             }
-            return BuildModel.ToString();
+            return model;
         }
 
         public static string GetBuildModel()
@@ -170,7 +170,7 @@ namespace LormeLix.Service
             {
                 Log.srvlog.Error("Exception: " + e.Message);
             }
-            return BuildModel.ToString();
+            return BuildModel;
         }
 
         public static string GetWindowsVersion()
