@@ -448,13 +448,13 @@ namespace LormeLix
         {
             if (UrlList.Count > 0)
             {
-                int _partition = Config.MediaSharePartition;
+                int partition = Config.MediaSharePartition;
                 // Ceiling division, so the partition must be positive. For example, 25 items with
                 // a partition of 10 give (24 / 10) + 1 = 3 pages of 10, 10 and 5.
-                int totalPages = (UrlList.Count - 1) / _partition + 1;
+                int totalPages = (UrlList.Count - 1) / partition + 1;
                 for (int i = 0; i < totalPages; i++)
                 {
-                    List<MediaInfo> urlListPartial = UrlList.Skip(i * _partition).Take(_partition).ToList();
+                    List<MediaInfo> urlListPartial = UrlList.Skip(i * partition).Take(partition).ToList();
                     string json = new JsonFactory().GetMediaShareJson(_mode, urlListPartial, Index, i + 1, totalPages, _manager.IsSupportEncryption, startTimeMs);
                     _client.Send(json, SocketClientService.InfoType.Command);
                 }
