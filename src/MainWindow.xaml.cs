@@ -483,12 +483,12 @@ namespace LormeLix
         {
             if (GridService.Visibility == Visibility.Visible)
             {
-                Version ver1_10_0 = new Version("1.10.0.0");
+                Version newestVersion = new Version(Config.HomeOnboardingNewestVersion);
                 Version v = new Version(Settings.Default.HomeOnboardingVersion);
-                if (v.CompareTo(ver1_10_0) < 0)
+                if (v.CompareTo(newestVersion) < 0)
                 {
                     GridServiceTutorial.Visibility = Visibility.Visible;
-                    Settings.Default.HomeOnboardingVersion = "1.10.0.0";
+                    Settings.Default.HomeOnboardingVersion = Config.HomeOnboardingNewestVersion;
                     Settings.Default.Save();
                     GridService.Visibility = Visibility.Collapsed;
                     Log.srvlog.Info($"[GridService_IsVisibleChanged] save HomeOnboardingVersion: {Settings.Default.HomeOnboardingVersion}");

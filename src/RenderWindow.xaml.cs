@@ -190,7 +190,7 @@ namespace LormeLix
             if (IsTouchEnabled && IsTouchChecked)
             {
                 JsonFactory factory = new JsonFactory();
-                string jsonStr = factory.GetKeyPressJson(158);
+                string jsonStr = factory.GetKeyPressJson(JsonConfig.KeyCodeBackKey);
                 socketClient?.Send(jsonStr, SocketClientService.InfoType.Command);
             }
         }
