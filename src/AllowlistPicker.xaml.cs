@@ -42,7 +42,6 @@ namespace LormeLix
 
         private async Task LoadInstalledApplicationsAsync()
         {
-            var allowedSnapshot = _initialAllowedPaths;
             SearchTextBox.IsEnabled = false;
             ButtonConfirm.IsEnabled = false;
             LoadingOverlay.Visibility = Visibility.Visible;
@@ -51,7 +50,7 @@ namespace LormeLix
             {
                 // Collection runs off the UI thread. The await resumes on the UI context, so
                 // controls can be touched afterwards.
-                var items = await Task.Run(() => InstalledAppHelper.CollectAllApps(allowedSnapshot));
+                var items = await Task.Run(() => InstalledAppHelper.CollectAllApps(_initialAllowedPaths));
                 WebRtc.NET.Utils.Util.ApplyLocalizedNameOverrides(items);
                 // Results are applied unless the window has been closed, even when collection
                 // finishes before the window is shown.

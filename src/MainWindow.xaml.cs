@@ -243,7 +243,7 @@ namespace LormeLix
             this.Activate();
             this.Topmost = true;
             this.Topmost = false;
-            (this as Window).Focus();
+            Focus();
         }
 
         /// <summary>
@@ -669,8 +669,7 @@ namespace LormeLix
         private void ButtonFavorite_Click(object sender, RoutedEventArgs e)
         {
             //  Click Favorite button to save/delete Host object to/from Settings.
-            Object selectedItem = ComboBoxDevices.SelectedItem;
-            Host host = selectedItem as Host;
+            Host host = ComboBoxDevices.SelectedItem as Host;
             if (host != null)
             {
                 // Favorites are matched by Uid, so a host whose name or address has changed is

@@ -273,14 +273,14 @@ namespace LormeLix
         /// </summary>
         private int GetX(MouseEventArgs e)
         {
-            var point = e.GetPosition((IInputElement)InkCanvasRender);
+            var point = e.GetPosition(InkCanvasRender);
             var ratio = _hostWidth / (float)InkCanvasRender.ActualWidth;
             return (int)(point.X * ratio);
         }
 
         private int GetY(MouseEventArgs e)
         {
-            var point = e.GetPosition((IInputElement)InkCanvasRender);
+            var point = e.GetPosition(InkCanvasRender);
             var ratio = _hostHeight / (float)InkCanvasRender.ActualHeight;
             return (int)(point.Y * ratio);
         }

@@ -33,7 +33,6 @@ namespace LormeLix.View
         /// </summary>
         private void WindowToast_Loaded(object sender, RoutedEventArgs e)
         {
-            var mainWindow = Application.Current.MainWindow;
             Matrix m = PresentationSource.FromVisual(this).CompositionTarget.TransformToDevice;
             Left = (GetScreenResolution().Width / m.M11 - this.ActualWidth) / 2;
             Top = GetScreenResolution().Height / m.M22 - this.ActualHeight * 4;
