@@ -51,7 +51,7 @@ namespace LormeLix
         /// Set to false only while undo removes strokes, so that removal's own StrokesChanged event
         /// is not pushed back onto the stack.
         /// </summary>
-        private bool _handle = true;
+        private bool _isRecordingStrokes = true;
 
         private bool _isSupportScreenshot = true;
 
@@ -160,7 +160,7 @@ namespace LormeLix
         /// </summary>
         private void Strokes_StrokesChanged(object sender, StrokeCollectionChangedEventArgs e)
         {
-            if (_handle)
+            if (_isRecordingStrokes)
             {
                 _stack.Push(e.Added);
             }
@@ -181,14 +181,14 @@ namespace LormeLix
 
         private void ButtonUndo_Click(object sender, RoutedEventArgs e)
         {
-            _handle = false;
+            _isRecordingStrokes = false;
             // Undo with an empty stack does nothing.
             if (_stack.Count > 0)
             {
-                // Remove raises StrokesChanged synchronously, while _handle is still false.
+                // Remove raises StrokesChanged synchronously, while _isRecordingStrokes is still false.
                 ClientInkCanvas.Strokes.Remove(_stack.Pop());
             }
-            _handle = true;
+            _isRecordingStrokes = true;
         }
 
         private void ButtonClear_Click(object sender, RoutedEventArgs e)
