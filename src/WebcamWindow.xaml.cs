@@ -255,16 +255,16 @@ namespace LormeLix
         /// Rebuilds the list only when the set of device IDs changes: previous {A,B} and now {B,A}
         /// returns early, {A,C} rebuilds.
         /// </summary>
-        public async void LoadCameraList(bool _isFirstTimeLoad = false)
+        public async void LoadCameraList(bool isFirstTimeLoad = false)
         {
             // 讀取初始設備列表
             var devicesInfo = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
             // Until a load has finished there is no snapshot to compare with, so this load counts
             // as the first.
-            _isFirstTimeLoad |= _previousVideoDevices == null;
+            isFirstTimeLoad |= _previousVideoDevices == null;
 
             // 檢查設備是否有更動
-            bool noChanges = !_isFirstTimeLoad &&
+            bool noChanges = !isFirstTimeLoad &&
                             devicesInfo.Count == _previousVideoDevices.Count &&
                             devicesInfo.All(device => _previousVideoDevices.Any(prevDevice => prevDevice.Id == device.Id));
 
@@ -304,7 +304,7 @@ namespace LormeLix
                 }
                 else 
                 {
-                    if (_isFirstTimeLoad)
+                    if (isFirstTimeLoad)
                     {
                         // 假設使用者的預設camera非此設備且不存在則選此Camera
                         var defaultCamera = devicesInfo.FirstOrDefault(); // First Camera in list      
