@@ -221,7 +221,7 @@ namespace LormeLix
             }
         }
 
-        private void ButtonRemoveBlockedApp_Click(object sender, RoutedEventArgs e)
+        private void ButtonRemoveAllowedApp_Click(object sender, RoutedEventArgs e)
         {
             // The × button's DataContext is the tile's InstalledAppItem.
             if (!((sender as FrameworkElement)?.DataContext is InstalledAppItem item)) return;
