@@ -186,8 +186,7 @@ namespace LormeLix
 
                 var xml = File.ReadAllText(manifestPath, System.Text.Encoding.UTF8);
 
-                // Parse as a real XmlDocument so we don't need System.Xml.Linq (which is
-                // not reliably available in the plain .NET Framework desktop analysis assembly set).
+                // Parsed as an XmlDocument, so the XPath queries below can use namespace prefixes.
                 var doc = new XmlDocument();
                 // With no resolver, DTDs and external entities referenced by the manifest are not
                 // fetched.

@@ -219,7 +219,7 @@ namespace LormeLix
 		}
 
 		/// <summary>
-		/// The window's HWND is invalid until TargetSource is initialized.
+		/// The window's HWND does not exist until its source is initialized.
 		/// Re-center the picker on the owner window using physical pixels.
 		/// </summary>
 		private void Picker_SourceInitialized(object sender, EventArgs e)

@@ -19,8 +19,8 @@ using WpfResources = LormeLix.Properties.Resources;
 namespace LormeLix
 {
     /// <summary>
-    /// Base window that raises PropertyChanged so the XAML bindings to MicEnable, Rotation, ScaleX
-    /// and ScaleY pick up changes made in code.
+    /// Base window that raises PropertyChanged so the XAML bindings to a window's own properties
+    /// (here MicEnable, Rotation, ScaleX and ScaleY) pick up changes made in code.
     /// </summary>
     public class WindowNotifier : System.Windows.Window, System.ComponentModel.INotifyPropertyChanged
     {
