@@ -243,7 +243,7 @@ namespace LormeLix
             this.Activate();
             this.Topmost = true;
             this.Topmost = false;
-            (this as Window).Focus();
+            Focus();
         }
 
         /// <summary>
@@ -483,12 +483,12 @@ namespace LormeLix
         {
             if (GridService.Visibility == Visibility.Visible)
             {
-                Version ver1_10_0 = new Version("1.10.0.0");
+                Version newestVersion = new Version(Config.HomeOnboardingNewestVersion);
                 Version v = new Version(Settings.Default.HomeOnboardingVersion);
-                if (v.CompareTo(ver1_10_0) < 0)
+                if (v.CompareTo(newestVersion) < 0)
                 {
                     GridServiceTutorial.Visibility = Visibility.Visible;
-                    Settings.Default.HomeOnboardingVersion = "1.10.0.0";
+                    Settings.Default.HomeOnboardingVersion = Config.HomeOnboardingNewestVersion;
                     Settings.Default.Save();
                     GridService.Visibility = Visibility.Collapsed;
                     Log.srvlog.Info($"[GridService_IsVisibleChanged] save HomeOnboardingVersion: {Settings.Default.HomeOnboardingVersion}");
@@ -669,8 +669,7 @@ namespace LormeLix
         private void ButtonFavorite_Click(object sender, RoutedEventArgs e)
         {
             //  Click Favorite button to save/delete Host object to/from Settings.
-            Object selectedItem = ComboBoxDevices.SelectedItem;
-            Host host = selectedItem as Host;
+            Host host = ComboBoxDevices.SelectedItem as Host;
             if (host != null)
             {
                 // Favorites are matched by Uid, so a host whose name or address has changed is
