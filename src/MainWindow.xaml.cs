@@ -1444,8 +1444,8 @@ namespace LormeLix
 
             // The timeout measures idle time, not total time. Each tick compares now with the last
             // progress event, or with the start if no progress has arrived yet. With a
-            // Config.FileDownloadTimeout of 30, a large file that reports progress every few
-            // seconds never times out, while one that stalls for 30 seconds is cancelled.
+            // Config.FileDownloadTimeout of 60, a large file that reports progress every few
+            // seconds never times out, while one that stalls for 60 seconds is cancelled.
             var startTimestamp = DateTime.Now;
             DateTime? lastProgressTimestamp = null;
             bool timeoutTriggered = false;
