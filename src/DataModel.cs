@@ -328,11 +328,11 @@ namespace LormeLix
         {
             // More than 15 frames queued gives 30 fps. Fewer than 5 gives defaultBufferSize, which
             // is 10 fps. Anything else gives 20 fps.
-            if (videoBuffer.Count > (double)defaultBufferSize * 1.5)
+            if (videoBuffer.Count > defaultBufferSize * 1.5)
             {
                 frameRate = 30;
             }
-            else if(videoBuffer.Count < (double)defaultBufferSize * 0.5)
+            else if(videoBuffer.Count < defaultBufferSize * 0.5)
             {
                 frameRate = defaultBufferSize;
             }
