@@ -295,8 +295,8 @@ namespace LormeLix
                                 // the cursor at its own size.
                                 DrawIconEx(
                                     intPtr,
-                                    cursorInfo.ptScreenPos.x - ((int)iconInfo.xHotspot) - output.Description.DesktopBounds.Left,
-                                    cursorInfo.ptScreenPos.y - ((int)iconInfo.yHotspot) - output.Description.DesktopBounds.Top,
+                                    cursorInfo.ptScreenPos.x - iconInfo.xHotspot - output.Description.DesktopBounds.Left,
+                                    cursorInfo.ptScreenPos.y - iconInfo.yHotspot - output.Description.DesktopBounds.Top,
                                     cursorInfo.hCursor,
                                     0, 0, 0, 0, DI_NORMAL);
                             }
