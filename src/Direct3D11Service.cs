@@ -280,7 +280,7 @@ namespace LormeLix
                     {
                         // Passing false keeps the copied frame contents instead of discarding them
                         // before GDI draws.
-                        IntPtr intPtr = gdiSurface.GetDC(false);
+                        IntPtr hdc = gdiSurface.GetDC(false);
                         CURSORINFO cursorInfo = new CURSORINFO();
                         // GetCursorInfo fails unless cbSize is set beforehand.
                         cursorInfo.cbSize = Marshal.SizeOf(typeof(CURSORINFO));
@@ -294,7 +294,7 @@ namespace LormeLix
                                 // 2000 and hotspot 5, the cursor is drawn at x 75. Zero sizes draw
                                 // the cursor at its own size.
                                 DrawIconEx(
-                                    intPtr,
+                                    hdc,
                                     cursorInfo.ptScreenPos.x - iconInfo.xHotspot - output.Description.DesktopBounds.Left,
                                     cursorInfo.ptScreenPos.y - iconInfo.yHotspot - output.Description.DesktopBounds.Top,
                                     cursorInfo.hCursor,
