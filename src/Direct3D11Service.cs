@@ -81,7 +81,7 @@ namespace LormeLix
         private static extern bool GetIconInfo(IntPtr hIcon, out ICONINFO piconinfo);
 
         [DllImport("gdi32.dll")]
-        private static extern IntPtr DeleteObject(IntPtr hDc);
+        private static extern IntPtr DeleteObject(IntPtr hObject);
 
         public Direct3D11Service()
         {
