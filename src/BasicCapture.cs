@@ -126,7 +126,7 @@ namespace LormeLix
             // are returned. Otherwise no further frames would arrive.
             if ((now - lastFrameTime).TotalMilliseconds < Interval.TotalMilliseconds)
             {
-                using (var frame1 = sender.TryGetNextFrame())
+                using (var skippedFrame = sender.TryGetNextFrame())
                 {
 
                 }
