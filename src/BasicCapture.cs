@@ -183,7 +183,8 @@ namespace LormeLix
                         targetHeight = lastSize.Height;
                     }
 
-                    // fixbug1420 Invalid client resolution for Room feature
+                    // The receiver is told the target size, padded for a window, as this client's
+                    // resolution.
 
                     _manager.CaptureItem.TargetWidth = targetWidth;
                     _manager.CaptureItem.TargetHeight = targetHeight;
