@@ -171,18 +171,18 @@ public class JsonFactory
 		_jsonData = new JsonData();
 		// Any mode other than Image or Video leaves this empty, so "mediaType" is sent as an empty
 		// string.
-		string text = "";
+		string mediaType = "";
 		switch (mode)
 		{
 		case ServiceMode.Image:
-			text = "image";
+			mediaType = "image";
 			break;
 		case ServiceMode.Video:
-			text = "video";
+			mediaType = "video";
 			break;
 		}
 		_jsonData["type"] = "playMedia";
-		_jsonData["mediaType"] = text;
+		_jsonData["mediaType"] = mediaType;
 		_jsonData["total"] = urlList.Count;
 		_jsonData["index"] = index;
 		_jsonData["startTimeMs"] = startTimeMs;
