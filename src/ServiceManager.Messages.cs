@@ -1099,7 +1099,7 @@ namespace LormeLix
                         _castFps = (int)msgJson["fps"];
                         if (CurrentMode == ServiceMode.WinAndroid)
                         {
-                            sample?.SetInterval(_castFps);
+                            _captureApplication?.SetInterval(_castFps);
                         }
                         if (CurrentMode == ServiceMode.Camera && _openCvCapturer != null)
                         {

@@ -25,7 +25,7 @@ namespace LormeLix
         private const uint EventObjectCreate = 0x8000;
         private const uint EventObjectShow = 0x8002;
 
-        private BasicSampleApplication sample;
+        private BasicSampleApplication _captureApplication;
         private Picker _picker;
         private MirrorItem _captureItemBackup;
         private IntPtr _allowlistWinEventHook;
@@ -261,7 +261,7 @@ namespace LormeLix
                                         if (itemPreviousSelect != null)
                                         {
                                             this.CaptureItem = lastSelectedItem;
-                                            sample.StartCaptureFromItem(itemPreviousSelect, _castFps);
+                                            _captureApplication.StartCaptureFromItem(itemPreviousSelect, _castFps);
                                             this.SetClientCanvas();
                                             iddReadyTcs.SetResult(true);
                                         }
@@ -328,7 +328,7 @@ namespace LormeLix
                         if (itemPreviousSelect != null)
                         {
                             this.CaptureItem = lastSelectedItem;
-                            sample.StartCaptureFromItem(itemPreviousSelect, _castFps);
+                            _captureApplication.StartCaptureFromItem(itemPreviousSelect, _castFps);
                             this.SetClientCanvas();
                             Log.srvlog.Info($"[StartCreatePickerAsync] Preferred monitor cast, monitorIndex : {monitorIndex}");
                             return true;
@@ -358,7 +358,7 @@ namespace LormeLix
                         }
                         Util.SetForegroundWindow(item.Handle);
                         this.CaptureItem = item;
-                        sample.StartCaptureFromItem(itemWindow, _castFps);
+                        _captureApplication.StartCaptureFromItem(itemWindow, _castFps);
                         t.SetResult(true);
                         this.SetClientCanvas();
                     }
@@ -380,7 +380,7 @@ namespace LormeLix
                         if (itemMonitor != null)
                         {
                             this.CaptureItem = item;
-                            sample.StartCaptureFromItem(itemMonitor, _castFps);
+                            _captureApplication.StartCaptureFromItem(itemMonitor, _castFps);
                             DisableToastRegistry();
                             t.SetResult(true);
                             this.SetClientCanvas();
@@ -417,7 +417,7 @@ namespace LormeLix
 
         public void StopCapturePickerItem()
         {
-            sample.StopCapture();
+            _captureApplication.StopCapture();
             Log.srvlog.Debug("Restore toast registry in StopCapturePickerItem");
             RestoreToastRegistry();
             IsSpecifiedWindow = false;

@@ -138,7 +138,7 @@ namespace LormeLix
                     }
                 }
 
-                sample.StartCaptureFromItem(item, _castFps);
+                _captureApplication.StartCaptureFromItem(item, _castFps);
             }
             else
             {

@@ -63,7 +63,7 @@ namespace LormeLix
                 }
             }
 
-            sample = new BasicSampleApplication();
+            _captureApplication = new BasicSampleApplication();
             _d3d11Service = new Direct3D11Service();
             _d3d9Service = new Direct3D9Service();
             _renderWindow = new RenderWindow();
@@ -566,7 +566,7 @@ namespace LormeLix
                                             Util.ShowWindowAsync(CaptureItem.Handle, 1);
                                         }
                                         Util.SetForegroundWindow(CaptureItem.Handle);
-                                        sample.StartCaptureFromItem(item, _castFps);
+                                        _captureApplication.StartCaptureFromItem(item, _castFps);
                                         SetClientCanvas();
                                     }
                                     IsSpecifiedWindow = true;
@@ -625,7 +625,7 @@ namespace LormeLix
                                     GraphicsCaptureItem item = CaptureHelper.CreateItemForMonitor(CaptureItem.Handle);
                                     if (item != null)
                                     {
-                                        sample.StartCaptureFromItem(item, _castFps);
+                                        _captureApplication.StartCaptureFromItem(item, _castFps);
                                         SetClientCanvas();
                                     }
                                     IsSpecifiedWindow = true;
