@@ -42,7 +42,7 @@ namespace LormeLix
         {
             _picker = new Picker();
             var sourceWindows = LormeLix.Service.ScreenCapture.WindowEnumerator.FindAll();
-            var t = new TaskCompletionSource<bool>();
+            var pickerResult = new TaskCompletionSource<bool>();
             foreach (var window in sourceWindows)
             {
                 // Untitled windows are never listed.
@@ -86,14 +86,13 @@ namespace LormeLix
 
                 Log.srvlog.Debug($"[StartCreatePickerAsync] Capturing window: Title=\"{window.Title}\" ClassName=\"{window.ClassName}\" Handle={window.Hwnd} PID={processId} Size={width}x{height} Module=\"{exePath}\"");
 
-                BitmapImage ThumbnailBitmapImage = new BitmapImage();
-                ThumbnailBitmapImage = ThumbnailImageCapture.CaptureWindow(window.Hwnd, width, height, iconBitmap);
+                BitmapImage thumbnailBitmapImage = ThumbnailImageCapture.CaptureWindow(window.Hwnd, width, height, iconBitmap);
 
                 var item = new MirrorItem
                 {
                     Name = window.Title,
                     Handle = window.Hwnd,
-                    ThumbnailBitmapImage = ThumbnailBitmapImage,
+                    ThumbnailBitmapImage = thumbnailBitmapImage,
                     IconImage = iconBitmap != null ? ThumbnailImageCapture.ConvertToBitmapImage(iconBitmap) : null,
                     ItemType = MirrorItem.Type.Window,
                     Area = window.Bounds
@@ -126,8 +125,7 @@ namespace LormeLix
 
             foreach (var m in monitors)
             {
-                BitmapImage ThumbnailBitmapImage = new BitmapImage();
-                ThumbnailBitmapImage = ThumbnailImageCapture.CaptureScreen(m.Hmon, m.ScreenSize, m.MonitorArea);
+                BitmapImage thumbnailBitmapImage = ThumbnailImageCapture.CaptureScreen(m.Hmon, m.ScreenSize, m.MonitorArea);
                 // The number shown comes from the digits in the device name, so "\\.\DISPLAY2"
                 // gives "2". It does not come from the enumeration position used by
                 // PreferredMonitorIndex.
@@ -160,7 +158,7 @@ namespace LormeLix
                 {
                     Name = Resources.Window_Mirror_Screen + monitorNumber,
                     Handle = m.Hmon,
-                    ThumbnailBitmapImage = ThumbnailBitmapImage,
+                    ThumbnailBitmapImage = thumbnailBitmapImage,
                     ItemType = monitorType,
                     IsSelected = isSelectedMonitor,
                     Area = m.MonitorArea
@@ -359,7 +357,7 @@ namespace LormeLix
                         Util.SetForegroundWindow(item.Handle);
                         this.CaptureItem = item;
                         _captureApplication.StartCaptureFromItem(itemWindow, _castFps);
-                        t.SetResult(true);
+                        pickerResult.SetResult(true);
                         this.SetClientCanvas();
                     }
                 }
@@ -382,7 +380,7 @@ namespace LormeLix
                             this.CaptureItem = item;
                             _captureApplication.StartCaptureFromItem(itemMonitor, _castFps);
                             DisableToastRegistry();
-                            t.SetResult(true);
+                            pickerResult.SetResult(true);
                             this.SetClientCanvas();
                         }
                         else if (item.ItemType == MirrorItem.Type.IndirectDisplay && this.ExtendedDesktop)
@@ -406,13 +404,13 @@ namespace LormeLix
             {
                 // TrySetResult, because a selection may already have completed the task before the
                 // window closes.
-                t.TrySetResult(false);
+                pickerResult.TrySetResult(false);
             };
 
             _picker.ShowDialog();
             _picker.Activate();
 
-            return await t.Task;
+            return await pickerResult.Task;
         }
 
         public void StopCapturePickerItem()
@@ -447,8 +445,7 @@ namespace LormeLix
 
             foreach (var m in currentMonitors)
             {
-                BitmapImage ThumbnailBitmapImage = new BitmapImage();
-                ThumbnailBitmapImage = ThumbnailImageCapture.CaptureScreen(m.Hmon, m.ScreenSize, m.MonitorArea);
+                BitmapImage thumbnailBitmapImage = ThumbnailImageCapture.CaptureScreen(m.Hmon, m.ScreenSize, m.MonitorArea);
                 var monitorNumber = new string(m.DeviceName.Where(char.IsDigit).ToArray());
                 var monitorType = m.IsPrimary ? MirrorItem.Type.PrimaryScreen : MirrorItem.Type.Screen;
 
@@ -464,7 +461,7 @@ namespace LormeLix
                     {
                         Name = Resources.Window_Mirror_ExtendScreen,
                         Handle = m.Hmon,
-                        ThumbnailBitmapImage = ThumbnailBitmapImage,
+                        ThumbnailBitmapImage = thumbnailBitmapImage,
                         ItemType = MirrorItem.Type.IndirectDisplay,
                         IsSelected = _picker.SelectItem?.Name == Resources.Window_Mirror_ExtendScreen ? _picker.SelectItem.IsSelected : false,
                         Area = m.MonitorArea
@@ -491,7 +488,7 @@ namespace LormeLix
                     {
                         Name = Resources.Window_Mirror_Screen + monitorNumber,
                         Handle = m.Hmon,
-                        ThumbnailBitmapImage = ThumbnailBitmapImage,
+                        ThumbnailBitmapImage = thumbnailBitmapImage,
                         ItemType = monitorType,
                         IsSelected = _picker.SelectItem?.Name == Resources.Window_Mirror_Screen + monitorNumber ? _picker.SelectItem.IsSelected : false,
                         Area = m.MonitorArea
@@ -555,7 +552,7 @@ namespace LormeLix
             if (_picker?.WindowAppList == null)
                 return;
 
-            bool isOwned = _picker.WindowAppList.Any(app => (IntPtr)app.Handle == hwnd);
+            bool isOwned = _picker.WindowAppList.Any(app => app.Handle == hwnd);
             if (!isOwned)
                 return;
 
@@ -596,30 +593,30 @@ namespace LormeLix
 
                 if (shouldRemove)
                 {
-                    EventHander(hwnd);
+                    RemovePickerWindow(hwnd);
                 }
             }
             else if (eventType == EVENT_SYSTEM_MINIMIZESTART)
             {
-                EventHander(hwnd);
+                RemovePickerWindow(hwnd);
             }
         }
 
-        private void EventHander(IntPtr hwnd)
+        private void RemovePickerWindow(IntPtr hwnd)
         {
-            var windowToRemove = _picker.WindowAppList.FirstOrDefault(app => (IntPtr)app.Handle == hwnd);
+            var windowToRemove = _picker.WindowAppList.FirstOrDefault(app => app.Handle == hwnd);
             if (windowToRemove != null)
             {
                 _picker.WindowAppList.Remove(windowToRemove);
-                Log.srvlog.Info($"EventHander call remove WindowAppList due to window is hide or minimized.");
+                Log.srvlog.Info($"RemovePickerWindow call remove WindowAppList due to window is hide or minimized.");
 
                 // Removing the window that is being cast also closes the picker and stops the
                 // service.
-                if ((IntPtr)CaptureItem.Handle == hwnd)
+                if (CaptureItem.Handle == hwnd)
                 {
                     _picker?.Close();
                     StopService();
-                    Log.srvlog.Info($"EventHander call StopService due to mirror-up window is closed.");
+                    Log.srvlog.Info($"RemovePickerWindow call StopService due to mirror-up window is closed.");
                 }
             }
         }
