@@ -93,16 +93,14 @@ namespace LormeLix
         IntPtr hWinEventHook, uint eventType, IntPtr hWnd,
         int idObject, int idChild, uint dwEventThread, uint dwmsEventTime)
         {
-            const uint EVENT_OBJECT_CREATE = 0x8000u;
-            const uint EVENT_OBJECT_SHOW = 0x8002u;
             const int OBJID_WINDOW = 0;
             const int CHILDID_SELF = 0;
             const uint GA_ROOT = 2u;
 
             // Only creation or showing of the window object itself matters. Child objects and
             // other events are ignored.
-            if (eventType != EVENT_OBJECT_CREATE &&
-                eventType != EVENT_OBJECT_SHOW)
+            if (eventType != EventObjectCreate &&
+                eventType != EventObjectShow)
                 return;
 
             if (idObject != OBJID_WINDOW || idChild != CHILDID_SELF)
@@ -419,7 +417,7 @@ namespace LormeLix
                             _d3d9Service.SetOffscreenFormat(false);
                             d3dinit = true;
                         }
-                        _d3d9Service.DrawFrame(width, height, (IntPtr)_d3d9Service.CapturePointer, _webcamWindow, _webcamWindow.d3dImage, _renderTokenSource.Token);
+                        _d3d9Service.DrawFrame(width, height, _d3d9Service.CapturePointer, _webcamWindow, _webcamWindow.d3dImage, _renderTokenSource.Token);
                         // The capture button sets the flag. One frame is copied row by row into a
                         // bitmap, then the flag clears; at 1280 wide a row is 5,120 bytes.
                         if (_cameraFlag)
@@ -464,14 +462,12 @@ namespace LormeLix
             {
                 case ServiceMode.Mirror:
                     _tcpMediaManager?.Close();
-                    var g1 = new JsonFactory().GetStopCallTcpJson("up");
-                    _client.Send(g1, SocketClientService.InfoType.Command);
+                    _client.Send(new JsonFactory().GetStopCallTcpJson("up"), SocketClientService.InfoType.Command);
                     break;
                 case ServiceMode.Camera:
                     _tcpMediaManager?.Close();
                     _renderTokenSource.Cancel();
-                    var g2 = new JsonFactory().GetStopCallTcpJson("up");
-                    _client.Send(g2, SocketClientService.InfoType.Command);
+                    _client.Send(new JsonFactory().GetStopCallTcpJson("up"), SocketClientService.InfoType.Command);
                     break;
                 default:
                     break;
@@ -742,8 +738,7 @@ namespace LormeLix
             _openCvCapturer.ArgbCallback -= OpenCvArgbCallback;
             _openCvCapturer.Stop();
             _openCvCapturer = new OpenCvCapturer(_castFps, SelectCamera.Index);
-            var result = await _openCvCapturer.InitializeAsync();
-            bool available = result;
+            bool available = await _openCvCapturer.InitializeAsync();
             
             // Update UI visibility based on camera availability
             Application.Current.Dispatcher.Invoke(() =>
