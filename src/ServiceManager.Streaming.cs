@@ -97,7 +97,7 @@ namespace LormeLix
         }
 
         /// <summary>
-        /// Wrapper for StartWebRTCService: serializes lifecycle operations.
+        /// Wrapper for StartWebRtcMain: serializes lifecycle operations.
         /// </summary>
         private async Task StartWebRTCServiceAsync(string sdpHost)
         {
@@ -918,7 +918,7 @@ namespace LormeLix
 
                 if (_webcamWindow != null)
                 {
-                    _webcamWindow.Rotation = (int)rotation;
+                    _webcamWindow.Rotation = rotation;
                     // The front camera preview is mirrored. At 0 and 180 degrees the flip is on X.
                     // At 90 and 270 the flip is on Y, because the image is rotated a quarter turn
                     // before display.
@@ -965,7 +965,7 @@ namespace LormeLix
 
                 if (_webcamWindow != null)
                 {
-                    _webcamWindow.Rotation = (int)rotation;
+                    _webcamWindow.Rotation = rotation;
                     _webcamWindow.ScaleX = 1;
                     _webcamWindow.ScaleY = 1;
                 }
@@ -976,7 +976,7 @@ namespace LormeLix
                 // The height is fixed and the width follows the camera aspect ratio. Example: a
                 // 1280x720 camera with a scaled height of 720 gives 720 * 1280 / 720 = 1280.
                 _webRTCService?.GetSession().WebRtc.SetVideoCapturer((int)(Config.CastResolutionFullHeight * _castRatio) * w / h, (int)(Config.CastResolutionFullHeight * _castRatio),
-                    (int)rotation,
+                    rotation,
                     _castFps, _castMinBitrate, _castMaxBitrate);
                 _webRTCService?.GetSession().WebRtc.SetVideoTrackEnabled(true);
                 _captureWidth = w;
