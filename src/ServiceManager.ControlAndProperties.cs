@@ -210,7 +210,7 @@ namespace LormeLix
                 }
                 // Binds local UDP port 20002, the same port the request goes to. If that port is
                 // already in use the constructor throws and the test returns false.
-                using var client = new UdpClient(20002);
+                using var client = new UdpClient(Config.udpBroadcastPort);
 
                 // The test URL is built from the address the host reported for this client;
                 // without it there is nothing to probe.
@@ -230,7 +230,7 @@ namespace LormeLix
 
                 // The request goes to the display's address on port 20002, and the reply is
                 // expected back on the same local port.
-                await client.SendAsync(buffer, buffer.Length, new IPEndPoint(IPAddress.Parse(ip), 20002));
+                await client.SendAsync(buffer, buffer.Length, new IPEndPoint(IPAddress.Parse(ip), Config.udpBroadcastPort));
                 Log.srvlog.Debug($"[HttpTest] send {json}");
 
                 DateTime startTime = DateTime.Now;

@@ -45,11 +45,11 @@ namespace LormeLix
 
             // Bound to local port 20002, the same port the host is addressed on. The constructor
             // throws if that port is already in use on this machine.
-            using (UdpClient udpClient = new UdpClient(20002))
+            using (UdpClient udpClient = new UdpClient(Config.udpBroadcastPort))
             {
                 string json = new JsonFactory().GetNetworkTestStartJson();
                 byte[] data = Encoding.UTF8.GetBytes(json);
-                await udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), 20002));
+                await udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), Config.udpBroadcastPort));
                 Log.srvlog.Debug($"[SearchForNetworkTest] send {json}");
                 DateTime startTime = DateTime.Now;
                 while (true)
@@ -202,7 +202,7 @@ namespace LormeLix
             {
                 string json = new JsonFactory().GetNetworkTestStopJson();
                 byte[] data = Encoding.UTF8.GetBytes(json);
-                var sendTask = udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), 20002));
+                var sendTask = udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), Config.udpBroadcastPort));
                 // The send is bounded by TestCommandTimeout. True means the datagram left in time,
                 // not that the host acknowledged it.
                 if (await Task.WhenAny(sendTask, Task.Delay(Config.TestCommandTimeout)) == sendTask)
@@ -443,7 +443,7 @@ namespace LormeLix
 
             SearchDeviceTestList = new ObservableCollection<ScanModeInfo>
             {
-                new ScanModeInfo { Type = ScanModeType.UDPBroadcast, Port = 20002, Description = "Device search port" },
+                new ScanModeInfo { Type = ScanModeType.UDPBroadcast, Port = Config.udpBroadcastPort, Description = "Device search port" },
                 new ScanModeInfo { Type = ScanModeType.MulticastUDP, Port = Config.MulticastUdpPort, Description = "Multicast mDNS" }
             };
             foreach (ScanModeInfo item in SearchDeviceTestList)
@@ -454,9 +454,9 @@ namespace LormeLix
 
             MiracastTestList = new ObservableCollection<ScanModeInfo>
             {
-                new ScanModeInfo { Type = ScanModeType.TCP, Port = 7236, Description = "P2P handshake" },
-                new ScanModeInfo { Type = ScanModeType.TCP, Port = 7250, Description = "OverInfra handshake" },
-                new ScanModeInfo {  Type = ScanModeType.TCP, Port = 50000, Description = "Touchback" }
+                new ScanModeInfo { Type = ScanModeType.TCP, Port = Config.miracastClientTcpPort, Description = "P2P handshake" },
+                new ScanModeInfo { Type = ScanModeType.TCP, Port = Config.miracastHostTcpPort, Description = "OverInfra handshake" },
+                new ScanModeInfo {  Type = ScanModeType.TCP, Port = Config.miracastClientTcpTouchPort, Description = "Touchback" }
             };
             foreach (ScanModeInfo item in MiracastTestList)
             {
@@ -468,7 +468,7 @@ namespace LormeLix
             // own progress step whenever it finishes.
             WiFiDirectScanTest(p2pInfo);
             // Inclusive range of twenty UDP ports, each with no description.
-            for (int i = 9980; i <= 9999; i++)
+            for (int i = Config.miracastMinPort; i <= Config.miracastMaxPort; i++)
             {
                 ScanModeInfo info = new ScanModeInfo { Type = ScanModeType.UDP, Port = i };
                 MiracastTestList.Add(info);
