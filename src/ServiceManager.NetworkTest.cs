@@ -558,15 +558,13 @@ namespace LormeLix
                     {
                         foreach (Wlan.WlanBssEntry bss in wlanIface.GetNetworkBssList())
                         {
-                            Wlan.WlanBssEntry tmpBss = bss;
-
                             // BitConverter.ToString writes hyphenated upper-case hex, so bytes 0A
                             // 1B 2C 3D 4E 5F become "0A-1B-2C-3D-4E-5F". The target must use the
                             // same form, and both sides are upper-cased so letter case does not
                             // matter.
-                            if (BitConverter.ToString(tmpBss.dot11Bssid).ToUpper() == targetBssid.ToUpper())
+                            if (BitConverter.ToString(bss.dot11Bssid).ToUpper() == targetBssid.ToUpper())
                             {
-                                string ssid = Encoding.ASCII.GetString(tmpBss.dot11Ssid.SSID).Trim('\0');
+                                string ssid = Encoding.ASCII.GetString(bss.dot11Ssid.SSID).Trim('\0');
                                 Log.srvlog.Debug("[Miracast P2P]  find the same Bssid Device.");
                                 return true;
                             }
@@ -587,8 +585,7 @@ namespace LormeLix
             switch (info.Type)
             {
                 case ScanModeType.TCP:
-                    bool testTCPresult = await TcpTest(ip, info.Port, sendMessage);
-                    info.Result = testTCPresult ? ScanModeResult.Success : ScanModeResult.Fail;
+                    info.Result = (await TcpTest(ip, info.Port, sendMessage)) ? ScanModeResult.Success : ScanModeResult.Fail;
                     break;
                 case ScanModeType.UDP:
                     info.Result = (await UdpTest(ip, info.Port)) ? ScanModeResult.Success : ScanModeResult.Fail;
