@@ -409,14 +409,14 @@ namespace LormeLix
                 // true.
                 controlDeviceInfos.First().IsFirstMemberInGroup = true;
                 controlDeviceInfos.Last().IsLastMemberInGroup = true;
-                for (int playerFor = controlDeviceInfos.Count() - 1, playerRev = 0; playerFor > 0 && playerRev < controlDeviceInfos.Count() - 1; playerFor--, playerRev++)
+                for (int fromEnd = controlDeviceInfos.Count() - 1, fromStart = 0; fromEnd > 0 && fromStart < controlDeviceInfos.Count() - 1; fromEnd--, fromStart++)
                 {
                     // Walks both ends toward the middle: an item opens a group when its Status
                     // differs from the one before it and closes one when it differs from the one
                     // after. For Mirror, Mirror, Receive the first flags are true, false, true and
                     // the last flags are false, true, true.
-                    controlDeviceInfos[playerFor].IsFirstMemberInGroup = (controlDeviceInfos[playerFor].Status == controlDeviceInfos[playerFor - 1].Status) ? false : true;
-                    controlDeviceInfos[playerRev].IsLastMemberInGroup = (controlDeviceInfos[playerRev].Status == controlDeviceInfos[playerRev + 1].Status) ? false : true;
+                    controlDeviceInfos[fromEnd].IsFirstMemberInGroup = (controlDeviceInfos[fromEnd].Status == controlDeviceInfos[fromEnd - 1].Status) ? false : true;
+                    controlDeviceInfos[fromStart].IsLastMemberInGroup = (controlDeviceInfos[fromStart].Status == controlDeviceInfos[fromStart + 1].Status) ? false : true;
                 }
             }
         }
@@ -506,7 +506,7 @@ namespace LormeLix
                 {
                     if (ClientCanvas != null && ClientCanvas.IsClosed == false)
                     {
-                        ((Window)ClientCanvas).MoveToDesktop(args.NewDesktop);
+                        ClientCanvas.MoveToDesktop(args.NewDesktop);
                     }
                 }));
             };
