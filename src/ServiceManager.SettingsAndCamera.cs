@@ -37,24 +37,12 @@ using System.Windows.Media;
 using Point = System.Drawing.Point;
 using OpenCvSharp;
 using Makaretu.Dns;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
-using System.Windows.Threading;
-using System.Windows.Forms;
-using Microsoft.Win32;
-using NAudio.Wave;
-using OpenCvSharp;
 using static LormeLix.SocketClientService;
-using LormeLix.Properties;
-using System.Windows.Controls;
-using System.Windows.Media;
 using static LormeLix.WebRTCService;
-using System.Threading;
 using Windows.Networking.Connectivity;
 using static LormeLix.ServiceManager;
 using Windows.Storage;
 using System.Diagnostics.Eventing.Reader;
-using System.Windows;
 using OpenCvCapturer = LormeLix.Service.OpenCvCapturer;
 
 namespace LormeLix
@@ -119,20 +107,20 @@ namespace LormeLix
                 if (CaptureItem.Handle == IntPtr.Zero || CaptureItem.IsWindow)
                     return;
 
-                var modesAllowed = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
+                var allowedExePaths = AllowlistedExePaths.Select(ae => ae.ExecutablePath).ToList();
 
                 if (value)
                 {
                     // Enabling with an empty allow list changes nothing. Disabling always resets
                     // using the current list.
-                    if (modesAllowed.Count > 0)
+                    if (allowedExePaths.Count > 0)
                     {
-                        Picker.ApplyAllowlistDisplayAffinityAsync(modesAllowed);
+                        Picker.ApplyAllowlistDisplayAffinityAsync(allowedExePaths);
                     }
                 }
                 else
                 {
-                    Picker.ResetAllowlistDisplayAffinityAsync(modesAllowed);
+                    Picker.ResetAllowlistDisplayAffinityAsync(allowedExePaths);
                 }
             }
         }
@@ -188,7 +176,7 @@ namespace LormeLix
 
         /// <summary>
         /// [Toast Policy] Disable system notifications (Toast) via Registry during mirroring.
-        /// Thread-safe, idempotent operation with markFlag for crash recovery.
+        /// Thread-safe, idempotent operation with ToastDisabledByApp for crash recovery.
         /// </summary>
         public void DisableToastRegistry()
         {
@@ -245,7 +233,7 @@ namespace LormeLix
 
         /// <summary>
         /// [Toast Policy] Restore system notifications (Toast) via Registry after mirroring ends.
-        /// Thread-safe, idempotent operation that clears markFlag.
+        /// Thread-safe, idempotent operation that clears ToastDisabledByApp.
         /// </summary>
         public void RestoreToastRegistry()
         {
