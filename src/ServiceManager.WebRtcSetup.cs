@@ -23,7 +23,6 @@ using Windows.Security.Cryptography;
 using Makaretu.Dns;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
-using buildModel = LormeLix.Properties.Resources;
 using System.Windows.Media;
 using System.Windows.Interop;
 using System.Windows.Controls;
@@ -62,13 +61,13 @@ namespace LormeLix
             // If the saved camera ID is not among the devices, index 0 is used, not
             // Config.CameraDefaultIndex.
             int selectIndex = 0;
-            List<DeviceInformation> Devices = videoCaptureDevice.ToList<DeviceInformation>();
+            List<DeviceInformation> devices = videoCaptureDevice.ToList<DeviceInformation>();
 
             DeviceInformation selectCameraInfo;
-            selectCameraInfo = Devices.FirstOrDefault(x => x.Id == SelectCamera.ID);
+            selectCameraInfo = devices.FirstOrDefault(x => x.Id == SelectCamera.ID);
             if(selectCameraInfo != null)
             {
-                selectIndex = Devices.IndexOf(selectCameraInfo);
+                selectIndex = devices.IndexOf(selectCameraInfo);
                 Log.srvlog.Debug($"[SetCameraEnabled] select {i} {selectCameraInfo.Name}");
             }
             else
@@ -123,8 +122,8 @@ namespace LormeLix
 
                 // Matches windows by title only. If several windows share the picked title, each
                 // is brought forward and the last one becomes CaptureItem.Handle.
-                var p = WindowEnumerator.FindAll(null);
-                foreach(WindowInfo w in p)
+                var windows = WindowEnumerator.FindAll(null);
+                foreach(WindowInfo w in windows)
                 {
                     if (string.IsNullOrWhiteSpace(w.Title)) continue;
                     if (w.Title.ToString() == item.DisplayName.ToString())
