@@ -142,7 +142,7 @@ namespace LormeLix
                             Log.srvlog.Debug($"[MDNS] {tempHost.Name} {tempHost.IPv4} {tempHost.Port} {tempHost.Uid} {tempHost.IsFavorite} Added.");
                             // The port is always the configured hostPort, because this path reads
                             // no SRV record.
-                            HostList.Add(new Host { Name = tempHost.Name, IPv4 = tempHost.IPv4, Port = (ushort)Config.hostPort, Uid = tempHost.Uid, IsFavorite = isFavorite });
+                            HostList.Add(new Host { Name = tempHost.Name, IPv4 = tempHost.IPv4, Port = Config.hostPort, Uid = tempHost.Uid, IsFavorite = isFavorite });
 
                         }
                         else if (matchedHosts.Count() == 1 && matchedHosts.First().Name != tempHost.Name)

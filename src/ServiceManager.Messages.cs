@@ -798,7 +798,7 @@ namespace LormeLix
                                                 };
                                                 if (controlDeviceList[i].ContainsKey("uid"))
                                                 {
-                                                    device.IsHost = device.Uid == Util.Uid && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                    device.IsHost = device.Uid == Util.Uid && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                                     GetControlDeviceList(device.Status).Add(device);
                                                     if (device.Uid == Util.Uid)
                                                     {
@@ -808,7 +808,7 @@ namespace LormeLix
                                                 }
                                                 else
                                                 {
-                                                    device.IsHost = device.IP == Util.IPByHost && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                    device.IsHost = device.IP == Util.IPByHost && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                                     GetControlDeviceList(device.Status).Add(device);
                                                     if (device.IP == Util.IPByHost)
                                                     {
@@ -927,11 +927,11 @@ namespace LormeLix
                                             };
                                             if (controlDeviceList[i].ContainsKey("uid"))
                                             {
-                                                device.IsHost = device.Uid == Util.Uid && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                device.IsHost = device.Uid == Util.Uid && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                             }
                                             else
                                             {
-                                                device.IsHost = device.IP == Util.IPByHost && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                device.IsHost = device.IP == Util.IPByHost && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                             }
                                             GetControlDeviceList(device.Status).Add(device);
                                         }
