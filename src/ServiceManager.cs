@@ -808,7 +808,7 @@ namespace LormeLix
         public void UdpBroadcastStart()
         {
             _udpBroadcast = new UdpBroadcast();
-            _udpBroadcast.OnUdpCallback += (Action<Host>)((Host host) =>
+            _udpBroadcast.OnUdpCallback += (Host host) =>
             {
                 // Invoke blocks the UDP callback until the UI thread has applied the update.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -834,7 +834,7 @@ namespace LormeLix
                         }
                     }
                 });
-            });
+            };
             _udpBroadcast.Start();
         }
 
@@ -846,7 +846,7 @@ namespace LormeLix
         public void UdpListenerStart()
         {
             _udpListener = new UdpListener();
-            _udpListener.OnUdpCallback += (Action<Host>)((Host host) =>
+            _udpListener.OnUdpCallback += (Host host) =>
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -870,7 +870,7 @@ namespace LormeLix
                         }
                     }
                 });
-            });
+            };
             _udpListener.Start();
         }
     }
