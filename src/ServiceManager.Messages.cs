@@ -488,11 +488,11 @@ namespace LormeLix
                     int x1 = 0, y1 = 0, x2 = 0, y2 = 0;
                     int screenWidth2 = _d3d11Service.GetPrimarySize().Item1;
                     int screenHeight2 = _d3d11Service.GetPrimarySize().Item2;
-                    var _leftTop = _d3d11Service.GetLeftTop();
-                    int originX1 = (int)coordinates[0]["x"] + _leftTop.Item1;
-                    int originY1 = (int)coordinates[0]["y"] + _leftTop.Item2;
-                    int originX2 = (int)coordinates[1]["x"] + _leftTop.Item1;
-                    int originY2 = (int)coordinates[1]["y"] + _leftTop.Item2;
+                    var pinchLeftTop = _d3d11Service.GetLeftTop();
+                    int originX1 = (int)coordinates[0]["x"] + pinchLeftTop.Item1;
+                    int originY1 = (int)coordinates[0]["y"] + pinchLeftTop.Item2;
+                    int originX2 = (int)coordinates[1]["x"] + pinchLeftTop.Item1;
+                    int originY2 = (int)coordinates[1]["y"] + pinchLeftTop.Item2;
 
                     if (_buildModel == "windows")
                     {
