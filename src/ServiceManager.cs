@@ -63,7 +63,7 @@ namespace LormeLix
                 }
             }
 
-            sample = new BasicSampleApplication();
+            _captureApplication = new BasicSampleApplication();
             _d3d11Service = new Direct3D11Service();
             _d3d9Service = new Direct3D9Service();
             _renderWindow = new RenderWindow();
@@ -566,7 +566,7 @@ namespace LormeLix
                                             Util.ShowWindowAsync(CaptureItem.Handle, 1);
                                         }
                                         Util.SetForegroundWindow(CaptureItem.Handle);
-                                        sample.StartCaptureFromItem(item, _castFps);
+                                        _captureApplication.StartCaptureFromItem(item, _castFps);
                                         SetClientCanvas();
                                     }
                                     IsSpecifiedWindow = true;
@@ -625,7 +625,7 @@ namespace LormeLix
                                     GraphicsCaptureItem item = CaptureHelper.CreateItemForMonitor(CaptureItem.Handle);
                                     if (item != null)
                                     {
-                                        sample.StartCaptureFromItem(item, _castFps);
+                                        _captureApplication.StartCaptureFromItem(item, _castFps);
                                         SetClientCanvas();
                                     }
                                     IsSpecifiedWindow = true;
@@ -808,7 +808,7 @@ namespace LormeLix
         public void UdpBroadcastStart()
         {
             _udpBroadcast = new UdpBroadcast();
-            _udpBroadcast.OnUdpCallback += (Action<Host>)((Host host) =>
+            _udpBroadcast.OnUdpCallback += (Host host) =>
             {
                 // Invoke blocks the UDP callback until the UI thread has applied the update.
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
@@ -834,7 +834,7 @@ namespace LormeLix
                         }
                     }
                 });
-            });
+            };
             _udpBroadcast.Start();
         }
 
@@ -846,7 +846,7 @@ namespace LormeLix
         public void UdpListenerStart()
         {
             _udpListener = new UdpListener();
-            _udpListener.OnUdpCallback += (Action<Host>)((Host host) =>
+            _udpListener.OnUdpCallback += (Host host) =>
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -870,7 +870,7 @@ namespace LormeLix
                         }
                     }
                 });
-            });
+            };
             _udpListener.Start();
         }
     }

@@ -488,11 +488,11 @@ namespace LormeLix
                     int x1 = 0, y1 = 0, x2 = 0, y2 = 0;
                     int screenWidth2 = _d3d11Service.GetPrimarySize().Item1;
                     int screenHeight2 = _d3d11Service.GetPrimarySize().Item2;
-                    var _leftTop = _d3d11Service.GetLeftTop();
-                    int originX1 = (int)coordinates[0]["x"] + _leftTop.Item1;
-                    int originY1 = (int)coordinates[0]["y"] + _leftTop.Item2;
-                    int originX2 = (int)coordinates[1]["x"] + _leftTop.Item1;
-                    int originY2 = (int)coordinates[1]["y"] + _leftTop.Item2;
+                    var pinchLeftTop = _d3d11Service.GetLeftTop();
+                    int originX1 = (int)coordinates[0]["x"] + pinchLeftTop.Item1;
+                    int originY1 = (int)coordinates[0]["y"] + pinchLeftTop.Item2;
+                    int originX2 = (int)coordinates[1]["x"] + pinchLeftTop.Item1;
+                    int originY2 = (int)coordinates[1]["y"] + pinchLeftTop.Item2;
 
                     if (_buildModel == "windows")
                     {
@@ -798,7 +798,7 @@ namespace LormeLix
                                                 };
                                                 if (controlDeviceList[i].ContainsKey("uid"))
                                                 {
-                                                    device.IsHost = device.Uid == Util.Uid && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                    device.IsHost = device.Uid == Util.Uid && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                                     GetControlDeviceList(device.Status).Add(device);
                                                     if (device.Uid == Util.Uid)
                                                     {
@@ -808,7 +808,7 @@ namespace LormeLix
                                                 }
                                                 else
                                                 {
-                                                    device.IsHost = device.IP == Util.IPByHost && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                    device.IsHost = device.IP == Util.IPByHost && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                                     GetControlDeviceList(device.Status).Add(device);
                                                     if (device.IP == Util.IPByHost)
                                                     {
@@ -927,11 +927,11 @@ namespace LormeLix
                                             };
                                             if (controlDeviceList[i].ContainsKey("uid"))
                                             {
-                                                device.IsHost = device.Uid == Util.Uid && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                device.IsHost = device.Uid == Util.Uid && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                             }
                                             else
                                             {
-                                                device.IsHost = device.IP == Util.IPByHost && ((int)device.Status == (int)Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
+                                                device.IsHost = device.IP == Util.IPByHost && (device.Status == Status.Host || device.Status == Status.Receive || device.Status == Status.Connect);
                                             }
                                             GetControlDeviceList(device.Status).Add(device);
                                         }
@@ -1099,7 +1099,7 @@ namespace LormeLix
                         _castFps = (int)msgJson["fps"];
                         if (CurrentMode == ServiceMode.WinAndroid)
                         {
-                            sample?.SetInterval(_castFps);
+                            _captureApplication?.SetInterval(_castFps);
                         }
                         if (CurrentMode == ServiceMode.Camera && _openCvCapturer != null)
                         {

@@ -45,11 +45,11 @@ namespace LormeLix
 
             // Bound to local port 20002, the same port the host is addressed on. The constructor
             // throws if that port is already in use on this machine.
-            using (UdpClient udpClient = new UdpClient(20002))
+            using (UdpClient udpClient = new UdpClient(Config.udpBroadcastPort))
             {
                 string json = new JsonFactory().GetNetworkTestStartJson();
                 byte[] data = Encoding.UTF8.GetBytes(json);
-                await udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), 20002));
+                await udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), Config.udpBroadcastPort));
                 Log.srvlog.Debug($"[SearchForNetworkTest] send {json}");
                 DateTime startTime = DateTime.Now;
                 while (true)
@@ -202,7 +202,7 @@ namespace LormeLix
             {
                 string json = new JsonFactory().GetNetworkTestStopJson();
                 byte[] data = Encoding.UTF8.GetBytes(json);
-                var sendTask = udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), 20002));
+                var sendTask = udpClient.SendAsync(data, data.Length, new IPEndPoint(IPAddress.Parse(ip), Config.udpBroadcastPort));
                 // The send is bounded by TestCommandTimeout. True means the datagram left in time,
                 // not that the host acknowledged it.
                 if (await Task.WhenAny(sendTask, Task.Delay(Config.TestCommandTimeout)) == sendTask)
@@ -443,7 +443,7 @@ namespace LormeLix
 
             SearchDeviceTestList = new ObservableCollection<ScanModeInfo>
             {
-                new ScanModeInfo { Type = ScanModeType.UDPBroadcast, Port = 20002, Description = "Device search port" },
+                new ScanModeInfo { Type = ScanModeType.UDPBroadcast, Port = Config.udpBroadcastPort, Description = "Device search port" },
                 new ScanModeInfo { Type = ScanModeType.MulticastUDP, Port = Config.MulticastUdpPort, Description = "Multicast mDNS" }
             };
             foreach (ScanModeInfo item in SearchDeviceTestList)
@@ -454,9 +454,9 @@ namespace LormeLix
 
             MiracastTestList = new ObservableCollection<ScanModeInfo>
             {
-                new ScanModeInfo { Type = ScanModeType.TCP, Port = 7236, Description = "P2P handshake" },
-                new ScanModeInfo { Type = ScanModeType.TCP, Port = 7250, Description = "OverInfra handshake" },
-                new ScanModeInfo {  Type = ScanModeType.TCP, Port = 50000, Description = "Touchback" }
+                new ScanModeInfo { Type = ScanModeType.TCP, Port = Config.miracastClientTcpPort, Description = "P2P handshake" },
+                new ScanModeInfo { Type = ScanModeType.TCP, Port = Config.miracastHostTcpPort, Description = "OverInfra handshake" },
+                new ScanModeInfo {  Type = ScanModeType.TCP, Port = Config.miracastClientTcpTouchPort, Description = "Touchback" }
             };
             foreach (ScanModeInfo item in MiracastTestList)
             {
@@ -468,7 +468,7 @@ namespace LormeLix
             // own progress step whenever it finishes.
             WiFiDirectScanTest(p2pInfo);
             // Inclusive range of twenty UDP ports, each with no description.
-            for (int i = 9980; i <= 9999; i++)
+            for (int i = Config.miracastMinPort; i <= Config.miracastMaxPort; i++)
             {
                 ScanModeInfo info = new ScanModeInfo { Type = ScanModeType.UDP, Port = i };
                 MiracastTestList.Add(info);
@@ -558,15 +558,13 @@ namespace LormeLix
                     {
                         foreach (Wlan.WlanBssEntry bss in wlanIface.GetNetworkBssList())
                         {
-                            Wlan.WlanBssEntry tmpBss = bss;
-
                             // BitConverter.ToString writes hyphenated upper-case hex, so bytes 0A
                             // 1B 2C 3D 4E 5F become "0A-1B-2C-3D-4E-5F". The target must use the
                             // same form, and both sides are upper-cased so letter case does not
                             // matter.
-                            if (BitConverter.ToString(tmpBss.dot11Bssid).ToUpper() == targetBssid.ToUpper())
+                            if (BitConverter.ToString(bss.dot11Bssid).ToUpper() == targetBssid.ToUpper())
                             {
-                                string ssid = Encoding.ASCII.GetString(tmpBss.dot11Ssid.SSID).Trim('\0');
+                                string ssid = Encoding.ASCII.GetString(bss.dot11Ssid.SSID).Trim('\0');
                                 Log.srvlog.Debug("[Miracast P2P]  find the same Bssid Device.");
                                 return true;
                             }
@@ -587,8 +585,7 @@ namespace LormeLix
             switch (info.Type)
             {
                 case ScanModeType.TCP:
-                    bool testTCPresult = await TcpTest(ip, info.Port, sendMessage);
-                    info.Result = testTCPresult ? ScanModeResult.Success : ScanModeResult.Fail;
+                    info.Result = (await TcpTest(ip, info.Port, sendMessage)) ? ScanModeResult.Success : ScanModeResult.Fail;
                     break;
                 case ScanModeType.UDP:
                     info.Result = (await UdpTest(ip, info.Port)) ? ScanModeResult.Success : ScanModeResult.Fail;
