@@ -270,7 +270,7 @@ namespace LormeLix
             DownloadMbps = 0;
             DownloadResult = true;
             string uuid = "";
-            string url = "http://" + ip + ":8080/getuuid";
+            string url = "http://" + ip + ":" + Config.hostHttpPort + "/getuuid";
 
             HttpWebRequest request;
             try
@@ -356,7 +356,7 @@ namespace LormeLix
                 };
 
                 timer.Start();
-                string address = HttpUtility.UrlDecode("http://" + ip + ":8080/android?uuid=" + uuid).ToString();
+                string address = HttpUtility.UrlDecode("http://" + ip + ":" + Config.hostHttpPort + "/android?uuid=" + uuid).ToString();
                 Log.srvlog.Debug("[NetworkTest] UrlDecode: " + address);
 
                 // Both clocks restart here, so the uuid request and setup do not count toward the
