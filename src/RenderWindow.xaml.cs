@@ -36,7 +36,7 @@ namespace LormeLix
 
         private bool _isMouseDownInImage;
         private bool _isModeiferLastTime;
-        private int _modiferHex;
+        private int _modifierKeyCode;
 
         private bool _isAnnotationEnabled;
         private bool _isAnnotationChecked;
@@ -533,32 +533,32 @@ namespace LormeLix
                 // A modifier remembered from the previous key-up marks this release as the end of
                 // a combination. After Ctrl+C, the C release is sent with Ctrl (162), and the
                 // following Ctrl release is skipped.
-                if (_modiferHex != 0) _isModeiferLastTime = true;
+                if (_modifierKeyCode != 0) _isModeiferLastTime = true;
                 switch (Keyboard.Modifiers)
                 {
                     case ModifierKeys.None:
-                        _modiferHex = 0;
+                        _modifierKeyCode = 0;
                         break;
                     // These are the Windows virtual-key codes of the left Shift, Control and Alt
                     // keys and the left Windows key. Combinations of several modifiers keep the
                     // previous value.
                     case ModifierKeys.Shift:
-                        _modiferHex = 160;
+                        _modifierKeyCode = 160;
                         break;
                     case ModifierKeys.Control:
-                        _modiferHex = 162;
+                        _modifierKeyCode = 162;
                         break;
                     case ModifierKeys.Alt:
-                        _modiferHex = 164;
+                        _modifierKeyCode = 164;
                         break;
                     case ModifierKeys.Windows:
-                        _modiferHex = 91;
+                        _modifierKeyCode = 91;
                         break;
                     default:
                         break;
                 }
                 // Keys are looked up by the pair of virtual key and modifier code.
-                _manager.KeyCodeConfig.ReverseMapping.TryGetValue((vkCode, _modiferHex), out var reverseKeyCode);
+                _manager.KeyCodeConfig.ReverseMapping.TryGetValue((vkCode, _modifierKeyCode), out var reverseKeyCode);
                 Log.srvlog.Info($"[KeyEventArgs] Up: {e.Key} VK:{vkCode} HEX:{vkCode:X2} Modifiers: {Keyboard.Modifiers} reverseKeyCode: {reverseKeyCode}");
 
                 if (!_isModeiferLastTime)
