@@ -716,15 +716,15 @@ namespace Receiver
                             {
                                 continue;
                             }
-                            bool text = result.MessageType == WebSocketMessageType.Text;
-                            string data = text ? Encoding.UTF8.GetString(message.ToArray()) : null;
-                            if (text && data == Hi)
+                            bool isText = result.MessageType == WebSocketMessageType.Text;
+                            string data = isText ? Encoding.UTF8.GetString(message.ToArray()) : null;
+                            if (isText && data == Hi)
                             {
                                 await socket.SendAsync(Encoding.UTF8.GetBytes(Ack), WebSocketMessageType.Text, true, CancellationToken.None);
                             }
                             else
                             {
-                                Print($"[ws {port}] {(text ? data : message.Length + " bytes")}");
+                                Print($"[ws {port}] {(isText ? data : message.Length + " bytes")}");
                             }
                             message.SetLength(0);
                         }
